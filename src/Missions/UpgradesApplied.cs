@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace AlienGame.Missions
+{
+    /// <summary>Marker component.</summary>
+    public class UpgradesApplied : MonoBehaviour { }
+}
