@@ -11,7 +11,6 @@ using UnityEngine;
 
 namespace AlienGame.Net
 {
-    public enum SessionMode { None, SinglePlayer, OnlineHost, OnlineClient, LanHost, LanClient }
 
     /// <summary>
     /// Owns the lifecycle of a networked session.
