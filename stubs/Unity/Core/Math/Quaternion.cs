@@ -73,7 +73,7 @@ namespace UnityEngine
         {
             a %= 360f;
             if (a < 0f) a += 360f;
-            return a >= 360f ? 0f : a;
+            return a >= 360f ? 0f : a + 0f;
         }
 
         /// <summary>Rotation whose forward (Z) axis points along forward and whose up lies toward upwards.</summary>
@@ -135,8 +135,9 @@ namespace UnityEngine
         /// <summary>Angle in degrees between two rotations.</summary>
         public static float Angle(Quaternion a, Quaternion b)
         {
-            float d = Math.Min(Math.Abs(Dot(a.normalized, b.normalized)), 1f);
-            return d > 0.999999f ? 0f : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg;
+            Quaternion na = a.normalized, nb = b.normalized;
+            double d = Math.Min(Math.Abs((double)na.x * nb.x + (double)na.y * nb.y + (double)na.z * nb.z + (double)na.w * nb.w), 1.0);
+            return d > 0.999999 ? 0f : (float)(Math.Acos(d) * 2.0 * 180.0 / Math.PI);
         }
 
         /// <summary>Spherical interpolation along the shorter arc, t clamped to 0..1.</summary>
