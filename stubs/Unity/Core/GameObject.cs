@@ -12,7 +12,6 @@ namespace UnityEngine
     /// <summary>An object in a scene: a list of components, the first of which is its Transform.</summary>
     public sealed class GameObject : Object
     {
-        internal string objName = "";
         internal readonly List<Component> components = new List<Component>();
         internal bool activeSelfField = true;
         internal bool isAsset;

@@ -13,13 +13,13 @@ namespace UnityEngine
     {
         static int nextId;
         int id = ++nextId;
-        string objName = "";
+        internal string objName = "";
         internal bool destroyed;
 
         public string name
         {
-            get => this is Component c && c.gameObject is GameObject g ? g.objName : objName;
-            set { if (this is Component c && c.gameObject is GameObject g) g.objName = value ?? ""; else objName = value ?? ""; }
+            get => this is Component c && c.go is GameObject g ? g.objName : objName;
+            set { if (this is Component c && c.go is GameObject g) g.objName = value ?? ""; else objName = value ?? ""; }
         }
 
         public HideFlags hideFlags { get; set; }

@@ -9,6 +9,8 @@ namespace UnityEngine
 
         internal RectTransform() { }
 
+        static Vector2 Mul(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
+
         public Vector2 anchorMin { get => aMin; set => aMin = value; }
         public Vector2 anchorMax { get => aMax; set => aMax = value; }
         public Vector2 pivot { get => piv; set => piv = value; }
@@ -22,23 +24,23 @@ namespace UnityEngine
 
         public Vector2 offsetMin
         {
-            get => aPos - Vector2.Scale(size, piv);
+            get => aPos - Mul(size, piv);
             set
             {
                 var max = offsetMax;
                 size = max - value;
-                anchoredPosition = value + Vector2.Scale(size, piv);
+                anchoredPosition = value + Mul(size, piv);
             }
         }
 
         public Vector2 offsetMax
         {
-            get => aPos + Vector2.Scale(size, Vector2.one - piv);
+            get => aPos + Mul(size, Vector2.one - piv);
             set
             {
                 var min = offsetMin;
                 size = value - min;
-                anchoredPosition = min + Vector2.Scale(size, piv);
+                anchoredPosition = min + Mul(size, piv);
             }
         }
 
