@@ -65,13 +65,15 @@ namespace UnityEngine.InputSystem
         public Keyboard()
         {
             controlName = display = "Keyboard";
-            for (int k = 1; k < keys.Length; k++)
+            // Control names: "a", "1" (also "digit1"), "leftShift", "numpadEnter", "leftMeta"/"leftCommand" ...
+            foreach (string n in Enum.GetNames(typeof(Key)))
             {
-                var key = (Key)k;
-                string n = key.ToString();
-                n = n.StartsWith("Digit") ? n.Substring(5) : char.ToLowerInvariant(n[0]) + n.Substring(1);
-                keys[k] = Add(n, new KeyControl { keyCode = key });
-                if (key >= Key.Digit1 && key <= Key.Digit0) children["digit" + n] = keys[k];
+                var key = (Key)Enum.Parse(typeof(Key), n);
+                if (key == Key.None) continue;
+                string path = n.StartsWith("Digit") ? n.Substring(5) : char.ToLowerInvariant(n[0]) + n.Substring(1);
+                if (keys[(int)key] == null) keys[(int)key] = Add(path, new KeyControl { keyCode = key });
+                else children[path.ToLowerInvariant()] = keys[(int)key];
+                children[n.ToLowerInvariant()] = keys[(int)key];
             }
             anyKey = Add("anyKey", new AnyKeyControl());
             shiftKey = Add("shift", new ButtonControl());
