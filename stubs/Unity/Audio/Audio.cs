@@ -53,7 +53,7 @@ namespace UnityEngine
     public static class AudioSettings
     {
         /// <summary>The audio clock in seconds, running with unscaled time.</summary>
-        public static double dspTime => Time.unscaledTime;
+        public static double dspTime => Time.unscaledTimeAsDouble;
     }
 
     /// <summary>A sound source: holds its settings; while playing, its time runs with unscaled time until its clip ends.</summary>

@@ -137,8 +137,8 @@ namespace UnityEngine.Rendering.Universal
 
     public sealed class SplitToning : VolumeComponent
     {
-        public ColorParameter shadows = new ColorParameter(Color.grey);
-        public ColorParameter highlights = new ColorParameter(Color.grey);
+        public ColorParameter shadows = new ColorParameter(Color.gray);
+        public ColorParameter highlights = new ColorParameter(Color.gray);
         public ClampedFloatParameter balance = new ClampedFloatParameter(0f, -100f, 100f);
     }
 
