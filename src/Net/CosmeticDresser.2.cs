@@ -491,6 +491,127 @@ namespace AlienGame.Net
                     Ball(t, "Carnation", new Vector3(-0.11f, 0.38f, 0.168f), 0.045f, new Color(0.9f, 0.1f, 0.15f));
                     Ball(t, "CarnationLeaf", new Vector3(-0.095f, 0.355f, 0.168f), new Vector3(0.03f, 0.015f, 0.01f), new Color(0.2f, 0.6f, 0.2f));
                 }},
+                ["starter"] = new Outfit {
+                    main = new Color(0.09f, 0.42f, 0.96f), dark = new Color(0.05f, 0.2f, 0.55f), trim = Gold,
+                    tex = "checker", texDark = "flecks", tile = 0.4f, tileDark = 0.16f,
+                    extras = (t, h) =>
+                    {
+                        // Hero medallion: gold base stud with a bright blue gem, above the chest zip.
+                        Transform a = On(h);
+                        if (a)
+                        {
+                            Ball(t, "BadgeStud", new Vector3(0f, 0.46f, 0.12f), 0.036f, Gold, false);
+                            Ball(t, "BadgeGem", new Vector3(0f, 0.46f, 0.14f), new Vector3(0.034f, 0.034f, 0.022f), SkinsCatalog.BlueBright);
+                            Ball(t, "BadgeGemSheen", new Vector3(-0.011f, 0.47f, 0.147f), 0.011f, new Color(0.7f, 0.88f, 1f), true);
+                        }
+                    }},
+                ["gentleman"] = new Outfit {
+                    main = new Color(0.13f, 0.14f, 0.18f), dark = new Color(0.07f, 0.08f, 0.1f), trim = Gold,
+                    tex = "chalkstripe", texDark = "checker", tile = 0.38f, tileDark = 0.4f,
+                    extras = (t, h) =>
+                    {
+                        // Slanted shirt placket between lapels + the gold chain running down into the fob pocket.
+                        Transform a = On(h);
+                        if (a) Box(t, "Placket", new Vector3(0f, 0.38f, 0.16f), new Vector3(0.075f, 0.18f, 0.02f), new Color(0.94f, 0.95f, 1f), 0, -4f);
+                        for (int i = 0; i < 8; i++)
+                        {
+                            // p runs from -0.045 to -0.311, so the links step from z ≈ 0.140 to 0.020
+                            // while x moves from -0.045 to 0.018.
+                            float p = -0.045f - i * 0.038f;
+                            Ball(t, "Chain", new Vector3(-0.045f + i * 0.009f, 0.42f, 0.16f + p * 0.45f), 0.017f, Gold, false);
+                        }
+                    }},
+                ["scout"] = new Outfit {
+                    main = new Color(0.2f, 0.72f, 0.25f), dark = new Color(0.13f, 0.48f, 0.18f), trim = new Color(0.6f, 0.4f, 0.22f),
+                    tex = "linen",
+                    extras = (t, h) =>
+                    {
+                        // Patch on the breast + a rolled scarf looped loose at the neck.
+                        Transform a = On(h);
+                        if (a)
+                        {
+                            Box(t, "Patch", new Vector3(-0.1f, 0.42f, 0.16f), new Vector3(0.09f, 0.07f, 0.015f), new Color(0.55f, 0.3f, 0.14f));
+                            Cyl(t, "ScarfWrap", new Vector3(0.025f, 0.44f, 0.13f), 0.24f, 0.06f, new Color(0.7f, 0.1f, 0.1f), new Vector3(86, 0, 0));
+                            Box(t, "ScarfTail", new Vector3(0.11f, 0.4f, 0.16f), new Vector3(0.04f, 0.13f, 0.014f), new Color(0.78f, 0.12f, 0.12f), -14, 14);
+                        }
+                    }},
+                ["space-suit"] = new Outfit {
+                    main = new Color(0.94f, 0.95f, 0.98f), dark = new Color(0.75f, 0.78f, 0.84f), trim = new Color(1.0f, 0.55f, 0.12f),
+                    tex = "studio", texDark = "plate",
+                    extras = (t, h) =>
+                    {
+                        // Hero: white-banded helmet torus + a bright orange spine line the Spacesuit skin keeps.
+                        Transform a = On(h);
+                        if (a)
+                        {
+                            Cyl(t, "HelmetBand", new Vector3(0f, 0.28f, 0f), 0.56f, 0.03f, new Color(0.94f, 0.95f, 0.98f));
+                            Box(t, "Stripe", new Vector3(0f, 0.45f, 0.11f), new Vector3(0.035f, 0.26f, 0.028f), new Color(1f, 0.58f, 0.14f));
+                            foreach (float side in new[] { -1f, 1f })
+                                Box(t, "ArmBand", new Vector3(0.15f + 0.095f * side, 0.31f, 0f), new Vector3(0.058f, 0.022f, 0.15f), new Color(1f, 0.58f, 0.14f));
+                        }
+                    }},
+                ["furnace"] = new Outfit {
+                    main = new Color(0.14f, 0.13f, 0.15f), dark = new Color(0.08f, 0.07f, 0.09f), trim = new Color(1.0f, 0.4f, 0.08f),
+                    tex = "darksteel", texDark = "plate",
+                    extras = (t, h) =>
+                    {
+                        // Hero shoulder guards + glowing chest vent (kept lit by the molten skin).
+                        Transform torso = On(t);
+                        if (torso)
+                        {
+                            Box(torso, "ShoulderGuard", new Vector3(-0.17f, 0.4f, 0f), new Vector3(0.07f, 0.12f, 0.14f), new Color(0.06f, 0.06f, 0.07f));
+                            Box(torso, "ShoulderGuard", new Vector3(0.17f, 0.4f, 0f), new Vector3(0.07f, 0.12f, 0.14f), new Color(0.06f, 0.06f, 0.07f));
+                            Box(torso, "Vent", new Vector3(0f, 0.47f, 0.12f), new Vector3(0.06f, 0.14f, 0.03f), new Color(1.0f, 0.45f, 0.08f), 0, 0, true);
+                            Ball(torso, "VentCore", new Vector3(0f, 0.47f, 0.135f), new Vector3(0.04f, 0.1f, 0.012f), new Color(1.0f, 0.9f, 0.5f));
+                        }
+                    }},
+                ["pharaoh"] = new Outfit {
+                    main = new Color(0.62f, 0.5f, 0.2f), dark = new Color(0.3f, 0.24f, 0.1f), trim = new Color(0.1f, 0.5f, 0.9f),
+                    tex = "hieroglyphs", texDark = "linen",
+                    extras = (t, h) =>
+                    {
+                        // Hero collar: side scarab plates + gilded center gem above the V.
+                        Transform hp = On(h);
+                        if (hp)
+                        {
+                            Box(t, "CollarPlate", new Vector3(-0.075f, 0.435f, 0.135f), new Vector3(0.06f, 0.06f, 0.018f), Gold, 25);
+                            Box(t, "CollarPlate", new Vector3(0.075f, 0.435f, 0.135f), new Vector3(0.06f, 0.06f, 0.018f), Gold, -25);
+                            Ball(t, "Scarab", new Vector3(0f, 0.45f, 0.15f), new Vector3(0.045f, 0.07f, 0.02f), new Color(0.12f, 0.4f, 0.6f));
+                        }
+                    }},
+                ["explorer"] = new Outfit {
+                    main = new Color(0.62f, 0.45f, 0.28f), dark = new Color(0.4f, 0.28f, 0.16f), trim = new Color(0.3f, 0.2f, 0.1f),
+                    tex = "canvas", texDark = "darksteel",
+                    extras = (t, h) =>
+                    {
+                        // Chunky mountain-climber guernsey: alternating wide waffle bands down the torso, neck bar that
+                        // clears the head, eyelet placket bolts, and reinforced pockets/panels.
+                        Transform hp = On(h);
+                        if (hp)
+                        {
+                            const float bandW = 0.17f, frontW = 0.34f;   // fabric inset per band (front proud of back = coil standing off the breast)
+                            for (int i = 0; i < 5; i++)
+                            {
+                                // There are five bands, at y 0.22 to 0.66 in 0.11 steps. The back
+                                // coil's offset alternates between +0.04 and +0.02, and the eyelets
+                                // alternate sides.
+                                float y = 0.22f + i * 0.11f;
+                                Fabric(Cyl(t, "Coil", new Vector3(0, y, 0), 0.79f, 0.095f, White), "linen", 1f, White);
+                                Cyl(t, "CoilBack", new Vector3(0, y + 0.04f - (i % 2) * 0.02f, -bandW), 0.69f, 0.026f, White);
+                                Ball(t, "Eyelet", new Vector3((i % 2 == 0 ? 0.026f : -0.026f), y + 0.03f, frontW), 0.024f, new Color(0.45f, 0.42f, 0.36f));
+                                Box(t, "Lace", new Vector3((i % 2 == 0 ? 0.026f : -0.026f), y + 0.055f, frontW + 0.008f), new Vector3(0.062f, 0.05f, 0.016f), White, 0, 0, false);
+                            }
+                            Cyl(t, "NeckBar", new Vector3(0f, 0.475f, -0.14f), 0.46f, 0.05f, White, new Vector3(78, 0, 0));
+                            Box(t, "Clasp", new Vector3(0f, 0.475f, 0.11f), new Vector3(0.12f, 0.04f, 0.02f), new Color(0.45f, 0.42f, 0.36f));
+                            Cyl(t, "StrapLoop", new Vector3(-0.11f, 0.27f, -0.13f), 0.5f, 0.025f, White, new Vector3(84, 35, 0));
+                            foreach (float side in new[] { -1f, 1f }) Box(t, "EpaulPatch", new Vector3(0.16f * side, 0.5f, 0.03f), new Vector3(0.1f, 0.035f, 0.13f), White);
+                            Box(t, "Pocket", new Vector3(0.13f, 0.3f, 0.15f), new Vector3(0.13f, 0.11f, 0.02f), White);
+                            Box(t, "ElbowPatch", new Vector3(-0.15f, 0.25f, -0.12f), new Vector3(0.08f, 0.1f, 0.02f), White, 0);
+                        }
+                        Ball(t, "SiteGlove", new Vector3(0.15f, 0.008f, 0.1f), new Vector3(0.15f, 0.05f, 0.18f), new Color(0.36f, 0.22f, 0.12f));
+                    }},
+                ["trickster"] = new Outfit {
+                    main = new Color(0.4f, 0.32f, 0.75f), dark = new Color(0.16f, 0.55f, 0.18f), trim = Gold },
             };
             Faces = new Dictionary<string, Face>
             {

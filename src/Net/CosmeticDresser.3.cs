@@ -20,9 +20,9 @@ namespace AlienGame.Net
         static Transform Part(Transform group, string n) { Transform t = Torso(group); if (t == null) return null; return Find(t.parent != null ? t.parent : t, n); }
 
         /// <summary>Sphere with optional glow.</summary>
-        static GameObject Ball(Transform p, string n, Vector3 pos, Vector3 size, Color c, bool glow)
+        static GameObject Ball(Transform p, string n, Vector3 pos, Vector3 size, Color c, bool emissive)
         {
-            return Make(PrimitiveType.Sphere, p, n, pos, size, c, glow, 0.006f);
+            return Make(PrimitiveType.Sphere, p, n, pos, size, c, emissive, 0.006f);
         }
 
         /// <summary>Create the worn-cosmetic holder on a part.</summary>
@@ -64,7 +64,7 @@ namespace AlienGame.Net
         /// <summary>
         /// Blocky 7-segment digit built from thin plates, offset by <paramref name="z"/>.
         /// </summary>
-        static void Digit(Transform t, int d, Vector3 c, float h, Color col, float z)
+        static void Digit(Transform t, int d, Vector3 c, float h, Color col, float z = 0f)
         {
             // Indexed by the digit value, so d must be 0 to 9.
             string[] seg = new string[] { "abcdef", "bc", "abged", "abgcd", "fgbc", "afgcd", "afgedc", "abc", "abcdefg", "abcdfg" };

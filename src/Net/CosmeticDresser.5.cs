@@ -9,13 +9,6 @@ namespace AlienGame.Net
     public static partial class CosmeticDresser
     {
         /// <summary>
-        /// Every dark feature in this file shares this colour, so changing it restyles all faces at
-        /// once.
-        /// </summary>
-        static readonly Color Black = new Color(0.08f, 0.07f, 0.1f);
-        static readonly Color White = new Color(1f, 1f, 1f);
-
-        /// <summary>
         /// Builds a fresh dictionary on every call, so callers never share Face instances. Keys are
         /// the face ids, matched case-sensitively. Each entry's build gets f, which is handed to
         /// every Ball/Box/Eye/Mouth call, and s, which only "evil_grin" reads.
@@ -441,7 +434,7 @@ namespace AlienGame.Net
                         foreach (float side in new[] { -0.02f, 0.02f })
                             Box(f, "Fang", new Vector3(side, -0.13f, -0.01f),
                                 new Vector3(0.014f, 0.035f, 0.01f), white, zRoll: side > 0f ? -10f : 10f);
-                        Mouth(f, width: 0.06f);
+                        Mouth(f, w: 0.06f);
                     }
                 },
 

@@ -7,11 +7,6 @@ namespace AlienGame.Net
 {
     public static partial class CosmeticDresser
     {
-        static readonly Color Black;
-        static readonly Color White;
-        static readonly Color Gold;
-        static readonly Color Silver;
-
         /// <summary>
         /// Negative X scale on a child placed at the parent's origin reflects everything built
         /// under it left-to-right, so one side can be built and reused for the other.

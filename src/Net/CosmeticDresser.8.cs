@@ -8,10 +8,6 @@ namespace AlienGame.Net
     public static partial class CosmeticDresser
     {
         private const string Tag = "COS_";
-        private static readonly Color Black = new Color(0.08f, 0.08f, 0.1f);
-        private static readonly Color White = new Color(0.96f, 0.96f, 0.98f);
-        private static readonly Color Gold = new Color(0.96f, 0.76f, 0.24f);
-        private static readonly Color Silver = new Color(0.82f, 0.84f, 0.9f);
 
         public class Outfit
         {
@@ -37,185 +33,43 @@ namespace AlienGame.Net
             public bool hideDefault = true;
         }
 
-        public static readonly Dictionary<string, Outfit> Outfits = new Dictionary<string, Outfit>
+        /// <summary>
+        /// Extras of the angel outfit: layered feather wings, a gold cord with sparkles, and a linen robe from the hips.
+        /// </summary>
+        static void Angel(Transform t, Transform h)
         {
-            { "starter", new Outfit {
-                main = new Color(0.09f, 0.42f, 0.96f), dark = new Color(0.05f, 0.2f, 0.55f), trim = Gold,
-                tex = "checker", texDark = "flecks", tile = 0.4f, tileDark = 0.16f,
-                extras = (t, h) =>
+            // Hero: layered feather wings (graded shingles, white coverts) + gold cord, sparkles.
+            foreach (float side in new[] { -1f, 1f })
+            {
+                Vector3 anchor = new Vector3(0.09f * side, 0.42f, -0.21f);
+                for (int i = 0; i < 7; i++)
                 {
-                    // Hero medallion: gold base stud with a bright blue gem, above the chest zip.
-                    Transform a = On(h);
-                    if (a)
-                    {
-                        Ball(t, "BadgeStud", new Vector3(0f, 0.46f, 0.12f), 0.036f, Gold, false);
-                        Ball(t, "BadgeGem", new Vector3(0f, 0.46f, 0.14f), new Vector3(0.034f, 0.034f, 0.022f), SkinsCatalog.BlueBright);
-                        Ball(t, "BadgeGemSheen", new Vector3(-0.011f, 0.47f, 0.147f), 0.011f, new Color(0.7f, 0.88f, 1f), true);
-                    }
-                }}},
-            { "gentleman", new Outfit {
-                main = new Color(0.13f, 0.14f, 0.18f), dark = new Color(0.07f, 0.08f, 0.1f), trim = Gold,
-                tex = "chalkstripe", texDark = "checker", tile = 0.38f, tileDark = 0.4f,
-                extras = (t, h) =>
-                {
-                    // Slanted shirt placket between lapels + the gold chain running down into the fob pocket.
-                    Transform a = On(h);
-                    if (a) Box(t, "Placket", new Vector3(0f, 0.38f, 0.16f), new Vector3(0.075f, 0.18f, 0.02f), new Color(0.94f, 0.95f, 1f), 0, -4f);
-                    for (int i = 0; i < 8; i++)
-                    {
-                        // p runs from -0.045 to -0.311, so the links step from z ≈ 0.140 to 0.020
-                        // while x moves from -0.045 to 0.018.
-                        float p = -0.045f - i * 0.038f;
-                        Ball(t, "Chain", new Vector3(-0.045f + i * 0.009f, 0.42f, 0.16f + p * 0.45f), 0.017f, Gold, false);
-                    }
-                }}},
-            { "chef", new Outfit {
-                main = Color.white, dark = new Color(0.9f, 0.93f, 0.96f), trim = new Color(0.2f, 0.55f, 1f),
-                tex = "droplets",
-                extras = (t, h) =>
-                {
-                    // Hero bandana knot + streamers, clipped at the back.
-                    Transform hp = On(h);
-                    if (hp)
-                    {
-                        Box(t, "KerchKnot", new Vector3(0, 0.05f, -0.19f), new Vector3(0.095f, 0.075f, 0.035f), White, 12);
-                        Box(t, "KerchTail", new Vector3(-0.026f, 0.015f, -0.2f), new Vector3(0.035f, 0.13f, 0.014f), White, 16, 15);
-                        Box(t, "KerchTail2", new Vector3(0.026f, 0.0f, -0.205f), new Vector3(0.035f, 0.12f, 0.014f), White, -16, 20);
-                    }
-                }}},
-            { "scout", new Outfit {
-                main = new Color(0.2f, 0.72f, 0.25f), dark = new Color(0.13f, 0.48f, 0.18f), trim = new Color(0.6f, 0.4f, 0.22f),
-                tex = "linen",
-                extras = (t, h) =>
-                {
-                    // Patch on the breast + a rolled scarf looped loose at the neck.
-                    Transform a = On(h);
-                    if (a)
-                    {
-                        Box(t, "Patch", new Vector3(-0.1f, 0.42f, 0.16f), new Vector3(0.09f, 0.07f, 0.015f), new Color(0.55f, 0.3f, 0.14f));
-                        Cyl(t, "ScarfWrap", new Vector3(0.025f, 0.44f, 0.13f), 0.24f, 0.06f, new Color(0.7f, 0.1f, 0.1f), new Vector3(86, 0, 0));
-                        Box(t, "ScarfTail", new Vector3(0.11f, 0.4f, 0.16f), new Vector3(0.04f, 0.13f, 0.014f), new Color(0.78f, 0.12f, 0.12f), -14, 14);
-                    }
-                }}},
-            { "space-suit", new Outfit {
-                main = new Color(0.94f, 0.95f, 0.98f), dark = new Color(0.75f, 0.78f, 0.84f), trim = new Color(1.0f, 0.55f, 0.12f),
-                tex = "studio", texDark = "plate",
-                extras = (t, h) =>
-                {
-                    // Hero: white-banded helmet torus + a bright orange spine line the Spacesuit skin keeps.
-                    Transform a = On(h);
-                    if (a)
-                    {
-                        Cyl(t, "HelmetBand", new Vector3(0f, 0.28f, 0f), 0.56f, 0.03f, new Color(0.94f, 0.95f, 0.98f));
-                        Box(t, "Stripe", new Vector3(0f, 0.45f, 0.11f), new Vector3(0.035f, 0.26f, 0.028f), new Color(1f, 0.58f, 0.14f));
-                        foreach (float side in new[] { -1f, 1f })
-                            Box(t, "ArmBand", new Vector3(0.15f + 0.095f * side, 0.31f, 0f), new Vector3(0.058f, 0.022f, 0.15f), new Color(1f, 0.58f, 0.14f));
-                    }
-                }}},
-            { "furnace", new Outfit {
-                main = new Color(0.14f, 0.13f, 0.15f), dark = new Color(0.08f, 0.07f, 0.09f), trim = new Color(1.0f, 0.4f, 0.08f),
-                tex = "darksteel", texDark = "plate",
-                extras = (t, h) =>
-                {
-                    // Hero shoulder guards + glowing chest vent (kept lit by the molten skin).
-                    Transform torso = On(t);
-                    if (torso)
-                    {
-                        Box(torso, "ShoulderGuard", new Vector3(-0.17f, 0.4f, 0f), new Vector3(0.07f, 0.12f, 0.14f), new Color(0.06f, 0.06f, 0.07f));
-                        Box(torso, "ShoulderGuard", new Vector3(0.17f, 0.4f, 0f), new Vector3(0.07f, 0.12f, 0.14f), new Color(0.06f, 0.06f, 0.07f));
-                        Box(torso, "Vent", new Vector3(0f, 0.47f, 0.12f), new Vector3(0.06f, 0.14f, 0.03f), new Color(1.0f, 0.45f, 0.08f), 0, 0, true);
-                        Ball(torso, "VentCore", new Vector3(0f, 0.47f, 0.135f), new Vector3(0.04f, 0.1f, 0.012f), new Color(1.0f, 0.9f, 0.5f));
-                    }
-                }}},
-            { "angel", new Outfit {
-                main = new Color(0.96f, 0.96f, 1.0f), dark = new Color(0.84f, 0.86f, 0.95f), trim = new Color(0.99f, 0.78f, 0.26f),
-                tex = "feathers", tile = 0.5f,
-                extras = (t, h) =>
-                {
-                    // Hero: layered feather wings (graded shingles, white coverts) + gold cord, sparkles.
-                    foreach (float side in new[] { -1f, 1f })
-                    {
-                        Vector3 anchor = new Vector3(0.09f * side, 0.42f, -0.21f);
-                        for (int i = 0; i < 7; i++)
-                        {
-                            // The seven feathers fan from 20° to 122° in 17° steps.
-                            float ang = (20f + i * 17f) * Mathf.Deg2Rad;
-                            // Length peaks at i = 2 (0.46), giving 0.38 at i = 0 and 0.30 at i =
-                            // 6.
-                            float len = 0.46f - Mathf.Abs(i - 2) * 0.04f;
-                            Vector3 dir = new Vector3(Mathf.Sin(ang) * side, Mathf.Cos(ang), -0.25f).normalized;
-                            Color fc = (i % 2 == 0) ? White : new Color(0.9f, 0.92f, 1f);
-                            // Each feather is centred half its length out from the anchor and
-                            // rolled so its long local y axis points along dir. Each later feather
-                            // is pushed 0.01 further back.
-                            Fabric(Rot(Ball(t, "Feather", anchor + dir * len * 0.5f + new Vector3(0, 0, -0.01f * i), new Vector3(0.08f, len, 0.025f), fc),
-                                       new Vector3(0f, 0f, -Mathf.Atan2(dir.x, dir.y) * Mathf.Rad2Deg)), "feathers", 1f, fc);
-                        }
-                        Fabric(Rot(Ball(t, "Covert", anchor + new Vector3(0.13f * side, 0.1f, -0.03f), new Vector3(0.26f, 0.16f, 0.05f), White),
-                                   new Vector3(0f, 0f, 25f * side)), "feathers", 1.4f, White);
-                    }
-                    Box(t, "Cord", new Vector3(0f, 0.03f, 0.012f), new Vector3(0.42f, 0.03f, 0.4f), Gold);
-                    foreach (float side in new[] { -1f, 1f })
-                        Box(t, "CordTail", new Vector3(0.05f * side, -0.06f, 0.2f), new Vector3(0.02f, 0.16f, 0.02f), Gold, 8f * side);
-                    for (int s = 0; s < 4; s++)
-                        Ball(t, "Sparkle", new Vector3(-0.09f + s * 0.06f, 0.38f - (s % 2) * 0.05f, 0.18f), 0.022f, new Color(1f, 0.92f, 0.5f), true);
-                    // Linen robe hanging from the hips.
-                    Transform hp = On(h);
-                    if (hp)
-                        Fabric(Cyl(hp, "Robe", new Vector3(0, -0.15f, 0), 0.46f, 0.4f, Color.white), "linen", 0.8f, White);
-                }}},
-            { "pharaoh", new Outfit {
-                main = new Color(0.62f, 0.5f, 0.2f), dark = new Color(0.3f, 0.24f, 0.1f), trim = new Color(0.1f, 0.5f, 0.9f),
-                tex = "hieroglyphs", texDark = "linen",
-                extras = (t, h) =>
-                {
-                    // Hero collar: side scarab plates + gilded center gem above the V.
-                    Transform hp = On(h);
-                    if (hp)
-                    {
-                        Box(t, "CollarPlate", new Vector3(-0.075f, 0.435f, 0.135f), new Vector3(0.06f, 0.06f, 0.018f), Gold, 25);
-                        Box(t, "CollarPlate", new Vector3(0.075f, 0.435f, 0.135f), new Vector3(0.06f, 0.06f, 0.018f), Gold, -25);
-                        Ball(t, "Scarab", new Vector3(0f, 0.45f, 0.15f), new Vector3(0.045f, 0.07f, 0.02f), new Color(0.12f, 0.4f, 0.6f));
-                    }
-                }}},
-            { "explorer", new Outfit {
-                main = new Color(0.62f, 0.45f, 0.28f), dark = new Color(0.4f, 0.28f, 0.16f), trim = new Color(0.3f, 0.2f, 0.1f),
-                tex = "canvas", texDark = "darksteel",
-                extras = (t, h) =>
-                {
-                    // Chunky mountain-climber guernsey: alternating wide waffle bands down the torso, neck bar that
-                    // clears the head, eyelet placket bolts, and reinforced pockets/panels.
-                    Transform hp = On(h);
-                    if (hp)
-                    {
-                        const float bandW = 0.17f, frontW = 0.34f;   // fabric inset per band (front proud of back = coil standing off the breast)
-                        for (int i = 0; i < 5; i++)
-                        {
-                            // There are five bands, at y 0.22 to 0.66 in 0.11 steps. The back
-                            // coil's offset alternates between +0.04 and +0.02, and the eyelets
-                            // alternate sides.
-                            float y = 0.22f + i * 0.11f;
-                            Fabric(Cyl(t, "Coil", new Vector3(0, y, 0), 0.79f, 0.095f, White), "linen", 1f, White);
-                            Cyl(t, "CoilBack", new Vector3(0, y + 0.04f - (i % 2) * 0.02f, -bandW), 0.69f, 0.026f, White);
-                            Ball(t, "Eyelet", new Vector3((i % 2 == 0 ? 0.026f : -0.026f), y + 0.03f, frontW), 0.024f, new Color(0.45f, 0.42f, 0.36f));
-                            Box(t, "Lace", new Vector3((i % 2 == 0 ? 0.026f : -0.026f), y + 0.055f, frontW + 0.008f), new Vector3(0.062f, 0.05f, 0.016f), White, 0, 0, false);
-                        }
-                        Cyl(t, "NeckBar", new Vector3(0f, 0.475f, -0.14f), 0.46f, 0.05f, White, new Vector3(78, 0, 0));
-                        Box(t, "Clasp", new Vector3(0f, 0.475f, 0.11f), new Vector3(0.12f, 0.04f, 0.02f), new Color(0.45f, 0.42f, 0.36f));
-                        Cyl(t, "StrapLoop", new Vector3(-0.11f, 0.27f, -0.13f), 0.5f, 0.025f, White, new Vector3(84, 35, 0));
-                        foreach (float side in new[] { -1f, 1f }) Box(t, "EpaulPatch", new Vector3(0.16f * side, 0.5f, 0.03f), new Vector3(0.1f, 0.035f, 0.13f), White);
-                        Box(t, "Pocket", new Vector3(0.13f, 0.3f, 0.15f), new Vector3(0.13f, 0.11f, 0.02f), White);
-                        Box(t, "ElbowPatch", new Vector3(-0.15f, 0.25f, -0.12f), new Vector3(0.08f, 0.1f, 0.02f), White, 0);
-                    }
-                    Ball(t, "SiteGlove", new Vector3(0.15f, 0.008f, 0.1f), new Vector3(0.15f, 0.05f, 0.18f), new Color(0.36f, 0.22f, 0.12f));
-                }}},
-            { "trickster", new Outfit {
-                main = new Color(0.4f, 0.32f, 0.75f), dark = new Color(0.16f, 0.55f, 0.18f), trim = Gold }},
-        };
-
-        public static readonly Dictionary<string, Face> Faces = new Dictionary<string, Face>();
-
-        private static readonly Dictionary<string, Texture2D> textures = new Dictionary<string, Texture2D>();
+                    // The seven feathers fan from 20° to 122° in 17° steps.
+                    float ang = (20f + i * 17f) * Mathf.Deg2Rad;
+                    // Length peaks at i = 2 (0.46), giving 0.38 at i = 0 and 0.30 at i =
+                    // 6.
+                    float len = 0.46f - Mathf.Abs(i - 2) * 0.04f;
+                    Vector3 dir = new Vector3(Mathf.Sin(ang) * side, Mathf.Cos(ang), -0.25f).normalized;
+                    Color fc = (i % 2 == 0) ? White : new Color(0.9f, 0.92f, 1f);
+                    // Each feather is centred half its length out from the anchor and
+                    // rolled so its long local y axis points along dir. Each later feather
+                    // is pushed 0.01 further back.
+                    Fabric(Rot(Ball(t, "Feather", anchor + dir * len * 0.5f + new Vector3(0, 0, -0.01f * i), new Vector3(0.08f, len, 0.025f), fc),
+                               new Vector3(0f, 0f, -Mathf.Atan2(dir.x, dir.y) * Mathf.Rad2Deg)), "feathers", 1f, fc);
+                }
+                Fabric(Rot(Ball(t, "Covert", anchor + new Vector3(0.13f * side, 0.1f, -0.03f), new Vector3(0.26f, 0.16f, 0.05f), White),
+                           new Vector3(0f, 0f, 25f * side)), "feathers", 1.4f, White);
+            }
+            Box(t, "Cord", new Vector3(0f, 0.03f, 0.012f), new Vector3(0.42f, 0.03f, 0.4f), Gold);
+            foreach (float side in new[] { -1f, 1f })
+                Box(t, "CordTail", new Vector3(0.05f * side, -0.06f, 0.2f), new Vector3(0.02f, 0.16f, 0.02f), Gold, 8f * side);
+            for (int s = 0; s < 4; s++)
+                Ball(t, "Sparkle", new Vector3(-0.09f + s * 0.06f, 0.38f - (s % 2) * 0.05f, 0.18f), 0.022f, new Color(1f, 0.92f, 0.5f), true);
+            // Linen robe hanging from the hips.
+            Transform hp = On(h);
+            if (hp)
+                Fabric(Cyl(hp, "Robe", new Vector3(0, -0.15f, 0), 0.46f, 0.4f, Color.white), "linen", 0.8f, White);
+        }
 
         public static void Dress(Transform visual, Color skin, string outfitId, string faceId, int layer)
         {
@@ -465,20 +319,20 @@ namespace AlienGame.Net
             return go;
         }
 
-        private static GameObject Box(Transform p, string n, Vector3 pos, Vector3 size, Color c, float rollZ = 0f, float pitchX = 0f, bool glow = false)
+        private static GameObject Box(Transform p, string n, Vector3 pos, Vector3 size, Color c, float z = 0f, float x = 0f, bool emissive = false, float zRoll = 0f)
         {
-            GameObject go = Make(PrimitiveType.Cube, p, n, pos, size, c, glow);
+            GameObject go = Make(PrimitiveType.Cube, p, n, pos, size, c, emissive);
             // Pitch is applied about x and roll about z; there is no yaw.
-            go.transform.localRotation = Quaternion.Euler(pitchX, 0f, rollZ);
+            go.transform.localRotation = Quaternion.Euler(x, 0f, z + zRoll);
             return go;
         }
 
         /// <summary>
         /// Uniform-size sphere. Only this overload can glow.
         /// </summary>
-        private static GameObject Ball(Transform p, string n, Vector3 pos, float d, Color c, bool glow = false)
+        private static GameObject Ball(Transform p, string n, Vector3 pos, float d, Color c, bool emission = false, bool emissive = false)
         {
-            return Make(PrimitiveType.Sphere, p, n, pos, Vector3.one * d, c, glow);
+            return Make(PrimitiveType.Sphere, p, n, pos, Vector3.one * d, c, emission || emissive);
         }
 
         private static GameObject Ball(Transform p, string n, Vector3 pos, Vector3 size, Color c)
@@ -529,12 +383,12 @@ namespace AlienGame.Net
         // ---------------------------------------------------------------- faces
         // Eye/mouth sockets sit on the head shell's surface so the shell reads as a chin-strap helmet and stays
         // readable when the camera orbits behind the player's head.
-        private static void Eye(Transform f, Vector3 pos, float w, float h, bool round = false)
+        private static void Eye(Transform f, Vector3 pos, float w, float h, bool round = false, bool white = true)
         {
             // x = along the surface (left/right), y = height, z = depth INTO the shell: the socket sits below
             // centre so stalks hanging up from the head line still clear it and faces read from any skin mesh.
             Ball(f, "Eye", pos, new Vector3(w * 2f, h * 2f, round ? w * 2f : 0.05f), Black);
-            Ball(f, "Shine", pos + new Vector3(-w * 0.35f, h * 0.35f, round ? w * 0.9f : 0.026f),
+            if (white) Ball(f, "Shine", pos + new Vector3(-w * 0.35f, h * 0.35f, round ? w * 0.9f : 0.026f),
                 new Vector3(w * 0.45f, h * 0.4f, 0.01f), White);
         }
 
