@@ -35,12 +35,12 @@ namespace AlienGame.Core
             if (changed) Apply();
         }
 
-        public static void Push(object owner, bool lockCursor = false)
+        public static void Push(object owner, bool lockCursor = false, bool lockMouse = false, bool trap = false, bool freeMouse = false, bool showCursor = false)
         {
             // Removing first means pushing an owner that is already stacked moves it to the top
             // instead of adding a duplicate.
             Remove(owner);
-            stack.Add(new Entry { owner = owner, lockCursor = lockCursor });
+            stack.Add(new Entry { owner = owner, lockCursor = (lockCursor || lockMouse || trap) && !freeMouse && !showCursor });
             Apply();
         }
 
