@@ -36,7 +36,7 @@ namespace AlienGame.Net
                 if (MissionController.Instance) MissionController.Instance.StunsUsed++;
                 // The effect starts at the local player's chest height (1.4 up), or at the hit
                 // point when there is no local player.
-                NetGame.BroadcastFx(FxKind.Stun, hit, Local ? Local.transform.position + Vector3.up * 1.4f : hit, NetEntity.IdOf(target as Component), Net.LocalClientId);
+                NetGame.BroadcastFx(FxKind.StunBolt, hit, Local ? Local.transform.position + Vector3.up * 1.4f : hit, NetEntity.IdOf(target as Component), Net.LocalClientId);
             }
             else Local.StunRpc(NetEntity.IdOf(target as Component), hit, dir, seconds);
         }

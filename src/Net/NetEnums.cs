@@ -20,12 +20,14 @@ namespace AlienGame.Net
         Emp,
         Shrink,
         HypnoDone,
-        Abduct
+        Abduct,
+        Gust
     }
 
     public enum NetEntityKind : byte
     {
         Npc,
+        NPC = Npc,
         Prop,
         Static
     }

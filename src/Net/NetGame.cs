@@ -269,6 +269,19 @@ namespace AlienGame.Net
         }
 
         [Rpc(SendTo.NotServer)]
+        public void FxRpc(FxKind kind, Vector3 pos, Vector3 vel, int entityId, ulong source)
+        {
+            WeaponFx.Play(kind, pos, vel, entityId, source);
+        }
+
+        /// <summary>The host's mission result, shown by each client's own end sequence.</summary>
+        [Rpc(SendTo.NotServer)]
+        public void MissionResultRpc(ResultPayload result)
+        {
+            AlienGame.Missions.MissionController.ReceiveRemoteResult(result);
+        }
+
+        [Rpc(SendTo.NotServer)]
         public void AbductFxRpc(int entityId)
         {
             var e = NetEntity.Get(entityId);

@@ -7,6 +7,7 @@ using AlienGame.Hub;
 using AlienGame.Missions;
 using AlienGame.AI;
 using AlienGame.Missions.Endless;
+using AlienGame.Minigames;
 using AlienGame.Player;
 using AlienGame.Save;
 using AlienGame.Stealth;
@@ -500,6 +501,23 @@ namespace AlienGame.Net
             if (!station) return;
             if (locked) station.flags |= 4;   // minigame-locked flag
             else station.flags = (byte)(station.flags & ~4);
+        }
+
+        [Rpc(SendTo.Server)]
+        public void MinigameResultRpc(int stationId, MinigameOutcome outcome)
+        {
+            var station = Find<MinigameStation>(stationId);
+            if (!station) return;
+            // A result always releases the station before its outcome is applied.
+            MinigameLockRpc(stationId, false);
+            station.ApplyOutcomeServer(outcome, PlayerName.Value.ToString());
+        }
+
+        /// <summary>A noise a client made, raised on the host without its source object.</summary>
+        [Rpc(SendTo.Server)]
+        public void NoiseRpc(Vector3 pos, float radius, NoiseKind kind, bool fromPlayer)
+        {
+            NoiseSystem.EmitLocal(pos, radius, kind, null, fromPlayer);
         }
 
         [Rpc(SendTo.Server)]

@@ -21,6 +21,7 @@ namespace AlienGame.Net
         public int bonusDone, bonusTotal;    // route/style bonuses completed vs available
         public int timesSpotted, playerCount;
         public float timeSeconds;
+        public int damageDealt, clearPercent;   // dungeon: damage the crew dealt, share of the rooms cleared
 
         public void NetworkSerialize<T>(BufferSerializer<T> s) where T : IReaderWriter
         {
@@ -42,6 +43,8 @@ namespace AlienGame.Net
             s.SerializeValue(ref timesSpotted);
             s.SerializeValue(ref playerCount);
             s.SerializeValue(ref timeSeconds);
+            s.SerializeValue(ref damageDealt);
+            s.SerializeValue(ref clearPercent);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
 using AlienGame.Core;
@@ -40,6 +41,17 @@ namespace AlienGame.Net
             foreach (var p in participants)
                 if (p.DisplayName == displayName && p.SpeechDetected) return true;
             return false;
+        }
+
+        static readonly HashSet<string> muted = new HashSet<string>();
+
+        /// <summary>Has the local player muted this participant (voice and chat, for this player only)?</summary>
+        public static bool IsMuted(string displayName) => displayName != null && muted.Contains(displayName);
+
+        public static void SetMuted(string displayName, bool mute)
+        {
+            if (string.IsNullOrEmpty(displayName)) return;
+            if (mute) muted.Add(displayName); else muted.Remove(displayName);
         }
 
         /// <summary>Who is talking right now.

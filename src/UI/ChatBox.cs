@@ -87,6 +87,8 @@ namespace AlienGame.UI
 
         public static void Receive(string sender, string text, Color color)
         {
+            // A muted sender's lines are dropped for this player only.
+            if (VoiceChat.IsMuted(sender)) return;
             Ensure();
             // The plain unescaped text is kept for other readers; the displayed copy is escaped.
             LastMessage = sender + ": " + text;

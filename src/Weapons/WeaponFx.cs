@@ -23,6 +23,7 @@ namespace AlienGame.Weapons
                 case FxKind.Decoy: DecoyInstance.Spawn(pos, vel, false); break;
                 case FxKind.Gravity: GravityInstance.Spawn(pos, vel, false); break;
                 case FxKind.Emp: EmpInstance.Spawn(pos, false); break;
+                case FxKind.Gust: GustInstance.Visual(pos, vel); break;
             }
         }
 
