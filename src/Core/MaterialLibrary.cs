@@ -69,7 +69,7 @@ namespace AlienGame.Core
             return new Material(Beam(color, bands, scroll, intensity));
         }
 
-        public static GameObject Prim(PrimitiveType type, string name, Transform parent, Vector3 localPos, Vector3 localScale, Color color, bool keepCollider = true, float outline = 0.012f)
+        public static GameObject Prim(PrimitiveType type, string name, Transform parent, Vector3 localPos, Vector3 localScale, Color color = default, bool keepCollider = true, float outline = 0.012f, float emit = 0f)
         {
             var go = GameObject.CreatePrimitive(type);
             go.name = name;
@@ -78,7 +78,7 @@ namespace AlienGame.Core
             go.transform.localScale = localScale;
             // The sharedMaterial is assigned so primitives reuse the cached material instead of
             // each getting an instance.
-            go.GetComponent<Renderer>().sharedMaterial = Toon(color, outline);
+            go.GetComponent<Renderer>().sharedMaterial = Toon(color, outline, emit > 0f ? color * emit : (Color?)null);
             // In play mode the collider is removed at the end of the frame, not immediately.
             if (!keepCollider) SafeDestroy(go.GetComponent<Collider>());
             else if (type == PrimitiveType.Cylinder)
