@@ -40,7 +40,7 @@ namespace AlienGame.UI
 
         SaveData S => GameManager.Instance.Save;
 
-        public static CosmeticShopScreen Open(Transform canvas, System.Action onClose)
+        public static CosmeticShopScreen Open(Transform canvas, System.Action onClose = null)
         {
             var go = new GameObject("CosmeticShop", typeof(RectTransform));
             // false keeps the local layout instead of the world position.

@@ -32,7 +32,7 @@ namespace AlienGame.UI
         private string builtSignature;
         private InputField userField, passField, addField;
 
-        public static FriendsScreen Open(Transform canvas, Action onClose)
+        public static FriendsScreen Open(Transform canvas, Action onClose = null)
         {
             var go = new GameObject("FriendsScreen", typeof(RectTransform));
             go.transform.SetParent(canvas, false);

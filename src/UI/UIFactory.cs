@@ -120,14 +120,14 @@ namespace AlienGame.UI
         }
 
         /// <summary>Screen-space overlay canvas scaled to 1920x1080.</summary>
-        public static Canvas CreateCanvas(string name, int sortOrder, Transform parent = null)
+        public static Canvas CreateCanvas(string name, int sortingOrder, Transform parent = null)
         {
             EnsureEventSystem();
             var go = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
             if (parent) go.transform.SetParent(parent, false);
             var canvas = go.GetComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = sortOrder;
+            canvas.sortingOrder = sortingOrder;
             var scaler = go.GetComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
             scaler.referenceResolution = new Vector2(1920, 1080);
@@ -150,6 +150,10 @@ namespace AlienGame.UI
             return rt;
         }
 
+        /// <summary>Stretch and Place as plain functions, for callers that import UIFactory with using static.</summary>
+        public static RectTransform Stretch(RectTransform rt) => Stretch(rt, 0);
+        public static RectTransform Place(RectTransform rt, Vector2 anchor, Vector2 pos, Vector2 size) => Place(rt, anchor, pos, size, null);
+
         /// <summary>Anchor/pivot + position helper. pos is in canvas units; pivot defaults to anchor point.</summary>
         public static RectTransform Place(this RectTransform rt, Vector2 anchor, Vector2 pos, Vector2 size, Vector2? pivot = null)
         {
@@ -166,16 +170,16 @@ namespace AlienGame.UI
         // Element factories
         // ------------------------------------------------------------------
 
-        public static Image Image(string name, Transform parent, Color color, Sprite sprite = null, bool sliced = false)
+        public static Image Image(string name, Transform parent, Color color, Sprite sprite = null, bool sliced = false, bool raycast = false)
         {
             var rt = Rect(name, parent);
             var img = rt.gameObject.AddComponent<Image>();
             img.color = color;
             img.sprite = sprite;
             if (sliced) img.type = UnityEngine.UI.Image.Type.Sliced;
-            // Plain images never block clicks. Input and Button turn this back on for their
-            // backgrounds.
-            img.raycastTarget = false;
+            // Plain images block clicks only when asked to. Input and Button turn this back on for
+            // their backgrounds.
+            img.raycastTarget = raycast;
             return img;
         }
 

@@ -33,6 +33,7 @@ namespace AlienGame.Weapons
         LineRenderer tracer;
         Light flash;
         bool reloading;
+        public bool Reloading => reloading;
 
         public override string Id => WeaponId;
         public override string DisplayName => "Earthling Pistol";
