@@ -56,7 +56,7 @@ namespace AlienGame.Core
             // Every non-weapon shop item goes into upgrades, whatever its category.
             foreach (var it in ShopCatalog.Items)
             {
-                if (it.category == ShopCategory.Weapon) Weapon(it.id);
+                if (it.category == ShopCategory.Gadget) Weapon(it.id);
                 else if (!save.HasUpgrade(it.id))
                 {
                     save.upgrades.Add(it.id);

@@ -165,7 +165,7 @@ namespace AlienGame.Core
             SettingsChanged?.Invoke(Save.settings);
         }
 
-        public void ResetProgress(bool resetSettings = false)
+        public void ResetProgress(bool resetSettings = false, bool save = true)
         {
             // Captured before CreateNew replaces Save, so the old settings and account data can be
             // copied across.
@@ -180,7 +180,7 @@ namespace AlienGame.Core
             Save.accountAdmin = oldSave.accountAdmin;
             Save.installId = oldSave.installId;
             Save.recentPlayers = oldSave.recentPlayers ?? new List<string>();
-            SaveGame();
+            if (save) SaveGame();
             // Kept settings are already in effect, so they are only re-applied when they were
             // reset.
             if (resetSettings) ApplySettings();

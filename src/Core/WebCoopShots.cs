@@ -428,7 +428,7 @@ namespace AlienGame.Core
             // The skin index is clamped, so out-of-range values in Crew pick the first or last
             // colour.
             Color skin = Cosmetics.SkinColors[Mathf.Clamp(look.skin, 0, Cosmetics.SkinColors.Length - 1)].Item2;
-            CosmeticDresser.Dress(go.transform, skin, look.outfit, look.face);
+            CosmeticDresser.Dress(go.transform, skin, look.outfit, look.face, go.layer);
             Transform head = Find(go.transform, "Head");
             GameObject hat = string.IsNullOrEmpty(look.hat) ? null
                 : Cosmetics.Attach("Hat_" + look.hat, Find(go.transform, "HatAnchor") ?? head);
@@ -436,7 +436,7 @@ namespace AlienGame.Core
             Transform ant = Find(go.transform, "Antennae");
             // Antennae are hidden under any hat except the propeller cap.
             if (ant && hat && look.hat != "propeller_cap") ant.gameObject.SetActive(false);
-            Transform muzzle = HeldGadget.Attach(go.transform, look.gadget);
+            Transform muzzle = HeldGadget.Attach(go.transform, look.gadget, go.layer);
             // The root stands in as muzzle so Beam always has a start point.
             return new Spawned { root = go.transform, muzzle = muzzle ? muzzle : go.transform };
         }
@@ -501,7 +501,7 @@ namespace AlienGame.Core
             if (!speaking) return;
             // The component is disabled so its own per-frame behaviour stays off. The Mic child is
             // posed by hand here and again in Render.
-            var icon = SpeakingIcon.Build(alien, null, 2.75f);
+            var icon = SpeakingIcon.Build(alien, null, 2.75f, alien.gameObject.layer);
             icon.enabled = false;
             Transform mic = icon.transform.Find("Mic");
             if (mic) { mic.localScale = Vector3.one * 2.2f; mic.rotation = Quaternion.LookRotation(mic.position - cam); }

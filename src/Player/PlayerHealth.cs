@@ -58,7 +58,7 @@ namespace AlienGame.Player
             Current = Mathf.Max(0f, Current - amount);
             LastHitTime = Time.time;
             Damaged?.Invoke(amount);
-            Rumble.Pulse(low: 0.5f, high: 0.9f, time: 0.18f);
+            Rumble.Pulse(low: 0.5f, high: 0.9f, duration: 0.18f);
             AudioManager.Play2D("impact_metal", 0.5f, 0.1f);
 
             // Head knock — the view kicks off-axis on a hit.

@@ -18,7 +18,7 @@ namespace AlienGame.Stealth
             OnNoise = null;
         }
 
-        public static void Emit(Vector3 position, float radius, NoiseKind kind, GameObject source, bool fromPlayer)
+        public static void Emit(Vector3 position, float radius, NoiseKind kind, GameObject source = null, bool fromPlayer = false)
         {
             // Tiny noises are dropped before they are forwarded, so they cost no network message.
             if (radius <= 0.01f) return;
@@ -34,7 +34,7 @@ namespace AlienGame.Stealth
         }
 
         /// <summary>Apply a noise on this peer only (the host runs this when a client reports one).</summary>
-        public static void EmitLocal(Vector3 position, float radius, NoiseKind kind, GameObject source, bool fromPlayer)
+        public static void EmitLocal(Vector3 position, float radius, NoiseKind kind, GameObject source = null, bool fromPlayer = false)
         {
             // This check repeats because the host calls EmitLocal directly for noises that clients
             // report.
