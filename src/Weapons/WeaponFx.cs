@@ -23,7 +23,10 @@ namespace AlienGame.Weapons
                 case FxKind.Decoy: DecoyInstance.Spawn(pos, vel, false); break;
                 case FxKind.Gravity: GravityInstance.Spawn(pos, vel, false); break;
                 case FxKind.Emp: EmpInstance.Spawn(pos, false); break;
-                case FxKind.Gust: GustInstance.Visual(pos, vel); break;
+                case FxKind.Gust:
+                    // The blower's owner has already shown its own leaves.
+                    if (sourceClient != Net.Net.LocalClientId) GustInstance.Visual(pos, vel);
+                    break;
             }
         }
 

@@ -20,7 +20,7 @@ namespace AlienGame.Weapons
         /// Sets the wheel and number-key order; ids missing from Registry or the save are skipped.
         /// </summary>
         public static readonly string[] SlotOrder =
-            { "tractor", "stun", "hypno", "decoy", "emp", "shrink", "gravity", "laser", "pistol" };
+            { "tractor", "stun", "hypno", "decoy", "emp", "shrink", "gravity", "etherwarp", "blower", "laser", "pistol" };
 
         private static readonly Dictionary<string, System.Type> Registry = new()
         {
@@ -31,6 +31,8 @@ namespace AlienGame.Weapons
             { "emp",     typeof(EmpPulse) },
             { "shrink",  typeof(ShrinkRay) },
             { "gravity", typeof(GravityWell) },
+            { "etherwarp", typeof(Etherwarp) },
+            { "blower",  typeof(LeafBlower) },
             { "laser",   typeof(LaserGun) },
             { "pistol",  typeof(EarthlingPistol) },
         };
