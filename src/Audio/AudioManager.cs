@@ -140,13 +140,13 @@ namespace AlienGame.Audio
         static bool IsLocalOnly(string id) => id.StartsWith("footstep") || id == "jump" || id == "land" || id.StartsWith("ui_") || id == "equip";
 
         // Broadcast gameplay SFX so remote listeners hear them; local-only cosmetics do not.
-        public static AudioSource Play(string id, Vector3 position, float volume = 1f, float pitchVar = 0.06f, float maxDist = 30f)
+        public static AudioSource Play(string id, Vector3 position, float volume = 1f, float pitchVariation = 0.06f, float maxDist = 30f)
         {
             // Broadcast comes before the Instance check, so remote peers hear the sound even when
             // this peer has no manager.
             if (!IsLocalOnly(id)) Net.NetGame.BroadcastSfx(id, position, volume, maxDist);
             if (!Instance) return null;
-            return Instance.PlayInternal(id, position, volume, pitchVar, 2f, maxDist);
+            return Instance.PlayInternal(id, position, volume, pitchVariation, 2f, maxDist);
         }
         public static AudioSource PlayLocal(string id, Vector3 position, float volume = 1f, float maxDist = 30f)
         {

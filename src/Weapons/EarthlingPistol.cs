@@ -131,7 +131,7 @@ namespace AlienGame.Weapons
 
             // Everyone else sees the shot with a proper tracer, and hears it.
             if (Net.Net.IsMultiplayer && Net.Net.LocalPlayer) Net.Net.LocalPlayer.TracerRpc(end, agent != null);
-            GameActions.Noise(pc.transform.position, 26f, NoiseKind.Weapon, pc.gameObject);
+            GameActions.Noise(pc.transform.position, 26f, NoiseKind.Weapon, pc.gameObject, true);
             AudioManager.Play2D("impact_metal", 0.9f, 0.15f);
             AudioManager.Play2D("zap", 0.4f, 0.05f);
             Rumble.Pulse(0.45f, 0.8f, 0.1f);
