@@ -22,6 +22,7 @@ namespace AlienGame.AI
         Nap,
         Crouch,
         Drive,
-        GetUp
+        GetUp,
+        Dance
     }
 }

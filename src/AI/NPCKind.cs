@@ -6,6 +6,9 @@ namespace AlienGame.AI
     public enum NPCKind
     {
         Human,
-        Dog
+        Dog,
+        Cow,
+        Pig,
+        Bull
     }
 }

@@ -596,7 +596,7 @@ namespace AlienGame.AI
         {
             if (!b || !b.isActiveAndEnabled || b.KnockedOut || b.IsShrunk) return false;
             var s = b.State;
-            return s == BrainState.Idle || s == BrainState.Investigate || s == BrainState.Alerted || s == BrainState.Cower;
+            return s == BrainState.Routine || s == BrainState.Investigate || s == BrainState.Alerted || s == BrainState.Cower;
         }
 
         static void CollectTargets()

@@ -361,7 +361,7 @@ namespace AlienGame.Core
             Log("Completing remaining objectives via API");
             yield return new WaitForSeconds(2f);
             foreach (var s in FindObjectsByType<MinigameStation>(FindObjectsSortMode.None))
-                if (s.type == MinigameType.Transfer) s.SendMessage("OnDone", MinigameOutcome.Success);
+                if (s.type == MinigameType.WifiHack) s.SendMessage("OnDone", MinigameOutcome.Success);
             var c = FindAnyObjectByType<Collectible>();
             if (c && player) c.Interact(player.GetComponent<PlayerInteractor>());
             yield return Shot("objectives_done", 2.5f);

@@ -733,7 +733,7 @@ namespace AlienGame.Core
                 for (int z = -1; z <= 1 && !pick; z++)
                 {
                     var st = edir ? edir.StationIn(new Vector2Int(x, z)) : null;
-                    if (st && st.type != MinigameType.Lasercut && st.type != MinigameType.Probe && st.type != MinigameType.BurgerSwap) pick = st;
+                    if (st && st.type != MinigameType.WifiHack && st.type != MinigameType.Probe && st.type != MinigameType.BurgerSwap) pick = st;
                 }
             if (pick)
             {

@@ -220,7 +220,7 @@ namespace AlienGame.Core
                 foreach (var c in cells)
                 {
                     var s = dir.StationIn(c);
-                    if (s && !st && s.type != MinigameType.Hack
+                    if (s && !st && s.type != MinigameType.WifiHack
                               && s.type != MinigameType.Probe) st = s;
                 }
             if (st)

@@ -551,7 +551,7 @@ namespace AlienGame.Minigames
         private void Lose(string text)
         {
             statusText.text = "<color=#FF6666>" + text + "</color>";
-            Finish(false, penaltyAllowed: false);
+            Finish(false);
         }
 
         private void Layout()

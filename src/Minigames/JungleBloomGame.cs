@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using AlienGame.Audio;
 using AlienGame.Core;
-using AlienGame.Puzzle;
 using AlienGame.UI;
 using UnityEngine;
 using UnityEngine.UI;

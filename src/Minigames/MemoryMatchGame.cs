@@ -255,7 +255,7 @@ namespace AlienGame.Minigames
         public string GetPrompt(AlienGame.Player.PlayerInteractor who)
         {
             // A null prompt is returned for anyone who is not a hypnotized human.
-            if (!brain || !brain.IsHypnotized || brain.kind != AlienGame.AI.CharacterKind.Human) return null;
+            if (!brain || !brain.IsHypnotized || brain.kind != AlienGame.AI.NPCKind.Human) return null;
             // The server reads the flag directly. Clients only know the caller through the
             // replicated caller id.
             bool revealedCaller = AlienGame.Net.Net.IsServer

@@ -26,6 +26,13 @@ namespace AlienGame.Minigames
         WireDefuse,
         ColorSort,
         GasPump,
-        NewsRead
+        NewsRead,
+        Sequence,
+        LightsOut,
+        SafeDial,
+        SlidePuzzle,
+        BreakerPanel,
+        MemoryMatch,
+        WordOrder
     }
 }

@@ -69,7 +69,7 @@ namespace AlienGame.Missions
             {
                 var br = brains[i];
                 if (!br || !br.isActiveAndEnabled || !br.IsHypnotized) continue;
-                if (onlyHumans && br.kind != NPCKind.Earthling) continue;
+                if (onlyHumans && br.kind != NPCKind.Human) continue;
                 // Horizontal distance only, so height differences are ignored.
                 Vector3 d = br.transform.position - at; d.y = 0;
                 if (d.magnitude > proximityComplete) continue;
@@ -93,7 +93,7 @@ namespace AlienGame.Missions
 
         public void Begin(NPCBrain who)
         {
-            if (onlyHumans && who.kind != NPCKind.Earthling) return;
+            if (onlyHumans && who.kind != NPCKind.Human) return;
             worker = who;
             // Index 0 is the stand point the worker is already at, so movement starts at the next
             // waypoint.

@@ -106,7 +106,7 @@ namespace AlienGame.Net
             if (Brain)
             {
                 speed = Anim ? Anim.Speed : 0;
-                pose = Anim ? Anim.Pose : CharPose.Stand;
+                pose = Anim ? Anim.Pose : CharPose.Idle;
             }
             if (Perception)
             {

@@ -138,7 +138,7 @@ namespace AlienGame.Player
             if (!pc || visual == null) return;
             if (Time.frameCount % 15 == 0) ApplyLook(false);
             anim.Speed = pc.HorizontalSpeed;
-            anim.Pose = pc.Seated ? CharPose.Sit : pc.IsCrouching ? CharPose.Crouch : CharPose.Stand;
+            anim.Pose = pc.Seated ? CharPose.Sit : pc.IsCrouching ? CharPose.Crouch : CharPose.Idle;
             if (propeller) propeller.Rotate(0f, 720f * Time.deltaTime, 0f, Space.Self);
 
             if (!ws) ws = pc.GetComponent<WeaponSystem>();

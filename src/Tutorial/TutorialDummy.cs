@@ -32,7 +32,7 @@ namespace AlienGame.Tutorial
             timer = Random.Range(10f, 17f);
 
             PlayerController pc = PlayerController.Instance;
-            if (!pc || Brain.State != BrainState.Idle || Brain.IsShrunk) return;       // not its turn to speak
+            if (!pc || Brain.State != BrainState.Routine || Brain.IsShrunk) return;       // not its turn to speak
             // Squared compare: the default range of 9 means within 81 squared units.
             if ((pc.transform.position - transform.position).sqrMagnitude > chatterRange * chatterRange) return;
             Brain.Say(lines[Random.Range(0, lines.Length)], 3.2f);

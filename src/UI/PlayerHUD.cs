@@ -368,7 +368,7 @@ namespace AlienGame.UI
                     {
                         glyph = "!"; color = UIFactory.Danger; fill = 1f;
                     }
-                    else if (p.Suspicion > 0.02f || p.State != AwarenessState.Idle)
+                    else if (p.Suspicion > 0.02f || p.State != AwarenessState.Unaware)
                     {
                         glyph = "?"; color = UIFactory.Warning; fill = p.Suspicion;
                     }

@@ -6,7 +6,6 @@ using AlienGame.Core;
 using AlienGame.Net;
 using AlienGame.Player;
 using AlienGame.Weapons;
-using AlienGame.World;
 using UnityEngine;
 
 namespace AlienGame.Boss.Mower

@@ -99,7 +99,7 @@ namespace AlienGame.Missions.Hollywood
                 {
                     complimentCooldown = 7f;
                     var b = np.GetComponent<NPCBrain>();
-                    if (b && b.kind == BrainKind.CrewHuman)
+                    if (b && b.kind == NPCKind.Human)
                         b.Say(Compliments[Random.Range(0, Compliments.Length)], 2.5f);
                 }
             }

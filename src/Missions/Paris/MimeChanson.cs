@@ -50,7 +50,7 @@ namespace AlienGame.Missions.Paris
             // idle NPCs gives "He SPEAKS!", "Encore! Encore!", "Magnifique!".
             int k = verse;
             foreach (var c in crowd)
-                if (c && c.isActiveAndEnabled && c.State == NPCState.Idle)
+                if (c && c.isActiveAndEnabled && c.State == BrainState.Routine)
                     c.Say(Cheers[(k++) % Cheers.Length], 2.5f);
             verse++;
         }

@@ -149,7 +149,7 @@ namespace AlienGame.Missions.Rodeo
             {
                 // Only active, hypnotized civilians inside the gate radius qualify, and the first
                 // match wins.
-                if (!n || !n.isActiveAndEnabled || n.kind != NPCKind.Civilian || !n.IsHypnotized) continue;
+                if (!n || !n.isActiveAndEnabled || n.kind != NPCKind.Human || !n.IsHypnotized) continue;
                 Vector3 d = n.transform.position - startGate.position; d.y = 0f;
                 if (d.magnitude > gateRadius) continue;
                 Racer = n; RaceTime = 0f; NextBarrel = 0; sweep = 0f; inside = false;
@@ -192,7 +192,7 @@ namespace AlienGame.Missions.Rodeo
             if (crowd == null) return;
             int line = Random.Range(0, Cheers.Length);
             foreach (var c in crowd)
-                if (c && c.isActiveAndEnabled && c.State == NPCState.Normal)
+                if (c && c.isActiveAndEnabled && c.State == BrainState.Routine)
                     c.Say(Cheers[line++ % Cheers.Length], 2f);
         }
 

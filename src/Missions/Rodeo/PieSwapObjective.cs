@@ -79,7 +79,7 @@ namespace AlienGame.Missions.Rodeo
 
             // server-side and once: the judge tastes the pies when near the middle plate
             if (Completed && !judgeReacted && judge != null && judge.isActiveAndEnabled
-                && judge.State == NPCState.Normal && plates.Count > 0)
+                && judge.State == BrainState.Routine && plates.Count > 0)
             {
                 // The middle plate is plates.Count / 2: index 1 of 3, index 2 of 4.
                 Vector3 d = judge.transform.position - plates[plates.Count / 2].position;

@@ -71,7 +71,7 @@ namespace AlienGame.Missions.Rodeo
             if (Net.Net.IsServer && crowd != null && crowd.Length > 0 && line % 2 == 1)
             {
                 var who = crowd[(line / 2) % crowd.Length];
-                if (who && who.isActiveAndEnabled && who.State == NPCState.Idle)
+                if (who && who.isActiveAndEnabled && who.State == BrainState.Routine)
                     who.Say(Crowd[(line / 2) % Crowd.Length], 2.4f);
             }
             line++;

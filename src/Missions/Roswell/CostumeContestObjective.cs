@@ -106,7 +106,7 @@ namespace AlienGame.Missions.Roswell
                     var npc = perc.GetComponent<NPCBrain>();
                     // The compliment cooldown is spent even when the onlooker is a judge or not a
                     // pedestrian.
-                    if (npc && npc.kind == NpcKind.Pedestrian && !judges.Contains(npc))
+                    if (npc && npc.kind == NPCKind.Human && !judges.Contains(npc))
                         npc.Say(Compliments[Random.Range(0, Compliments.Length)], 2.5f);
                 }
             }

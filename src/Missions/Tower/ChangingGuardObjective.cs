@@ -58,7 +58,7 @@ namespace AlienGame.Missions.Tower
             foreach (var n in FindObjectsByType<NPCBrain>(FindObjectsSortMode.None))
             {
                 // The hint goes only to hypnotized Beefeater-kind NPCs not in the warders list.
-                if (!n || !n.isActiveAndEnabled || !n.IsHypnotized || warders.Contains(n) || n.kind != GuestKind.Beefeater) continue;
+                if (!n || !n.isActiveAndEnabled || !n.IsHypnotized || warders.Contains(n) || n.kind != NPCKind.Human) continue;
                 Vector3 d = n.transform.position - ground; d.y = 0;
                 if (d.magnitude > radius) continue;
                 n.Say("Left... right... which one's left?! I'm not a Beefeater!", 2.5f);

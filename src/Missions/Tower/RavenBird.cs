@@ -86,7 +86,7 @@ namespace AlienGame.Missions.Tower
         /// <summary>
         /// TakeOff disables the brain, so a bird that has flown off is never calm again.
         /// </summary>
-        bool Calm => brain && brain.isActiveAndEnabled && (brain.State == BrainState.Patrol || brain.State == BrainState.Investigate);
+        bool Calm => brain && brain.isActiveAndEnabled && (brain.State == BrainState.Routine || brain.State == BrainState.Investigate);
 
         void Update()
         {

@@ -2,7 +2,6 @@ using AlienGame.Player;
 using AlienGame.Net;
 using AlienGame.Weapons;
 using AlienGame.Boss.Mower;
-using AlienGame.Boss.Kir;
 using AlienGame.Core;
 using AlienGame.Audio;
 using UnityEngine;
