@@ -12,7 +12,7 @@ namespace AlienGame.Missions
         // Every enabled bounce objective, so the static entry point reaches them.
         static readonly List<BounceObjective> All = new List<BounceObjective>();
 
-        public int required = 10;
+        public int required = 3;
         int bounces;
 
         public override string DisplayText => Completed ? description
