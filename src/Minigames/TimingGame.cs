@@ -35,7 +35,7 @@ namespace AlienGame.Minigames
         protected virtual string FailText => "<color=#FF6666>Too many misses!</color>";
 
         RectTransform meter, zone, needle;
-        Image progressFill;
+        Image zoneImage, progressFill;
         Text meterText;
         Image[] pips;
         float sweep, needlePos, zoneCenter = 0.5f, driftDir = 1f, flash;
@@ -46,7 +46,8 @@ namespace AlienGame.Minigames
         {
             var bg = UIFactory.Image("Meter", panel, new Color(0.1f, 0.13f, 0.2f, 1f), UIFactory.RoundSprite, true);
             meter = UIFactory.Place(bg.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0f, 20f), new Vector2(MeterWidth, 90f));
-            zone = UIFactory.Image("Zone", meter, ZoneColor, UIFactory.RoundSprite, true).rectTransform;
+            zoneImage = UIFactory.Image("Zone", meter, ZoneColor, UIFactory.RoundSprite, true);
+            zone = zoneImage.rectTransform;
             needle = UIFactory.Image("Needle", meter, Color.white).rectTransform;
 
             var track = UIFactory.Image("Progress", panel, new Color(1f, 1f, 1f, 0.12f), UIFactory.RoundSprite, true);
@@ -113,7 +114,7 @@ namespace AlienGame.Minigames
             }
 
             flash = Mathf.Max(0f, flash - dt * 3f);
-            zone.GetComponent<Image>().color = Color.Lerp(ZoneColor, Color.white, flash);
+            zoneImage.color = Color.Lerp(ZoneColor, Color.white, flash);
 
             if (QuickKit.ConfirmPressed() || (Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame))
                 Press();

@@ -13,7 +13,8 @@ namespace AlienGame.Missions
         [UnityEngine.Tooltip("Targets that must be abducted (0 = all of them)")]
         public int required;
 
-        public override string DisplayText => Completed || targets.Count == 0 ? description
+        // A single target shows no counter.
+        public override string DisplayText => Completed || Needed <= 1 ? description
             : $"{description} ({Abducted}/{Needed})";
 
         int Needed => required > 0 ? required : targets.Count;
