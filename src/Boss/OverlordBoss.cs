@@ -138,7 +138,7 @@ namespace AlienGame.Boss
                     float spin = UnityEngine.Random.value < 0.5f ? 360f : -360f;
                     // The direction slot carries start angle, spin in degrees per second and
                     // lifetime.
-                    BossArena.Send(BossEvent.LaserSweep, transform.position, new Vector3(startDeg, spin, lifetime), 0, 45f);
+                    BossArena.Send(BossEvent.Beam, transform.position, new Vector3(startDeg, spin, lifetime), 0, 45f);
                     // The next attack waits until the sweep has ended, plus 1 s.
                     yield return new WaitForSeconds(lifetime + 1f);
                     break;
@@ -182,7 +182,7 @@ namespace AlienGame.Boss
             // The slam starts under the boss at floor height, not at his hover height.
             Vector3 c = transform.position; c.y = arenaCenter ? arenaCenter.position.y : 0f;
             float speed = phase == 1 ? 13f : phase == 2 ? 15f : 17f;
-            BossArena.Send(BossEvent.Slam, c, Vector3.zero, 0, speed);
+            BossArena.Send(BossEvent.Shockwave, c, Vector3.zero, 0, speed);
         }
 
         IEnumerator ShieldPhase(float pylonHp, float droneEvery, int round)

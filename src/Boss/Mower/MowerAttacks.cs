@@ -960,7 +960,7 @@ namespace AlienGame.Boss.Mower
         // -------------------------------------------------------------------------------
         static readonly System.Collections.Generic.Stack<Transform> puffPool = new System.Collections.Generic.Stack<Transform>();
         static int livePuffs;
-        public static void Puff(Vector3 at, float size, Color c, float rise)
+        public static void Puff(Vector3 at, float size, Color c, float rise = 1f)
         {
             // Hard cap: beyond 140 live puffs a request is silently dropped rather than queued.
             if (livePuffs > 140) return;

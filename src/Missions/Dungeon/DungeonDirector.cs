@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using AlienGame.Boss;
 using AlienGame.Core;
 using AlienGame.Missions.Planets;
 using AlienGame.Net;

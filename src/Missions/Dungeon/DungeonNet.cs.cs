@@ -21,7 +21,7 @@ namespace AlienGame.Missions.Dungeon
         public static void Send(DungeonEvent kind, Vector3 a, Vector3 b, int i, float f)
             => Send((byte)kind, a, b, i, f);
 
-        public static void Send(byte kind, Vector3 a, Vector3 b, int i, float f)
+        public static void Send(byte kind, Vector3 a, Vector3 b, int i = 0, float f = 0f)
         {
             // Non-hosts never send; everything they see arrives through the relay.
             if (!Net.Net.IsServer) return;

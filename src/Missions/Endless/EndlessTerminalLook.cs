@@ -1,4 +1,5 @@
 using AlienGame.Core;
+using AlienGame.UI;
 using AlienGame.Minigames;
 using UnityEngine;
 

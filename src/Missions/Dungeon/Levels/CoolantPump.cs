@@ -48,7 +48,7 @@ namespace AlienGame.Missions.Dungeon.Levels
             // every copy of this pump listens for the stroke event
             all.RemoveAll(p => !p);
             if (!all.Contains(this)) all.Add(this);
-            ForgeEvents.On<Vector3, Vector3, int, float>(101, OnPumpEvent);
+            ForgeEvents.On(101, OnPumpEvent);
             if (showWhenDone != null)
                 foreach (var g in showWhenDone) if (g) g.SetActive(false);
         }

@@ -99,7 +99,7 @@ namespace AlienGame.Missions.Dungeon.Levels
         /// receiver must decode them the same way.
         /// </summary>
         public void SetServer(State s, bool hit)
-            => DungeonNet.Send(DungeonEvent.TankState, DropPoint, new Vector3(hit ? 1 : 0, 0, 0), index, (float)s);
+            => DungeonNet.Send(ForgeEvents.Tank, DropPoint, new Vector3(hit ? 1 : 0, 0, 0), index, (float)s);
 
         /// <summary>
         /// Runs on every client. The pour, sound and steam play only on the Full to Empty change,
