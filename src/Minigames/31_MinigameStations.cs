@@ -197,7 +197,7 @@ namespace AlienGame.Minigames
             else if (outcome == MinigameOutcome.Fail)
             {
                 AudioManager.Play(failSound, transform.position, 1f, 0.02f, 30f);
-                NoiseSystem.EmitLocal(transform.position, failNoise, NoiseKind.Alarm, gameObject, silent: true);
+                NoiseSystem.EmitLocal(transform.position, failNoise, NoiseKind.Alarm, gameObject, true);
                 Failed?.Invoke();
             }
         }

@@ -25,7 +25,7 @@ namespace AlienGame.Missions
             {
                 lastBounce = Time.time;
                 AudioManager.Play("jump", pc.transform.position, 0.6f, 0.15f, 30);
-                GameActions.Noise(pc.transform.position, noiseRadius, NoiseKind.Impact, pc.gameObject, splat: true);
+                GameActions.Noise(pc.transform.position, noiseRadius, NoiseKind.Impact, pc.gameObject, true);
                 // The host counts the bounce directly; a client asks the server through its player
                 // object.
                 if (Net.Net.IsServer) BounceObjective.ServerBounce();

@@ -51,7 +51,7 @@ namespace AlienGame.Missions
 
         public void Interact(PlayerInteractor who)
         {
-            if (grabNoise > 0) NoiseSystem.Emit(transform.position, grabNoise, NoiseKind.Impact, gameObject, splat: true);
+            if (grabNoise > 0) NoiseSystem.Emit(transform.position, grabNoise, NoiseKind.Impact, gameObject, true);
             var hands = who.GetComponentInChildren<FirstPersonHands>();
             if (hands)
             {

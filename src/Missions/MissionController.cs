@@ -179,7 +179,7 @@ namespace AlienGame.Missions
             {
                 pc = PlayerFactory.Create(playerStart ? playerStart.position : Vector3.zero,
                                           playerStart ? playerStart.eulerAngles.y : 0f,
-                                          isLocal:true);
+                                          true);
             }
             if (pc) ApplyUpgrades(pc);
 
