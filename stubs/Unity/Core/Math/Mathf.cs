@@ -162,14 +162,5 @@ namespace UnityEngine
 
         /// <summary>Formats a component the way vectors print, with the invariant culture.</summary>
         internal static string Format(float f, string format) => f.ToString(format, CultureInfo.InvariantCulture);
-
-        static System.Reflection.PropertyInfo deltaTimeProperty;
-
-        /// <summary>The current frame's scaled delta time (Time.deltaTime), 1/60 s before the clock exists.</summary>
-        internal static float FrameDeltaTime()
-        {
-            deltaTimeProperty ??= typeof(Mathf).Assembly.GetType("UnityEngine.Time")?.GetProperty("deltaTime");
-            return deltaTimeProperty != null ? (float)deltaTimeProperty.GetValue(null) : 1f / 60f;
-        }
     }
 }

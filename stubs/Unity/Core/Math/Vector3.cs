@@ -150,7 +150,7 @@ namespace UnityEngine
         /// <summary>Critically damped spring toward target, advanced by this frame's delta time.</summary>
         public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
         {
-            float dt = Mathf.FrameDeltaTime();
+            float dt = Time.deltaTime;
             if (dt <= 0f) return current;
             float omega = 2f / Math.Max(0.0001f, smoothTime);
             Vector3 change = current - target;

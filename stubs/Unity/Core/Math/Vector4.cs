@@ -22,6 +22,9 @@ namespace UnityEngine
         /// <summary>Widens a Vector3 with w = 0.</summary>
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
 
+        /// <summary>Drops w.</summary>
+        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
+
         public bool Equals(Vector4 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
         public override bool Equals(object obj) => obj is Vector4 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
