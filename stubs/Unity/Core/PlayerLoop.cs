@@ -48,8 +48,7 @@ namespace UnityEngine
         static int building;
         static long seqCounter;
         static bool quitSent;
-        static Action inputHook;
-        static bool inputHookLooked;
+        static Action inputFrameStart;
 
         sealed class InvokeItem
         {
@@ -71,9 +70,10 @@ namespace UnityEngine
                 var inits = new List<(MethodInfo m, RuntimeInitializeLoadType when)>();
                 foreach (var asm in new[] { game, typeof(PlayerLoop).Assembly }.Distinct())
                     foreach (var t in LoadableTypes(asm))
-                        foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                            if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is RuntimeInitializeOnLoadMethodAttribute a)
-                                inits.Add((m, a.loadType));
+                        if (!t.ContainsGenericParameters)
+                            foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                                if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is RuntimeInitializeOnLoadMethodAttribute a)
+                                    inits.Add((m, a.loadType));
                 void Run(RuntimeInitializeLoadType when)
                 {
                     foreach (var (m, w) in inits)
@@ -95,6 +95,14 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The named static method of UnityEngine.InputSystem.InputSystem, or a no-op while it is absent.</summary>
+        static Action InputHook(string name)
+        {
+            var m = typeof(PlayerLoop).Assembly.GetType("UnityEngine.InputSystem.InputSystem")?
+                .GetMethod(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            return m == null ? () => { } : (Action)m.CreateDelegate(typeof(Action));
+        }
+
         static IEnumerable<Type> LoadableTypes(Assembly asm)
         {
             try { return asm.GetTypes(); }
@@ -110,14 +118,8 @@ namespace UnityEngine
             try
             {
                 Time.BeginFrame();
-                if (!inputHookLooked)
-                {
-                    inputHookLooked = true;
-                    var m = typeof(PlayerLoop).Assembly.GetType("UnityEngine.InputSystem.InputSystem")?
-                        .GetMethod("EngineFrameStart", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                    if (m != null) inputHook = (Action)m.CreateDelegate(typeof(Action));
-                }
-                if (inputHook != null) Guard(inputHook);
+                inputFrameStart ??= InputHook("EngineFrameStart");
+                Guard(inputFrameStart);
                 context.Pump();
                 RunStarts();
                 RunPass("FixedUpdate");
@@ -167,6 +169,7 @@ namespace UnityEngine
             SceneManager.ResetAll();
             Application.ResetAll();
             Resources.ResetAll();
+            Guard(InputHook("EngineReset"));
             QuitRequested = false;
             ExitCode = 0;
             quitSent = false;
@@ -286,12 +289,15 @@ namespace UnityEngine
         /// <summary>Visits the live scene objects (and their components) assignable to <paramref name="type"/> until <paramref name="visit"/> returns true.</summary>
         internal static void Find(Type type, bool includeInactive, Func<Object, bool> visit)
         {
-            foreach (var go in Compact(objects).ToArray())
+            var list = Compact(objects);
+            for (int i = 0, n = list.Count; i < n && i < list.Count; i++)
             {
+                var go = list[i];
                 if (go.destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
                 if (type.IsInstanceOfType(go)) { if (visit(go)) return; continue; }
-                foreach (var c in go.components.ToArray())
-                    if (type.IsInstanceOfType(c) && visit(c)) return;
+                var comps = go.components;
+                for (int j = 0; j < comps.Count; j++)
+                    if (type.IsInstanceOfType(comps[j]) && visit(comps[j])) return;
             }
         }
 
@@ -395,7 +401,7 @@ namespace UnityEngine
 
         static void Deactivate(GameObject g)
         {
-            foreach (var co in coroutines) if (!co.done && co.owner.go == g) co.done = true;
+            foreach (var co in coroutines) if (!co.done && ReferenceEquals(co.owner.go, g)) co.done = true;
             foreach (var c in g.components.ToArray())
                 if (c is MonoBehaviour mb && mb.awoken && mb.enabledField && !mb.destroyed) Message(mb, "OnDisable");
         }
@@ -434,7 +440,7 @@ namespace UnityEngine
                 {
                     if (mb.awoken && mb.enabledField && mb.go.activeInHierarchy) Message(mb, "OnDisable");
                     if (mb.awoken) Message(mb, "OnDestroy");
-                    foreach (var co in coroutines) if (co.owner == mb) co.done = true;
+                    foreach (var co in coroutines) if (ReferenceEquals(co.owner, mb)) co.done = true;
                 }
                 Guard(c.EngineDestroy);
                 c.go.components.Remove(c);
@@ -644,14 +650,14 @@ namespace UnityEngine
 
         internal static void StopCoroutines(MonoBehaviour owner, Func<Coroutine, bool> which)
         {
-            foreach (var co in coroutines) if (co.owner == owner && !co.done && which(co)) co.done = true;
+            foreach (var co in coroutines) if (ReferenceEquals(co.owner, owner) && !co.done && which(co)) co.done = true;
         }
 
         internal static void AddInvoke(MonoBehaviour target, string name, float delay)
             => invokes.Add(new InvokeItem { target = target, name = name, due = Time.timeAsDouble + delay });
 
         internal static void CancelInvoke(MonoBehaviour target, string name)
-            => invokes.RemoveAll(i => i.target == target && (name == null || i.name == name));
+            => invokes.RemoveAll(i => ReferenceEquals(i.target, target) && (name == null || i.name == name));
 
         internal static bool IsInvoking(MonoBehaviour target, string name)
             => invokes.Any(i => ReferenceEquals(i.target, target) && i.name == name);
