@@ -48,7 +48,6 @@ namespace UnityEngine
         static int building;
         static long seqCounter;
         static bool quitSent;
-        static Action inputFrameStart;
 
         sealed class InvokeItem
         {
@@ -95,14 +94,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The named static method of UnityEngine.InputSystem.InputSystem, or a no-op while it is absent.</summary>
-        static Action InputHook(string name)
-        {
-            var m = typeof(PlayerLoop).Assembly.GetType("UnityEngine.InputSystem.InputSystem")?
-                .GetMethod(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            return m == null ? () => { } : (Action)m.CreateDelegate(typeof(Action));
-        }
-
         static IEnumerable<Type> LoadableTypes(Assembly asm)
         {
             try { return asm.GetTypes(); }
@@ -118,8 +109,7 @@ namespace UnityEngine
             try
             {
                 Time.BeginFrame();
-                inputFrameStart ??= InputHook("EngineFrameStart");
-                Guard(inputFrameStart);
+                Guard(InputSystem.InputSystem.EngineFrameStart);
                 context.Pump();
                 RunStarts();
                 RunPass("FixedUpdate");
@@ -169,7 +159,7 @@ namespace UnityEngine
             SceneManager.ResetAll();
             Application.ResetAll();
             Resources.ResetAll();
-            Guard(InputHook("EngineReset"));
+            Guard(InputSystem.InputSystem.EngineReset);
             QuitRequested = false;
             ExitCode = 0;
             quitSent = false;
