@@ -38,6 +38,11 @@ namespace UnityPlayer
         public void Start()
         {
             PlayerLoop.SceneBuilder = BuildScene;
+            PlayerLoop.BuildScenes = new[] { "Title", "Hub_UFO", "Tutorial", "Finale" }
+                .Concat(MissionCatalog.All.Concat(MissionCatalog.SideB).Concat(MissionCatalog.Planets)
+                    .Concat(MissionCatalog.Dungeon).Append(MissionCatalog.Moon).Append(MissionCatalog.Endless)
+                    .Select(m => m.sceneName))
+                .Distinct().ToArray();
             PlayerLoop.Boot(typeof(MissionController).Assembly, FirstScene);
             keyboard = InputSystem.AddDevice<Keyboard>("PlayerKeyboard");
             Run(1);
