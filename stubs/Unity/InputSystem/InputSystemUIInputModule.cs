@@ -7,7 +7,8 @@ namespace UnityEngine.InputSystem.UI
     /// <summary>
     /// Each frame, while its EventSystem is current, sends the selected object a move event when
     /// arrows, WASD, a d-pad or a left stick start pointing a new way, and a submit event when Enter,
-    /// keypad Enter or the gamepad's south button is pressed. Pointer input is not raycast.
+    /// keypad Enter or the gamepad's south button is pressed. While an input field is being typed in,
+    /// only the up/down arrows and the gamepad navigate. Pointer input is not raycast.
     /// </summary>
     public class InputSystemUIInputModule : BaseInputModule
     {
@@ -26,11 +27,11 @@ namespace UnityEngine.InputSystem.UI
             if (!es || es != EventSystem.current) return;
             var target = es.currentSelectedGameObject;
 
-            var dir = Direction();
+            var dir = Direction(target && Typing(target));
             bool moved = dir != MoveDirection.None && dir != lastDir;
             lastDir = dir;
             if (!target || !target.activeInHierarchy) return;
-            if (moved && !Typing(target))
+            if (moved)
             {
                 var e = new AxisEventData(es) { moveDir = dir, moveVector = Vector(dir) };
                 EventSystem.Execute<IMoveHandler>(target, h => h.OnMove(e));
@@ -52,13 +53,15 @@ namespace UnityEngine.InputSystem.UI
             d == MoveDirection.Left ? Vector2.left : d == MoveDirection.Right ? Vector2.right
             : d == MoveDirection.Up ? Vector2.up : Vector2.down;
 
-        static MoveDirection Direction()
+        static MoveDirection Direction(bool typing)
         {
             var v = Vector2.zero;
             foreach (var d in InputSystem.All)
             {
-                if (d is Keyboard k)
-                    v += new Vector2(Held(k.rightArrowKey, k.dKey) - Held(k.leftArrowKey, k.aKey), Held(k.upArrowKey, k.wKey) - Held(k.downArrowKey, k.sKey));
+                if (d is Keyboard k && typing)
+                    v += new Vector2(0f, (k.upArrowKey.isPressed ? 1f : 0f) - (k.downArrowKey.isPressed ? 1f : 0f));
+                else if (d is Keyboard k2)
+                    v += new Vector2(Held(k2.rightArrowKey, k2.dKey) - Held(k2.leftArrowKey, k2.aKey), Held(k2.upArrowKey, k2.wKey) - Held(k2.downArrowKey, k2.sKey));
                 else if (d is Gamepad g)
                     v += g.dpad.ReadValue() + g.leftStick.ReadValue();
             }
