@@ -44,7 +44,7 @@ namespace UnityPlayer
                     .Select(m => m.sceneName))
                 .Distinct().ToArray();
             PlayerLoop.Boot(typeof(MissionController).Assembly, FirstScene);
-            keyboard = InputSystem.AddDevice<Keyboard>("PlayerKeyboard");
+            keyboard = Keyboard.current;
             Run(1);
         }
 
@@ -139,7 +139,7 @@ namespace UnityPlayer
                     if (!text.enabled || !Shown(text) || string.IsNullOrWhiteSpace(text.text)) continue;
                     var button = text.GetComponentInParent<Button>();
                     string line = text.text.Replace("\n", " / ");
-                    if (button) output.WriteLine(button.interactable ? "[" + line + "]" : "[" + line + "] (off)");
+                    if (button) output.WriteLine(button.IsInteractable() ? "[" + line + "]" : "[" + line + "] (off)");
                     else output.WriteLine(line);
                 }
                 foreach (var field in canvas.GetComponentsInChildren<InputField>())
@@ -147,17 +147,18 @@ namespace UnityPlayer
             }
         }
 
-        /// <summary>Presses the interactable button whose text contains the label.</summary>
+        /// <summary>Presses the interactable button, or other clickable control, whose text contains the label.</summary>
         public bool Click(string label)
         {
             foreach (var canvas in Canvases())
-                foreach (var button in canvas.GetComponentsInChildren<Button>())
+                foreach (var target in canvas.GetComponentsInChildren<MonoBehaviour>())
                 {
-                    if (!button.interactable || !button.enabled || !Shown(button)) continue;
-                    var text = button.GetComponentInChildren<Text>();
+                    if (!(target is UnityEngine.EventSystems.IPointerClickHandler handler) || !target.isActiveAndEnabled || !Shown(target)) continue;
+                    if (target is Selectable selectable && !selectable.IsInteractable()) continue;
+                    var text = target.GetComponentInChildren<Text>();
                     if (text && text.text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        button.onClick.Invoke();
+                        handler.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
                         Run(1);
                         return true;
                     }
