@@ -14,15 +14,23 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// A body: its state round-trips. Each frame a dynamic body moves by its velocity, under gravity while above
-    /// y = 0, and comes to rest on the plane y = 0 when it falls onto it.
+    /// A body: its state round-trips. A dynamic body rests where it is put until a velocity, a force or WakeUp
+    /// wakes it; awake, it moves by its velocity each frame, under gravity while above y = 0, and falls asleep
+    /// when it comes to rest on the plane y = 0.
     /// </summary>
     public class Rigidbody : Component
     {
+        Vector3 velocity;
+        bool awake;
+
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
-        public Vector3 linearVelocity { get; set; }
+        public Vector3 linearVelocity
+        {
+            get => velocity;
+            set { velocity = value; if (value.sqrMagnitude > 1e-8f) awake = true; }
+        }
         public Vector3 angularVelocity { get; set; }
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
@@ -36,8 +44,8 @@ namespace UnityEngine
 
         public void MovePosition(Vector3 p) { transform.position = p; }
         public void MoveRotation(Quaternion r) { transform.rotation = r; }
-        public void WakeUp() { }
-        public bool IsSleeping() { return isKinematic || linearVelocity.sqrMagnitude < 1e-4f; }
+        public void WakeUp() { awake = true; }
+        public bool IsSleeping() { return isKinematic || !awake; }
 
         /// <summary>Changes the velocity at once by the force as the mode reads it.</summary>
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
@@ -59,13 +67,12 @@ namespace UnityEngine
 
         protected internal override void EngineUpdate()
         {
-            if (isKinematic) return;
             float dt = Time.deltaTime;
-            if (dt <= 0f) return;
-            Vector3 p = transform.position, v = linearVelocity;
+            if (isKinematic || !awake || dt <= 0f) return;
+            Vector3 p = transform.position, v = velocity;
             if (useGravity && p.y > 0f) v += Physics.gravity * dt;
             if (linearDamping > 0f) v *= 1f / (1f + linearDamping * dt);
-            if (v.sqrMagnitude < 1e-8f) { linearVelocity = Vector3.zero; return; }
+            if (v.sqrMagnitude < 1e-4f && p.y <= 0f) { velocity = Vector3.zero; awake = false; return; }
             Vector3 next = p + v * dt;
             if (p.y >= 0f && next.y < 0f)
             {
@@ -76,7 +83,7 @@ namespace UnityEngine
             {
                 v = new Vector3(v.x, 0f, v.z) * Mathf.Max(0f, 1f - 2f * dt);
             }
-            linearVelocity = v;
+            velocity = v;
             transform.position = next;
         }
     }
