@@ -127,7 +127,7 @@ namespace UnityEngine
             Vector3 start = transform.position, p = start + motion;
             float foot = center.y - height * 0.5f;
             isGrounded = p.y + foot <= 0f;
-            if (isGrounded) p.y = -foot;
+            if (isGrounded) p.y = 0f - foot;
             transform.position = p;
             float dt = Time.deltaTime;
             velocity = dt > 0f ? (p - start) / dt : Vector3.zero;
