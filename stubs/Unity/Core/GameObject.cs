@@ -173,17 +173,15 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            string collider = type switch
+            go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type);
+            go.AddComponent<MeshRenderer>();
+            switch (type)
             {
-                PrimitiveType.Sphere => "SphereCollider",
-                PrimitiveType.Cube => "BoxCollider",
-                PrimitiveType.Capsule or PrimitiveType.Cylinder => "CapsuleCollider",
-                _ => "MeshCollider",
-            };
-            foreach (var n in new[] { "MeshFilter", "MeshRenderer", collider })
-            {
-                var t = typeof(GameObject).Assembly.GetType("UnityEngine." + n);
-                if (t != null) go.AddComponent(t);
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                case PrimitiveType.Capsule:
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                default: go.AddComponent<MeshCollider>(); break;
             }
             return go;
         }

@@ -195,13 +195,5 @@ namespace UnityEngine
         }
 
         bool ownMesh;
-
-        /// <summary>A filter added to an object named after a primitive, as CreatePrimitive makes it, gets that primitive's mesh.</summary>
-        protected internal override void EngineAwake()
-        {
-            if (!sharedMesh && System.Enum.TryParse(gameObject.name, out PrimitiveType type) && System.Enum.IsDefined(typeof(PrimitiveType), type)
-                && !char.IsDigit(gameObject.name[0]))
-                sharedMesh = Mesh.Primitive(type);
-        }
     }
 }
