@@ -158,7 +158,7 @@ namespace UnityPlayer
                     var text = target.GetComponentInChildren<Text>();
                     if (text && text.text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        handler.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+                        PlayerLoop.Invoke(() => handler.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current)));
                         Run(1);
                         return true;
                     }
@@ -178,8 +178,11 @@ namespace UnityPlayer
                 output.WriteLine("no input field");
                 return false;
             }
-            field.text = text;
-            field.onEndEdit.Invoke(field.text);
+            PlayerLoop.Invoke(() =>
+            {
+                field.text = text;
+                field.onEndEdit.Invoke(field.text);
+            });
             Run(1);
             return true;
         }

@@ -131,6 +131,15 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Runs an action from the host (a click, typed text) on the main thread's context, so the game's awaits resume between frames.</summary>
+        public static void Invoke(Action action)
+        {
+            var prev = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            try { action(); }
+            finally { SynchronizationContext.SetSynchronizationContext(prev); }
+        }
+
         /// <summary>Destroys every object and clears time, scenes, queues and the quit request.</summary>
         public static void Reset()
         {
