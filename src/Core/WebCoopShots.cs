@@ -81,7 +81,7 @@ namespace AlienGame.Core
             SaveSystem.Directory = Path.Combine(dir, "save");
             GameManager gm = GameManager.Instance;
             gm.ResetProgress();
-            gm.Save.GetRecord(MissionCatalog.Detroit.id).completed = true;   // Moon ready to open
+            gm.Save.GetRecord(MissionCatalog.Detroit.id, true).completed = true;   // Moon ready to open
             foreach (string w in new[] { "tractor", "stun", "hypno" }) gm.Save.UnlockWeapon(w);
             gm.Save.settings.showFps = false;
             gm.Save.settings.missionGuides = false;

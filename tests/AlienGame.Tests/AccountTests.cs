@@ -17,7 +17,7 @@ namespace AlienGame.Tests
     /// A stand-in for the alien network: an HttpListener on 127.0.0.1 with a free port. Each path answers
     /// with the reply set for it (404 otherwise) and every request is recorded.
     /// </summary>
-    sealed class FakeServer : IDisposable
+    public sealed class FakeServer : IDisposable
     {
         public readonly string Url;
         public readonly ConcurrentDictionary<string, (int code, string json)> Replies = new ConcurrentDictionary<string, (int, string)>();
@@ -48,7 +48,7 @@ namespace AlienGame.Tests
                 try
                 {
                     var ctx = listener.GetContext();
-                    string path = ctx.Request.Url.AbsolutePath.Substring(4);
+                    string path = ctx.Request.Url.AbsolutePath.Substring(4);   // after "/api"
                     string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
                     Requests.Enqueue((ctx.Request.HttpMethod + " " + path, body, ctx.Request.Headers["Authorization"]));
                     var (code, json) = Replies.TryGetValue(path, out var r) ? r : (404, "{\"error\":\"not found\"}");
