@@ -1,0 +1,152 @@
+using System;
+using System.Linq;
+using AlienGame.AI;
+using AlienGame.Missions;
+using AlienGame.Player;
+using AlienGame.Save;
+using UnityEngine;
+using UnityPlayer;
+using Xunit;
+
+namespace AlienGame.Tests
+{
+    /// <summary>A mission scene's own objects, placed by a test the way the level would hold them.</summary>
+    sealed class Level
+    {
+        public Collectible Remote;
+        public ExtractionZone Zone;
+
+        /// <summary>Adds objects to every scene the host builds, after its own root objects.</summary>
+        public static void Place(Action<string> extra)
+        {
+            UnityEngine.PlayerLoop.SceneBuilder = s => { Host.BuildScene(s); extra(s); };
+        }
+
+        public static T Obj<T>(string name, Action<T> set = null) where T : Component
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            var c = go.AddComponent<T>();
+            set?.Invoke(c);
+            go.SetActive(true);
+            return c;
+        }
+
+        /// <summary>Two primaries (steal the remote, then extraction) and one bonus in a mission scene.</summary>
+        public static Level Basic(Action<MissionController> tune = null)
+        {
+            var level = new Level();
+            Place(s =>
+            {
+                var mc = MissionController.Instance;
+                if (!mc || MissionCatalog.GetByScene(s) == null) return;
+                level.Zone = Obj<ExtractionZone>("Zone", z => z.transform.position = new Vector3(10, 0, 0));
+                mc.extraction = level.Zone;
+                Obj<ExtractObjective>("Extract", o => { o.zone = level.Zone; o.description = "Beam up"; o.order = 9; });
+                level.Remote = Obj<Collectible>("Remote", c => { c.itemName = "TV remote"; c.transform.position = new Vector3(0, 0, 20); });
+                Obj<CollectObjective>("Z", o => { o.description = "Bonus: mow"; o.isBonus = true; });
+                Obj<CollectObjective>("B", o => { o.item = level.Remote; o.description = "Steal the TV remote"; o.order = 1; });
+                tune?.Invoke(mc);
+            });
+            return level;
+        }
+
+        /// <summary>Goes from the title through the hub (solo host) into a mission and past its intro.</summary>
+        public static void Start(TestGame game, string id, bool viaHub = true)
+        {
+            if (viaHub)
+            {
+                game.Do("click BEGIN");
+                game.WaitUntil(() => game.Scene() == "Hub_UFO" && !game.Game.IsTransitioning);
+            }
+            var m = MissionCatalog.Get(id);
+            game.Game.StartMission(m);
+            game.WaitUntil(() => game.Scene() == m.sceneName && !game.Game.IsTransitioning);
+        }
+
+        public void Extract(TestGame game)
+        {
+            PlayerController.Instance.transform.position = Zone.transform.position;
+            game.WaitUntil(() => game.Ui().Contains("[RETURN TO MOTHERSHIP]") || game.Ui().Contains("[CLAIM EARTH]"));
+        }
+    }
+
+    /// <summary>Mission start, stealth and police, objectives, extraction, results and fail.</summary>
+    public class MissionTests
+    {
+        [Fact]
+        public void MissionRunsFromIntroThroughExtractionToResults()
+        {
+            using var game = new TestGame();
+            var level = Level.Basic();
+            Level.Start(game, "m01_suburb");
+            string ui = game.Ui();
+            Assert.Contains("MISSION 1", ui);
+            Assert.Contains("WELCOME WAGON", ui);
+            var mc = MissionController.Instance;
+            Assert.Equal(0f, mc.ElapsedTime);
+            game.Wait(240);
+            Assert.InRange(mc.ElapsedTime, 0.1f, 3f);
+            ui = game.Ui();
+            int steal = ui.IndexOf("Steal the TV remote"), bonus = ui.IndexOf("Bonus: mow");
+            Assert.True(steal >= 0 && bonus > steal, ui);
+            Assert.DoesNotContain("Beam up", ui);
+
+            level.Remote.CollectServer(null);
+            game.Wait(2);
+            ui = game.Ui();
+            Assert.Contains("All objectives complete! Get to the beam-up point!", ui);
+            Assert.Contains("Beam up", ui);
+            Assert.True(level.Zone.Active);
+
+            level.Extract(game);
+            ui = game.Ui();
+            Assert.Contains("MISSION COMPLETE", ui);
+            Assert.Contains("Objectives completed (2)", ui);
+            Assert.Contains("Bonus objectives (0/1)", ui);
+            Assert.Contains("Stealth: GHOST (never spotted)", ui);
+            var rec = SaveSystem.Load().GetRecord("m01_suburb", false);
+            Assert.True(rec.completed);
+            Assert.Equal(game.Game.LastResult.score, rec.bestScore);
+            Assert.Contains(rec.bestScore.ToString("N0"), ui);
+            Assert.Contains("[" + Scoring.RankFor(rec.bestScore) + "]", "[" + string.Join("][", ui.Split('\n').Select(l => l.Trim())) + "]");
+            Assert.Equal(rec.bestScore, SaveSystem.Load().credits);
+            Assert.Equal("m02_blockparty", SaveSystem.Load().pendingUnlockReveal);
+
+            game.Do("click RETURN TO MOTHERSHIP");
+            game.WaitUntil(() => game.Scene() == "Hub_UFO");
+        }
+
+        [Fact]
+        public void WitnessSpotsPlayerCallsPoliceAndMissionFails()
+        {
+            using var game = new TestGame();
+            NPCBrain witness = null;
+            Level.Basic(mc =>
+            {
+                mc.GetComponent<AlertManager>().policeResponseSeconds = 8f;
+                Level.Obj<PhoneSpot>("Phone", p => p.transform.position = new Vector3(0, 0, 6));
+                witness = Level.Obj<NPCBrain>("Gary", b =>
+                {
+                    b.displayName = "Gary";
+                    b.transform.position = new Vector3(0, 0, 4);
+                    b.transform.rotation = Quaternion.Euler(0, 180, 0);
+                });
+            });
+            Level.Start(game, "m01_suburb");
+            game.WaitUntil(() => AlertManager.Instance.PoliceCalled);
+            Assert.Equal(1, AlertManager.Instance.TimesSpotted);
+            game.Wait(5);
+            Assert.Contains("POLICE EN ROUTE", game.Ui());
+            game.WaitUntil(() => game.Ui().Contains("[RETRY MISSION]"));
+            string ui = game.Ui();
+            Assert.Contains("MISSION FAILED", ui);
+            Assert.Contains("The police showed up!", ui);
+            Assert.Null(SaveSystem.Load().GetRecord("m01_suburb", false));
+
+            game.Do("click RETRY MISSION");
+            game.WaitUntil(() => MissionController.Instance && !MissionController.Instance.Ended && !game.Game.IsTransitioning);
+            Assert.Equal("Mission01_Suburb", game.Scene());
+        }
+    }
+}
