@@ -56,13 +56,15 @@ namespace AlienGame.Tests
         {
             if (viaHub)
             {
-                game.Do("click BEGIN");
+                game.Do("click INVASION");
                 game.WaitUntil(() => game.Scene() == "Hub_UFO" && !game.Game.IsTransitioning);
             }
             var m = MissionCatalog.Get(id);
             game.Game.StartMission(m);
             game.WaitUntil(() => game.Scene() == m.sceneName && !game.Game.IsTransitioning);
         }
+
+        public static void PastIntro(TestGame game) => game.WaitUntil(() => MissionController.Instance.ElapsedTime > 0f);
 
         public void Extract(TestGame game)
         {
@@ -147,6 +149,81 @@ namespace AlienGame.Tests
             game.Do("click RETRY MISSION");
             game.WaitUntil(() => MissionController.Instance && !MissionController.Instance.Ended && !game.Game.IsTransitioning);
             Assert.Equal("Mission01_Suburb", game.Scene());
+        }
+
+        [Fact]
+        public void GuidesPointAtTargetsAndExtractionOnlyAfterPrimariesAndHintsFollowTheIntro()
+        {
+            using var game = new TestGame(save => save.settings.missionGuides = save.settings.guidesDefaultOff = true);
+            var level = Level.Basic(mc => mc.gameObject.AddComponent<TutorialHints>());
+            Level.Start(game, "m01_suburb");
+            Assert.DoesNotContain("Move with", game.Ui());
+            game.WaitUntil(() => MissionController.Instance.ElapsedTime > 1f);
+            Assert.Contains("Move with <b>[W A S D]</b>", game.Ui());
+            Assert.Equal(new[] { "Steal the TV remote" }, MissionGuides.Current.Select(g => g.label));
+
+            level.Remote.CollectServer(null);
+            game.Wait(20);
+            Assert.Equal(new[] { "BEAM UP HERE" }, MissionGuides.Current.Select(g => g.label));
+        }
+
+        [Fact]
+        public void PlanetSetsGravityAndASoloKnockOutFailsTheMission()
+        {
+            using var game = new TestGame();
+            AlienGame.Missions.Planets.PlanetEnvironment planet = null;
+            Level.Basic(mc => planet = Level.Obj<AlienGame.Missions.Planets.PlanetEnvironment>("Planet", p =>
+            {
+                p.gravity = -8f;
+                p.fallDamage = 100f;
+                p.deathMessage = "Lost on Mars.";
+            }));
+            Level.Start(game, "m11b_mars");
+            Assert.Contains("MISSION 11B", game.Ui());
+            game.WaitUntil(() => planet.Health);
+            Assert.Equal(-8f, PlayerController.Instance.gravity);
+            PlayerController.Instance.transform.position = new Vector3(0, -40, 0);
+            game.WaitUntil(() => game.Ui().Contains("[RETRY MISSION]"));
+            Assert.Contains("Lost on Mars.", game.Ui());
+        }
+
+        [Fact]
+        public void SummitWinClaimsEarthAndTheFinalePaysItsBonusOnce()
+        {
+            using var game = new TestGame(save =>
+            {
+                foreach (var m in MissionCatalog.All.Take(9)) save.GetRecord(m.id, true).completed = true;
+            });
+            var level = Level.Basic();
+            Level.Start(game, "m10_summit");
+            Level.PastIntro(game);
+            level.Remote.CollectServer(null);
+            level.Extract(game);
+            int credits = game.Game.Save.credits;
+            Assert.Contains("DISINTEGRATOR LASER", game.Ui());
+            game.Do("click CLAIM EARTH");
+            game.WaitUntil(() => game.Scene() == "Finale");
+            game.Wait(2);
+            Assert.Equal(credits + FinaleDirector.CompletionBonus, SaveSystem.Load().credits);
+            Assert.True(SaveSystem.Load().campaignComplete);
+            game.Game.LoadScene("Finale");
+            game.WaitUntil(() => !game.Game.IsTransitioning);
+            Assert.Equal(credits + FinaleDirector.CompletionBonus, SaveSystem.Load().credits);
+        }
+
+        [Fact]
+        public void ScoreAddsItsPartsAndRanksAtTheThresholds()
+        {
+            var best = Scoring.Compute(3, 1, 2, 100f, 200f, 0, true, 0);
+            Assert.Equal((1500, 750, 300, 2000, 2000, 400), (best.objectivePoints, best.bonusPoints, best.specimenPoints,
+                best.speedPoints, best.stealthPoints, best.pacifistPoints));
+            Assert.Equal((6950, "A", StealthRating.Ghost), (best.total, best.rank, best.stealth));
+            var slow = Scoring.Compute(1, 0, 0, 500f, 200f, 2, false, 1);
+            Assert.Equal((0, 900, 0, StealthRating.Sneaky), (slow.speedPoints, slow.stealthPoints, slow.pacifistPoints, slow.stealth));
+            var mid = Scoring.Compute(0, 0, 0, 300f, 200f, 1, true, 3);
+            Assert.Equal((1330, 0, StealthRating.Messy, "D"), (mid.speedPoints, mid.stealthPoints, mid.stealth, mid.rank));
+            Assert.Equal("S,A,A,B,B,C,C,D", string.Join(",",
+                new[] { 7500, 7499, 6000, 5999, 4500, 4499, 3000, 2999 }.Select(Scoring.RankFor)));
         }
     }
 }
