@@ -119,12 +119,11 @@ namespace AlienGame.Tests
             game.WaitUntil(() => game.Scene() == "Hub_UFO");
         }
 
-        [Fact]
-        public void WitnessSpotsPlayerCallsPoliceAndMissionFails()
+        /// <summary>Starts m01 with Gary facing the player 4 m away and a phone behind him; police come 8 s after a call.</summary>
+        static NPCBrain Witness(TestGame game)
         {
-            using var game = new TestGame();
             NPCBrain witness = null;
-            Level.Basic(mc =>
+            var level = Level.Basic(mc =>
             {
                 mc.GetComponent<AlertManager>().policeResponseSeconds = 8f;
                 Level.Obj<PhoneSpot>("Phone", p => p.transform.position = new Vector3(0, 0, 6));
@@ -136,6 +135,28 @@ namespace AlienGame.Tests
                 });
             });
             Level.Start(game, "m01_suburb");
+            return witness;
+        }
+
+        [Fact]
+        public void WipingTheCallersMemoryCancelsThePolice()
+        {
+            using var game = new TestGame();
+            var gary = Witness(game);
+            game.WaitUntil(() => AlertManager.Instance.PoliceCalled);
+            gary.Hypnotize(5f);
+            gary.WipeMemory();
+            Assert.False(AlertManager.Instance.PoliceCalled);
+            game.Wait(8 * 60 + 30);
+            Assert.False(MissionController.Instance.Ended);
+            Assert.True(AlertManager.Instance.EverCalledPolice);
+        }
+
+        [Fact]
+        public void WitnessSpotsPlayerCallsPoliceAndMissionFails()
+        {
+            using var game = new TestGame();
+            Witness(game);
             game.WaitUntil(() => AlertManager.Instance.PoliceCalled);
             Assert.Equal(1, AlertManager.Instance.TimesSpotted);
             game.Wait(5);
