@@ -1,6 +1,5 @@
 // Stand-in for Unity Netcode for GameObjects' NetworkBehaviour: only the members the game calls.
 using System;
-using System.Reflection;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -27,7 +26,6 @@ namespace Unity.Netcode
         internal void InternalSpawn(NetworkObject owner)
         {
             networkObject = owner;
-            ClaimVariables();
             spawned = true;
             try { OnNetworkSpawn(); }
             catch (Exception e) { Debug.LogException(e); }
@@ -39,21 +37,6 @@ namespace Unity.Netcode
             spawned = false;
             try { OnNetworkDespawn(); }
             catch (Exception e) { Debug.LogException(e); }
-        }
-
-        /// <summary>
-        /// Binds this script's NetworkVariables to it. A variable still bound to another copy (a clone
-        /// that shares its prefab's field) is replaced by a new one holding the initial value.
-        /// </summary>
-        void ClaimVariables()
-        {
-            for (var t = GetType(); t != typeof(NetworkBehaviour); t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (!typeof(NetworkVariableBase).IsAssignableFrom(f.FieldType) || !(f.GetValue(this) is NetworkVariableBase v)) continue;
-                    if (v.Behaviour != null && v.Behaviour != this) f.SetValue(this, v = v.Fresh());
-                    v.Behaviour = this;
-                }
         }
     }
 }
