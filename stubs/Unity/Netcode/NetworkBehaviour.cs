@@ -10,22 +10,22 @@ namespace Unity.Netcode
         NetworkObject networkObject;
         bool spawned;
 
-        public NetworkObject NetworkObject => networkObject ? networkObject : networkObject = GetComponent<NetworkObject>();
+        NetworkObject NetObject => networkObject ? networkObject : networkObject = GetComponent<NetworkObject>();
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsSpawned => spawned;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
         public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public ulong OwnerClientId => NetworkObject ? NetworkObject.OwnerClientId : 0;
+        public ulong OwnerClientId => NetObject ? NetObject.OwnerClientId : 0;
         /// <summary>True when spawned and owned by this process's client.</summary>
         public bool IsOwner => spawned && NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
 
-        internal void InternalSpawn(NetworkObject owner)
+        internal void InternalSpawn(NetworkObject networkObject)
         {
-            networkObject = owner;
+            this.networkObject = networkObject;
             spawned = true;
             try { OnNetworkSpawn(); }
             catch (Exception e) { Debug.LogException(e); }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Unity.Netcode
 {
-    public enum NetworkVariableReadPermission { Everyone, Owner }
+    public enum NetworkVariableReadPermission { Everyone }
     public enum NetworkVariableWritePermission { Server, Owner }
 
     /// <summary>A value shared by a NetworkBehaviour. Setting a different value raises OnValueChanged(previous, current).</summary>

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace Unity.Services.Core
 {
-    public enum ServicesInitializationState { Uninitialized, Initializing, Initialized }
+    public enum ServicesInitializationState { Uninitialized, Initialized }
 
     /// <summary>Options for initialising the services; the profile keeps two players on one machine apart.</summary>
     public class InitializationOptions

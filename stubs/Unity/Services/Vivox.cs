@@ -7,7 +7,7 @@ using Unity.Services.Core;
 
 namespace Unity.Services.Vivox
 {
-    public enum ChatCapability { TextOnly, AudioOnly, TextAndAudio }
+    public enum ChatCapability { AudioOnly }
 
     public class VivoxConfigurationOptions
     {
