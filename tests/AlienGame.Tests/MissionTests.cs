@@ -111,7 +111,7 @@ namespace AlienGame.Tests
             Assert.True(rec.completed);
             Assert.Equal(game.Game.LastResult.score, rec.bestScore);
             Assert.Contains(rec.bestScore.ToString("N0"), ui);
-            Assert.Contains("[" + Scoring.RankFor(rec.bestScore) + "]", "[" + string.Join("][", ui.Split('\n').Select(l => l.Trim())) + "]");
+            Assert.Contains("\n" + Scoring.RankFor(rec.bestScore) + "\nRANK\n", ui);
             Assert.Equal(rec.bestScore, SaveSystem.Load().credits);
             Assert.Equal("m02_blockparty", SaveSystem.Load().pendingUnlockReveal);
 
