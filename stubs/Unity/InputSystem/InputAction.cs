@@ -111,9 +111,10 @@ namespace UnityEngine.InputSystem
             foreach (var a in enabledActions.ToArray()) a.UpdateEdges();
         }
 
+        /// <summary>Clears every enabled action's state; they stay enabled, as the game's static actions outlive a reset.</summary>
         internal static void EngineResetAll()
         {
-            foreach (var a in enabledActions.ToArray()) a.Disable();
+            foreach (var a in enabledActions) { a.wasActuated = false; a.pressedFrame = a.releasedFrame = -1; }
         }
 
         void UpdateEdges()
