@@ -120,7 +120,7 @@ namespace AlienGame.Hub
             bool free = !InputFocus.PlayerHasFocus;
             // The panel is visible only while the player does not have input focus, e.g. in a menu
             // or with the cursor freed.
-            lobbyCanvas.enabled = !free;
+            lobbyCanvas.enabled = free;
 
             string code = Net.NetGame.CurrentCode;
             codeText.text = string.IsNullOrEmpty(code) ? "-" : code;

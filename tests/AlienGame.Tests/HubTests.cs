@@ -255,5 +255,27 @@ namespace AlienGame.Tests
             hub.Game.WaitUntil(() => hub.Game.Scene() == "Title");
             Assert.Equal(1f, Time.timeScale);
         }
+
+        [Fact]
+        public void CoopLobbyCardShowsWhileTheMouseIsFreeAndPauseKeepsTheGameRunning()
+        {
+            using var game = new TestGame();
+            game.Do("click MULTIPLAYER");
+            game.Do("click HOST ON LAN");
+            game.WaitUntil(() => game.Scene() == "Hub_UFO" && PlayerHUD.Instance && !game.Game.IsTransitioning);
+            var lobby = GameObject.Find("LobbyCanvas").GetComponent<Canvas>();
+            Assert.False(lobby.enabled);
+            game.Do("key Escape");
+            Assert.True(lobby.enabled);
+            Assert.Equal(1f, Time.timeScale);
+            string ui = game.Ui();
+            Assert.Contains("LAN ADDRESS", ui);
+            Assert.Contains("CREW 1/5", ui);
+            Assert.Contains("(host)  (you)", ui);
+            Assert.Contains("[CREW  (MUTE / KICK / ADD FRIEND)]", ui);
+            Assert.Contains("[END CO-OP SESSION]", ui);
+            game.Do("click RESUME");
+            Assert.False(lobby.enabled);
+        }
     }
 }
