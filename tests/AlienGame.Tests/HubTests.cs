@@ -236,6 +236,7 @@ namespace AlienGame.Tests
             hub.Game.Do("key Escape");
             Assert.True(PauseMenu.IsPaused);
             Assert.Equal(0f, Time.timeScale);
+            Assert.True(AudioListener.pause);
             string ui = hub.Game.Ui();
             foreach (var label in new[] { "PAUSED", "[RESUME]", "[FRIENDS & INVITES]", "[SETTINGS]", "[MAIN MENU]" }) Assert.Contains(label, ui);
             Assert.DoesNotContain("CREW", ui);
@@ -249,6 +250,7 @@ namespace AlienGame.Tests
             hub.Game.Do("click RESUME");
             Assert.False(PauseMenu.IsPaused);
             Assert.Equal(1f, Time.timeScale);
+            Assert.False(AudioListener.pause);
 
             hub.Game.Do("key Escape");
             hub.Game.Do("click MAIN MENU");
@@ -268,6 +270,7 @@ namespace AlienGame.Tests
             game.Do("key Escape");
             Assert.True(lobby.enabled);
             Assert.Equal(1f, Time.timeScale);
+            Assert.False(AudioListener.pause);
             string ui = game.Ui();
             Assert.Contains("LAN ADDRESS", ui);
             Assert.Contains("CREW 1/5", ui);
