@@ -23,6 +23,7 @@ namespace AlienGame.Tests
         readonly string oldUrl = AccountService.BaseUrl;
         public readonly ConcurrentDictionary<string, string> Replies = new ConcurrentDictionary<string, string>();
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
+        public readonly string Url;
 
         public FakeServer()
         {
@@ -30,10 +31,10 @@ namespace AlienGame.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            string url = "http://127.0.0.1:" + port + "/api";
-            listener.Prefixes.Add(url + "/");
+            Url = "http://127.0.0.1:" + port + "/api";
+            listener.Prefixes.Add(Url + "/");
             listener.Start();
-            AccountService.BaseUrl = url;
+            AccountService.BaseUrl = Url;
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
@@ -114,6 +115,29 @@ namespace AlienGame.Tests
             game.WaitUntil(() => game.Ui().Contains("[QUIT]"));
             game.Wait(60);
             Assert.DoesNotContain("UPDATE AVAILABLE!", game.Ui());
+        }
+
+        [Fact]
+        public void UpdateShotFlagCapturesThePanelAndQuits()
+        {
+            using var server = new FakeServer();
+            server.Replies["GET /version"] = "{\"latest\":\"2.0\"}";
+            string dir = Path.Combine(Path.GetTempPath(), "aliengame-shot-" + Guid.NewGuid().ToString("N"));
+            string shot = Path.Combine(dir, "update.png");
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "-api-url", server.Url, "-update-shot", shot, "-frames", "3000" })
+                start.ArgumentList.Add(a);
+            start.Environment["XDG_DATA_HOME"] = dir;
+            try
+            {
+                using var player = System.Diagnostics.Process.Start(start);
+                player.StandardOutput.ReadToEndAsync();
+                Assert.True(player.WaitForExit(30000));
+                Assert.Equal(0, player.ExitCode);
+                Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(shot).Take(4));
+                Assert.Contains("GET /version", server.Requests);
+            }
+            finally { Directory.Delete(dir, true); }
         }
 
         [Theory]
