@@ -43,9 +43,6 @@ namespace AlienGame.Core
             }
         }
 
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
-        static void ResetStatics() { Move = null; GameplayEnabled = true; }
-
         /// <summary>Builds and enables the actions once; later calls do nothing.</summary>
         public static void Init()
         {

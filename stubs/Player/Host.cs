@@ -155,10 +155,11 @@ namespace UnityPlayer
                 {
                     if (!(target is UnityEngine.EventSystems.IPointerClickHandler handler) || !target.isActiveAndEnabled || !Shown(target)) continue;
                     if (target is Selectable selectable && !selectable.IsInteractable()) continue;
-                    var text = target.GetComponentInChildren<Text>();
-                    if (text && text.text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (target.GetComponentsInChildren<Text>().Any(t => t.text != null && t.text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0))
                     {
-                        handler.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+                        var events = UnityEngine.EventSystems.EventSystem.current;
+                        if (events && target is Selectable) events.SetSelectedGameObject(target.gameObject);
+                        handler.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(events));
                         Run(1);
                         return true;
                     }
