@@ -111,9 +111,14 @@ namespace UnityEngine.InputSystem
             foreach (var a in enabledActions.ToArray()) a.UpdateEdges();
         }
 
+        /// <summary>Clears every enabled action's edges for a fresh player; actions the game keeps stay enabled.</summary>
         internal static void EngineResetAll()
         {
-            foreach (var a in enabledActions.ToArray()) a.Disable();
+            foreach (var a in enabledActions)
+            {
+                a.wasActuated = false;
+                a.pressedFrame = a.releasedFrame = -1;
+            }
         }
 
         void UpdateEdges()

@@ -88,7 +88,7 @@ namespace UnityEngine.InputSystem
             InputAction.EngineUpdateAll();
         }
 
-        /// <summary>Forgets every device, event and enabled action (a fresh player).</summary>
+        /// <summary>Forgets every device and event and clears actions' edges (a fresh player).</summary>
         internal static void EngineReset()
         {
             foreach (var d in list) d.added = false;

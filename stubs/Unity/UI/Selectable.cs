@@ -140,7 +140,12 @@ namespace UnityEngine.UI
             return dir == MoveDirection.Up || dir == MoveDirection.Left ? before : after;
         }
 
-        protected internal override void EngineAwake() => all.Add(this);
+        /// <summary>Registers the selectable; its target graphic defaults to the Graphic on its own object.</summary>
+        protected internal override void EngineAwake()
+        {
+            all.Add(this);
+            if (!targetGraphic) targetGraphic = GetComponent<Graphic>();
+        }
 
         protected internal override void EngineDestroy() => all.Remove(this);
     }
