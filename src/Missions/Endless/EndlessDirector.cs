@@ -569,7 +569,7 @@ namespace AlienGame.Missions.Endless
             string sign = foyer
                 ? (floor == 1 ? "INFINITE MODE  -  FLOOR 1" : $"FLOOR {floor}  -  {EndlessFloors.Name(modifier)}")
                 : lift ? $"LIFT TO FLOOR {floor + 1}"
-                : $"F{floor} ROOM {Mathf.Abs(c.x) + Mathf.Abs(c.y):00}: {theme.name.ToUpper()}";
+                : $"F{floor} ROOM {Mathf.Abs(c.x) + Mathf.Abs(c.y):00}: {theme.name?.ToUpper()}";
             // The draw picks which wall carries the sign.
             Label(t, rng.Next(4), height, sign, theme.light);
 
