@@ -111,5 +111,27 @@ namespace AlienGame.Tests
         {
             Assert.Equal(grade, DungeonRating.Grade(points));
         }
+
+        [Fact]
+        public void MowerFightSkipsItsIntroAndStartsInPhaseOne()
+        {
+            using var game = new TestGame();
+            AlienGame.Boss.Mower.MowerBoss boss = null;
+            StartMission(game, MissionCatalog.Planets.First(m => m.sceneName == "Mission16B_Mower"), () =>
+            {
+                var root = new GameObject("MowerArena");
+                root.SetActive(false);
+                var arena = root.AddComponent<AlienGame.Boss.Mower.MowerArena>();
+                arena.skipIntro = true;
+                boss = new GameObject("Mownarch").AddComponent<AlienGame.Boss.Mower.MowerBoss>();
+                arena.boss = boss;
+                arena.valves = Enumerable.Range(0, 3).Select(i => new GameObject("Main" + i).AddComponent<AlienGame.Boss.Mower.WaterMain>()).ToArray();
+                root.SetActive(true);
+            });
+            game.WaitUntil(() => boss.Stage == AlienGame.Boss.Mower.MowerStage.P1, 1800);
+            Assert.True(boss.Active);
+            Assert.False(boss.Shielded);
+            Assert.Equal(0, boss.Milestone);
+        }
     }
 }
