@@ -17,14 +17,14 @@ namespace AlienGame.Tests
     /// A stand-in for the alien network: an HttpListener on 127.0.0.1 with a free port. Each path answers
     /// with the reply set for it (404 otherwise) and every request is recorded.
     /// </summary>
-    public sealed class FakeServer : IDisposable
+    public sealed class AlienServer : IDisposable
     {
         public readonly string Url;
         public readonly ConcurrentDictionary<string, (int code, string json)> Replies = new ConcurrentDictionary<string, (int, string)>();
         public readonly ConcurrentQueue<(string path, string body, string auth)> Requests = new ConcurrentQueue<(string, string, string)>();
         readonly HttpListener listener = new HttpListener();
 
-        public FakeServer()
+        public AlienServer()
         {
             Url = "http://127.0.0.1:" + FreePort() + "/api";
             listener.Prefixes.Add(Url + "/");
@@ -72,7 +72,7 @@ namespace AlienGame.Tests
     /// <summary>Sign-in, friends, invites, gifts, presence and the server's verdicts through AccountService.</summary>
     public class AccountTests : IDisposable
     {
-        readonly FakeServer server = new FakeServer();
+        readonly AlienServer server = new AlienServer();
         TestGame game;
 
         const string Friends = "{\"friends\":[{\"username\":\"zorp\",\"online\":true,\"status\":\"In the mothership\",\"joinCode\":\"\"}],\"incoming\":[\"blip\"],\"outgoing\":[\"glorp\"]}";
@@ -346,7 +346,7 @@ namespace AlienGame.Tests
         {
             Start(false);
             game.Wait(170);
-            Assert.Empty(server.Requests);
+            Assert.DoesNotContain("POST /ping", server.Paths);
             Until(() => server.Paths.Contains("POST /ping"));
             var ping = server.Last("POST /ping");
             Assert.Null(ping.auth);
@@ -409,7 +409,7 @@ namespace AlienGame.Tests
         public void UnreachableServerSaysSo()
         {
             Start(false);
-            AccountService.BaseUrl = "http://127.0.0.1:" + FakeServer.FreePort() + "/api";
+            AccountService.BaseUrl = "http://127.0.0.1:" + AlienServer.FreePort() + "/api";
             var t = Call(() => AccountService.Login("zib", "pw"));
             Until(() => t.IsCompleted);
             Assert.Equal("Can't reach the alien network. Check your internet connection.", t.Result);

@@ -15,7 +15,7 @@ namespace AlienGame.Tests
     public sealed class DriverRuns : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "aliengame-drivers-" + Guid.NewGuid().ToString("N"));
-        public readonly FakeServer Server = new FakeServer();
+        public readonly AlienServer Server = new AlienServer();
         readonly Dictionary<string, Task<(int code, string output)>> runs = new Dictionary<string, Task<(int, string)>>();
 
         public DriverRuns()

@@ -66,7 +66,8 @@ namespace AlienGame.Tests
             Assert.Equal(SessionMode.OnlineHost, NetBootstrap.Mode);
             Assert.Equal(isPublic, NetBootstrap.IsPublic);
             game.WaitUntil(() => game.Scene() == "Hub_UFO");
-            game.Wait(30);
+            game.Wait(60);
+            game.Do("key Escape");   // the lobby card shows while the mouse is free
             string ui = game.Ui();
             Assert.Contains("== LobbyCanvas", ui);
             Assert.Contains(code, ui.Substring(ui.IndexOf("== LobbyCanvas")));
@@ -120,7 +121,8 @@ namespace AlienGame.Tests
             game.Do("click HOST ON LAN");
             Assert.Equal(SessionMode.LanHost, NetBootstrap.Mode);
             game.WaitUntil(() => game.Scene() == "Hub_UFO");
-            game.Wait(30);
+            game.Wait(60);
+            game.Do("key Escape");
             string ui = game.Ui();
             Assert.Contains("LAN ADDRESS", ui);
             Assert.Contains(NetBootstrap.LocalIPv4(), ui);
@@ -194,7 +196,7 @@ namespace AlienGame.Tests
             game.Wait(60);
             game.Do("key Escape");
             game.Do("click CREW");
-            string crew = game.Ui(); Assert.True(crew.Contains("Nobody else is aboard yet."), crew + AlienGame.Core.InputFocus.Top + " " + AlienGame.UI.PauseMenu.Instance + " " + AlienGame.UI.PauseMenu.IsPaused + " " + Net.Net.LocalPlayer);
+            Assert.Contains("Nobody else is aboard yet.", game.Ui());
             game.Do("click BACK");
             game.Do("click END CO-OP SESSION");
             game.WaitUntil(() => game.Scene() == "Title");
