@@ -73,6 +73,7 @@ namespace AlienGame.Tests
             Assert.Contains(code, ui.Substring(ui.IndexOf("== LobbyCanvas")));
             Assert.Contains("CREW 1/5", ui);
             Assert.True(Net.Net.IsMultiplayer);
+            Assert.True(VoiceChat.Connected);   // crew voice channel joined
         }
 
         [Fact]
