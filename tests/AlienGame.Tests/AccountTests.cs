@@ -121,7 +121,7 @@ namespace AlienGame.Tests
 
         public void Dispose()
         {
-            AccountService.BaseUrl = "https://game-server.example/api";
+            AccountService.BaseUrl = TestGame.OfflineUrl;
             game?.Dispose();
             server.Dispose();
         }

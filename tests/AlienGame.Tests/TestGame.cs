@@ -17,6 +17,20 @@ namespace AlienGame.Tests
     /// </summary>
     public sealed class TestGame : IDisposable
     {
+        /// <summary>
+        /// The account server's address while a test runs no server of its own: a free port on this machine, so
+        /// the game's calls find nothing there and take their unreachable path.
+        /// </summary>
+        public static readonly string OfflineUrl;
+
+        static TestGame()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            OfflineUrl = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/api";
+            probe.Stop();
+        }
+
         public readonly string Folder;
         public readonly Host Host;
         readonly StringWriter output = new StringWriter();
@@ -25,6 +39,7 @@ namespace AlienGame.Tests
         {
             Folder = Path.Combine(Path.GetTempPath(), "aliengame-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
+            if (!AlienGame.Net.AccountService.BaseUrl.StartsWith("http://127.0.0.1:")) AlienGame.Net.AccountService.BaseUrl = OfflineUrl;
             PlayerLoop.PersistentDataPath = Folder;
             SaveSystem.Directory = Folder;
             if (seed != null)
