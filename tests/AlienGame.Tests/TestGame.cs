@@ -74,7 +74,12 @@ namespace AlienGame.Tests
         /// <summary>Runs frames until the condition holds; fails after the limit.</summary>
         public void WaitUntil(Func<bool> condition, int limit = 1200)
         {
-            for (int i = 0; i < limit && !condition(); i++) Host.Run(1);
+            for (int i = 0; i < limit && !condition(); i++)
+            {
+                Host.Run(1);
+                // Frames run far faster than real time; the pause lets real work such as HTTP replies keep up.
+                System.Threading.Thread.Sleep(1);
+            }
             Assert.True(condition(), "condition not reached in " + limit + " frames");
         }
 
