@@ -62,9 +62,7 @@ namespace UnityEngine
         public static void Boot(Assembly game, string firstScene)
         {
             Reset();
-            var prev = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(context);
-            try
+            Invoke(() =>
             {
                 var inits = new List<(MethodInfo m, RuntimeInitializeLoadType when)>();
                 foreach (var asm in new[] { game, typeof(PlayerLoop).Assembly }.Distinct())
@@ -87,11 +85,7 @@ namespace UnityEngine
                 Run(RuntimeInitializeLoadType.BeforeSceneLoad);
                 SceneManager.BuildScene(scene, LoadSceneMode.Single);
                 Run(RuntimeInitializeLoadType.AfterSceneLoad);
-            }
-            finally
-            {
-                SynchronizationContext.SetSynchronizationContext(prev);
-            }
+            });
         }
 
         static IEnumerable<Type> LoadableTypes(Assembly asm)
@@ -103,8 +97,11 @@ namespace UnityEngine
         /// <summary>Runs one frame of 1/60 s.</summary>
         public static void Frame()
         {
-            var prev = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(context);
+            Invoke(RunFrame);
+        }
+
+        static void RunFrame()
+        {
             InFrame = true;
             try
             {
@@ -127,11 +124,10 @@ namespace UnityEngine
             finally
             {
                 InFrame = false;
-                SynchronizationContext.SetSynchronizationContext(prev);
             }
         }
 
-        /// <summary>Runs an action from the host (a click, typed text) on the main thread's context, so the game's awaits resume between frames.</summary>
+        /// <summary>Runs an action (a frame, or a click or typed text from the host) on the main thread's context, so the game's awaits resume between frames.</summary>
         public static void Invoke(Action action)
         {
             var prev = SynchronizationContext.Current;
@@ -143,18 +139,12 @@ namespace UnityEngine
         /// <summary>Destroys every object and clears time, scenes, queues and the quit request.</summary>
         public static void Reset()
         {
-            var prev = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(context);
-            try
+            Invoke(() =>
             {
                 foreach (var go in objects.ToArray())
                     if (!go.destroyed && go.transform.parent == null)
                         try { DestroyNow(go); } catch (Exception e) { Debug.LogException(e); }
-            }
-            finally
-            {
-                SynchronizationContext.SetSynchronizationContext(prev);
-            }
+            });
             objects.Clear();
             behaviours.Clear();
             sorted = new MonoBehaviour[0];
