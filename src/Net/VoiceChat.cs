@@ -45,7 +45,7 @@ namespace AlienGame.Net
 
         static readonly HashSet<string> muted = new HashSet<string>();
 
-        /// <summary>Has the local player muted this participant (voice and chat, for this player only)?</summary>
+        /// <summary>Has the local player muted this participant? ChatBox drops a muted sender's lines for this player only.</summary>
         public static bool IsMuted(string displayName) => displayName != null && muted.Contains(displayName);
 
         public static void SetMuted(string displayName, bool mute)

@@ -38,13 +38,7 @@ namespace AlienGame.Tutorial
 
         void Update()
         {
-            if (!bullseye || flash <= 0f) return;
-            // Same decay as the throw target: a hit fades in about 0.83 s.
-            flash = UnityEngine.Mathf.Max(0f, flash - UnityEngine.Time.deltaTime * 1.2f);
-            if (mpb == null) mpb = new UnityEngine.MaterialPropertyBlock();
-            bullseye.GetPropertyBlock(mpb);
-            mpb.SetColor("_EmissionColor", new UnityEngine.Color(1f, 0.9f, 0.3f) * (0.6f + flash * 3f));
-            bullseye.SetPropertyBlock(mpb);
+            TutorialThrowTarget.Flash(bullseye, ref flash, ref mpb);
         }
     }
 }

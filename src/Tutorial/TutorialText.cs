@@ -128,6 +128,12 @@ namespace AlienGame.Tutorial
 
         void Update()
         {
+            Flash(bullseye, ref flash, ref mpb);
+        }
+
+        /// <summary>Fades a target's bullseye glow after a hit; the shoot target uses the same glow.</summary>
+        internal static void Flash(UnityEngine.Renderer bullseye, ref float flash, ref UnityEngine.MaterialPropertyBlock mpb)
+        {
             if (!bullseye || flash <= 0f) return;
 
             // Flash decays at 1.2 per second, so a hit fades in about 0.83 s. The emission
