@@ -81,7 +81,8 @@ namespace AlienGame.Tests
         TestGame Start(bool signedIn, Action<SaveData> seed = null)
         {
             server.Replies["/friends"] = (200, Friends);
-            server.Replies["/presence"] = (200, "{\"admin\":false}");
+            // The heartbeat agrees with the friends list (one friend online, one request), so their replies may land in either order.
+            server.Replies["/presence"] = (200, "{\"admin\":false,\"requests\":1,\"friendsOnline\":1}");
             AccountService.BaseUrl = server.Url;
             game = new TestGame(s => { if (signedIn) { s.accountUser = "zib"; s.accountToken = "tok1"; } seed?.Invoke(s); });
             return game;
@@ -408,8 +409,9 @@ namespace AlienGame.Tests
         [Fact]
         public void UnreachableServerSaysSo()
         {
-            Start(false);
+            // Pointed at a closed port from the start, so no reply from a live server can land after the failure.
             AccountService.BaseUrl = "http://127.0.0.1:" + AlienServer.FreePort() + "/api";
+            game = new TestGame();
             var t = Call(() => AccountService.Login("zib", "pw"));
             Until(() => t.IsCompleted);
             Assert.Equal("Can't reach the alien network. Check your internet connection.", t.Result);
