@@ -7,7 +7,7 @@ namespace AlienGame.Missions
     /// Beam up the marked targets. Completes by itself on the server once enough of them are
     /// abducted; subclasses add their own gates and texts.
     /// </summary>
-    public abstract class AbductObjective : Objective
+    public class AbductObjective : Objective
     {
         public List<Abductable> targets = new List<Abductable>();
         [UnityEngine.Tooltip("Targets that must be abducted (0 = all of them)")]

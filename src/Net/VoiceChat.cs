@@ -48,10 +48,14 @@ namespace AlienGame.Net
         /// <summary>Has the local player muted this participant? ChatBox drops a muted sender's lines for this player only.</summary>
         public static bool IsMuted(string displayName) => displayName != null && muted.Contains(displayName);
 
+        /// <summary>Mutes or unmutes a participant for this player only: their chat lines and, in the crew channel, their voice.</summary>
         public static void SetMuted(string displayName, bool mute)
         {
             if (string.IsNullOrEmpty(displayName)) return;
             if (mute) muted.Add(displayName); else muted.Remove(displayName);
+            if (!Connected || !VivoxService.Instance.ActiveChannels.TryGetValue(Instance.channel, out var participants)) return;
+            foreach (var p in participants)
+                if (p.DisplayName == displayName) { if (mute) p.MutePlayerLocally(); else p.UnmutePlayerLocally(); }
         }
 
         /// <summary>Who is talking right now.

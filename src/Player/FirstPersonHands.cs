@@ -289,8 +289,10 @@ namespace AlienGame.Player
             float hz = (pc && pc.IsSprinting) ? 14f : (pc && pc.IsCrouching ? 6f : 9.5f);
             // The phase advances only on the ground, at full rate from a move amount of 0.5 up.
             if (grounded) bobPhase += dt * hz * Mathf.Clamp01(moveAmt * 2f);
-            // Airborne bob keeps 20% of its amplitude.
-            float amp = bobAmount * Mathf.Clamp01(moveAmt * 1.6f) * (grounded ? 1f : 0.2f);
+            // Airborne bob keeps 20% of its amplitude. The Hand Bob setting off keeps the hands
+            // still; without a GameManager the bob defaults to on.
+            bool bobOn = GameManager.Instance == null || GameManager.Instance.Save.settings.cameraBob;
+            float amp = bobOn ? bobAmount * Mathf.Clamp01(moveAmt * 1.6f) * (grounded ? 1f : 0.2f) : 0f;
             // The x swing runs once per cycle. Abs(sin) makes the y dip always downward, twice per
             // cycle.
             Vector3 bob = new Vector3(Mathf.Cos(bobPhase) * amp, -Mathf.Abs(Mathf.Sin(bobPhase)) * amp, 0f);

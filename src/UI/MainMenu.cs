@@ -196,8 +196,8 @@ namespace AlienGame.UI
             creditsText = UIFactory.Text("Credits", menuRoot, $"{save.credits:N0} ¢  Xeno Credits", 32, TextAnchor.UpperRight, UIFactory.Warning);
             UIFactory.Place(creditsText.rectTransform, new Vector2(1, 1), new Vector2(-50, -40), new Vector2(700, 50), new Vector2(1, 1));
 
-            int cleared = save.missions.FindAll(m => m.completed).Count;
-            // Each cleared mission adds 10%. For example, 4 cleared shows "40%".
+            int cleared = Missions.MissionCatalog.All.FindAll(m => save.IsCompleted(m.id)).Count;
+            // Each cleared main Earth mission adds 10%. For example, 4 cleared shows "40%".
             var prog = UIFactory.Text("Progress", menuRoot, $"Earth conquered: {cleared * 10}%", 26, TextAnchor.UpperRight, new Color(0.7f, 1f, 0.75f));
             UIFactory.Place(prog.rectTransform, new Vector2(1, 1), new Vector2(-50, -90), new Vector2(700, 40), new Vector2(1, 1));
 

@@ -133,5 +133,21 @@ namespace AlienGame.Tests
             Assert.False(boss.Shielded);
             Assert.Equal(0, boss.Milestone);
         }
+
+        [Fact]
+        public void MowerArenaPlaysItsIntroThenTheFightReachesPhaseOne()
+        {
+            using var game = new TestGame();
+            AlienGame.Boss.Mower.MowerArena arena = null;
+            StartMission(game, MissionCatalog.Planets.First(m => m.sceneName == "Mission16B_Mower"), () =>
+            {
+                arena = new GameObject("MowerArena").AddComponent<AlienGame.Boss.Mower.MowerArena>();
+                arena.boss = new GameObject("Mownarch").AddComponent<AlienGame.Boss.Mower.MowerBoss>();
+            });
+            game.WaitUntil(() => arena.IntroPlaying, 1800);
+            Assert.Equal(AlienGame.Boss.Mower.MowerStage.Asleep, arena.boss.Stage);
+            game.WaitUntil(() => arena.boss.Stage == AlienGame.Boss.Mower.MowerStage.P1, 60 * 15);
+            Assert.False(arena.IntroPlaying);
+        }
     }
 }

@@ -246,5 +246,26 @@ namespace AlienGame.Tests
             Assert.Equal("S,A,A,B,B,C,C,D", string.Join(",",
                 new[] { 7500, 7499, 6000, 5999, 4500, 4499, 3000, 2999 }.Select(Scoring.RankFor)));
         }
+
+        [Fact]
+        public void LevelsPlainAbductObjectiveCompletesWhenItsTargetIsBeamedUpAndPaysNoSpecimen()
+        {
+            using var game = new TestGame();
+            AlienGame.Weapons.Abductable dog = null;
+            AbductObjective objective = null;
+            Level.Basic(mc =>
+            {
+                dog = Level.Obj<AlienGame.Weapons.Abductable>("Dog", a => a.displayName = "Dog");
+                objective = Level.Obj<AbductObjective>("A", o => { o.targets.Add(dog); o.description = "Abduct the dog"; });
+            });
+            Level.Start(game, "m01_suburb");
+            Level.PastIntro(game);
+            Assert.Contains("Abduct the dog", game.Ui());
+            Assert.Contains(objective, MissionController.Instance.Objectives);
+            dog.Abduct();
+            game.WaitUntil(() => dog.IsAbducted);
+            Assert.True(objective.Completed);
+            Assert.Equal(0, MissionController.Instance.ExtraSpecimens);
+        }
     }
 }

@@ -193,5 +193,25 @@ namespace AlienGame.Tests
             Assert.True(File.Exists(game.SavePath));
             Assert.Contains("[QUIT]", game.Ui());
         }
+
+        [Fact]
+        public void HandBobOffKeepsTheHandsStillWhileWalking()
+        {
+            using var game = new TestGame();
+            game.Do("click SETTINGS");
+            game.Do("click GAMEPLAY");
+            game.Do("click Hand Bob");
+            game.Do("click BACK");
+            game.Do("click INVASION");
+            game.WaitUntil(() => game.Scene() == "Hub_UFO" && !game.Game.IsTransitioning && AlienGame.Player.PlayerController.Instance);
+            var pc = AlienGame.Player.PlayerController.Instance;
+            var hand = pc.GetComponentInChildren<AlienGame.Player.FirstPersonHands>().right.root;
+            float x = hand.localPosition.x;
+            UnityEngine.InputSystem.InputSystem.QueueStateEvent(UnityEngine.InputSystem.Keyboard.current,
+                new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.W));
+            game.WaitUntil(() => pc.MoveAmount > 0.2f);
+            game.Wait(30);
+            Assert.Equal(x, hand.localPosition.x, 4);
+        }
     }
 }

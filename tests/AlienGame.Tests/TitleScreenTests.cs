@@ -72,7 +72,7 @@ namespace AlienGame.Tests
                 Assert.Contains("[BEGIN INVASION]", game.Ui());
             using (var game = new TestGame(save => save.seenTutorial = true))
                 Assert.Contains("[CONTINUE INVASION]", game.Ui());
-            using (var game = new TestGame(save => save.GetRecord("m01_suburb", true).completed = true))
+            using (var game = new TestGame(save => save.GetRecord("m01_suburb", true).completed = save.GetRecord("m01b_detroit", true).completed = true))
             {
                 string ui = game.Ui();
                 Assert.Contains("[CONTINUE INVASION]", ui);

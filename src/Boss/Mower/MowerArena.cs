@@ -73,9 +73,9 @@ namespace AlienGame.Boss.Mower
 
             hud = MowerHUD.Create(this);
             while (!InputFocus.PlayerHasFocus) yield return null;
-            // The intro plays only while the boss is still in its Intro stage, or when there is no
-            // boss.
-            if (!skipIntro && (!boss || boss.Stage == MowerStage.Intro))
+            // The intro plays only while the boss has not begun (Asleep or Intro), or when there is
+            // no boss.
+            if (!skipIntro && (!boss || boss.Stage <= MowerStage.Intro))
                 yield return MowerIntro.Play(this);
 
             StartedAt = Time.time;

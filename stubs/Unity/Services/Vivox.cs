@@ -33,6 +33,11 @@ namespace Unity.Services.Vivox
         public string DisplayName { get; internal set; }
         public bool IsSelf { get; internal set; }
         public bool SpeechDetected { get; internal set; }
+        /// <summary>Whether this participant's voice is muted for the local listener; nothing here plays it.</summary>
+        internal bool MutedLocally { get; private set; }
+
+        public void MutePlayerLocally() => MutedLocally = true;
+        public void UnmutePlayerLocally() => MutedLocally = false;
     }
 
     public static class VivoxInitializationOptionsExtensions
