@@ -22,6 +22,9 @@ namespace AlienGame.Tests
                 if (scene.name != MissionCatalog.Endless.sceneName) return;
                 var template = new GameObject("Console");
                 template.AddComponent<MinigameStation>();
+                var box = template.AddComponent<BoxCollider>();
+                box.center = new Vector3(0f, 0.8f, 0f);
+                box.size = new Vector3(1f, 1.6f, 0.6f);
                 template.SetActive(false);
                 var go = new GameObject("EndlessDirector");
                 go.SetActive(false);
@@ -60,7 +63,8 @@ namespace AlienGame.Tests
             Assert.Equal(3, stations.Count);
             foreach (var s in stations)
             {
-                s.Interact(PlayerController.Instance.GetComponent<PlayerInteractor>());
+                PlayerController.Instance.Teleport(s.transform.position + s.transform.forward * 1.5f, 0f);
+                game.Use(s);
                 var puzzle = (PuzzleGame)MinigameBase.Active;
                 s.StartCoroutine(puzzle.SolveForTest());
                 game.WaitUntil(() => s.IsSolved && !MinigameBase.Active, 6000);

@@ -6,6 +6,8 @@ using AlienGame.Player;
 using AlienGame.Save;
 using AlienGame.UI;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using Xunit;
 
 namespace AlienGame.Tests
@@ -48,15 +50,25 @@ namespace AlienGame.Tests
             globeMap.viewPoint = new GameObject("ViewPoint").transform;
             globeMap.viewPoint.position = new Vector3(0f, 1.6f, -3f);
             UnityEngine.Object.FindObjectOfType<HubController>().globeMap = globeMap;
-            new GameObject("GlobeConsole").AddComponent<GlobeConsole>().map = globeMap;
-            new GameObject("ShopTerminal").AddComponent<ShopTerminal>();
-            new GameObject("WardrobeTerminal").AddComponent<WardrobeTerminal>();
-            new GameObject("MoonPortal").AddComponent<MoonPortal>();
-            new GameObject("EndlessPortal").AddComponent<EndlessPortal>().bestLabel = new GameObject("Best").AddComponent<TextMesh>();
+            Placed<GlobeConsole>(new Vector3(0f, 0.8f, 5f), new Vector3(1f, 1.6f, 0.6f)).map = globeMap;
+            Placed<ShopTerminal>(new Vector3(-2f, 0.8f, 0f), new Vector3(0.6f, 1.6f, 0.6f));
+            Placed<WardrobeTerminal>(new Vector3(2f, 0.8f, 0f), new Vector3(0.6f, 1.6f, 0.6f));
+            Placed<MoonPortal>(new Vector3(-1.5f, 1f, -1.5f), new Vector3(1f, 2f, 0.2f));
+            Placed<EndlessPortal>(new Vector3(1.5f, 1f, -1.5f), new Vector3(1f, 2f, 0.2f)).bestLabel = new GameObject("Best").AddComponent<TextMesh>();
             new GameObject("TrophyRoom").AddComponent<TrophyRoom>().counter = new GameObject("Counter").AddComponent<TextMesh>();
             var tubes = new GameObject("SpecimenDisplay");
             for (int i = 0; i < 3; i++) new GameObject("Tube" + i).transform.SetParent(tubes.transform, false);
             tubes.AddComponent<SpecimenDisplay>();
+        }
+
+        /// <summary>A box of the size at the position, with the component, as the scene holds it.</summary>
+        static T Placed<T>(Vector3 position, Vector3 size) where T : Component
+        {
+            var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            go.name = typeof(T).Name;
+            go.transform.position = position;
+            go.transform.localScale = size;
+            return go.AddComponent<T>();
         }
 
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
@@ -99,7 +111,11 @@ namespace AlienGame.Tests
         public void GlobeConsoleOpensMapAndBeamDownLoadsTheSuburb()
         {
             using var hub = new HubGame();
-            HubGame.Find<GlobeConsole>().Interact(hub.Interactor);
+            // The console stands 5 m ahead: walk up until it is in reach, then press E.
+            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(Key.W));
+            hub.Game.WaitUntil(() => hub.Interactor.Current is GlobeConsole, 300);
+            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
+            hub.Game.Do("key E");
             hub.Game.Wait(2);
             string ui = hub.Game.Ui();
             Assert.Contains("INVASION MAP", ui);
@@ -172,8 +188,7 @@ namespace AlienGame.Tests
             using var hub = new HubGame(s => { s.seenTutorial = true; Complete(s, "m10_summit"); });
             var portal = HubGame.Find<MoonPortal>();
             hub.Game.WaitUntil(() => hub.Toast != null && hub.Toast.Contains("dark side of the Moon"), 300);
-            Assert.True(portal.CanInteract(hub.Interactor));
-            portal.Interact(hub.Interactor);
+            hub.Game.Use(portal);
             hub.Game.WaitUntil(() => hub.Game.Scene() == "Mission11_Moon");
         }
 
@@ -189,8 +204,7 @@ namespace AlienGame.Tests
             using var hub = new HubGame(s => { Complete(s, "m01b_detroit"); Complete(s, "m12_endless", 12345); s.endlessBestFloor = 4; });
             var portal = HubGame.Find<EndlessPortal>();
             Assert.Equal("BEST: 12,345  -  FLOOR 4", portal.bestLabel.text);
-            Assert.True(portal.CanInteract(hub.Interactor));
-            portal.Interact(hub.Interactor);
+            hub.Game.Use(portal);
             hub.Game.WaitUntil(() => hub.Game.Scene() == "Mission12_Endless");
         }
 

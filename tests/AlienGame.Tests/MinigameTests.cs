@@ -108,7 +108,9 @@ namespace AlienGame.Tests
                         station.showOnSolve = new[] { new GameObject("Platter") };
             station.showOnSolve[0].SetActive(false);
             station.hideOnSolve = new[] { new GameObject("Cover") };
-            station.Interact(pc.GetComponent<PlayerInteractor>());
+            station.transform.position = new Vector3(0f, 0.8f, 2f);
+            station.gameObject.AddComponent<BoxCollider>();
+            game.Use(station);
             Assert.True(pc.Seated);
             Assert.Equal(2f, pc.transform.position.x, 1);
             Assert.Contains("CRACK THE HUB LOCK", game.Ui());

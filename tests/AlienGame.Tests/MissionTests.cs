@@ -4,7 +4,9 @@ using AlienGame.AI;
 using AlienGame.Missions;
 using AlienGame.Player;
 using AlienGame.Save;
+using AlienGame.Weapons;
 using UnityEngine;
+using UnityEngine.InputSystem.LowLevel;
 using UnityPlayer;
 using Xunit;
 
@@ -132,10 +134,27 @@ namespace AlienGame.Tests
                     b.displayName = "Gary";
                     b.transform.position = new Vector3(0, 0, 4);
                     b.transform.rotation = Quaternion.Euler(0, 180, 0);
+                    b.gameObject.layer = AlienGame.Core.Layers.NPC;
+                    var body = b.gameObject.AddComponent<CapsuleCollider>();
+                    body.center = new Vector3(0, 0.9f, 0);
+                    body.height = 1.8f;
                 });
             });
             Level.Start(game, "m01_suburb");
             return witness;
+        }
+
+        [Fact]
+        public void StunRayFiredAtTheWitnessKnocksHimOut()
+        {
+            using var game = new TestGame();
+            var gary = Witness(game);
+            Level.PastIntro(game);
+            game.Do("key Digit2");
+            game.Mouse(1, MouseButton.Left);
+            game.Mouse(1);
+            Assert.Equal(BrainState.Stunned, gary.State);
+            Assert.Equal(1, MissionController.Instance.StunsUsed);
         }
 
         [Fact]
@@ -144,12 +163,44 @@ namespace AlienGame.Tests
             using var game = new TestGame();
             var gary = Witness(game);
             game.WaitUntil(() => AlertManager.Instance.PoliceCalled);
-            gary.Hypnotize(5f);
+            // The hypno ray charges while the fire button stays held on him.
+            game.Do("key Digit3");
+            game.Aim(gary);
+            game.Mouse(80, MouseButton.Left);
+            game.Mouse(1);
+            Assert.True(gary.IsHypnotized);
             gary.WipeMemory();
             Assert.False(AlertManager.Instance.PoliceCalled);
             game.Wait(8 * 60 + 30);
             Assert.False(MissionController.Instance.Ended);
             Assert.True(AlertManager.Instance.EverCalledPolice);
+        }
+
+        [Fact]
+        public void TractorBeamLiftsAGnomeAndBeamsItUpAsATrophy()
+        {
+            using var game = new TestGame();
+            Abductable gnome = null;
+            Level.Basic(mc =>
+            {
+                var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                go.layer = AlienGame.Core.Layers.Props;
+                go.transform.position = new Vector3(0, 0.5f, 3);
+                go.AddComponent<BeamableProp>();
+                gnome = go.AddComponent<Abductable>();
+                gnome.specimenId = "garden_gnome";
+                gnome.displayName = "Garden Gnome";
+            });
+            Level.Start(game, "m01_suburb");
+            Level.PastIntro(game);
+            // Fire lifts it; right-click while it is held beams it up.
+            game.Aim(gnome);
+            game.Mouse(10, MouseButton.Left);
+            game.Mouse(1, MouseButton.Left, MouseButton.Right);
+            game.Mouse(1);
+            game.WaitUntil(() => gnome.IsAbducted, 200);
+            Assert.False(gnome.gameObject.activeSelf);
+            Assert.Equal("Welcome Wagon", SaveSystem.Load().trophies.Single(t => t.id == "garden_gnome").mission);
         }
 
         [Fact]

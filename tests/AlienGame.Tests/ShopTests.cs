@@ -60,7 +60,7 @@ namespace AlienGame.Tests
         {
             using var hub = new HubGame(s => s.credits = 20000);
             var terminal = HubGame.Find<ShopTerminal>();
-            terminal.Interact(hub.Interactor);
+            hub.Game.Use(terminal);
             Assert.False(terminal.CanInteract(hub.Interactor));
             hub.Game.Wait(1);
             Card(hub.Game, "shrink");

@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using AlienGame.Core;
+using AlienGame.Player;
 using AlienGame.Save;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using UnityPlayer;
 using Xunit;
 
@@ -81,6 +84,25 @@ namespace AlienGame.Tests
                 System.Threading.Thread.Sleep(1);
             }
             Assert.True(condition(), "condition not reached in " + limit + " frames");
+        }
+
+        /// <summary>Holds these mouse buttons down, none to let go, for the frames.</summary>
+        public void Mouse(int frames, params MouseButton[] held)
+        {
+            var state = new MouseState();
+            foreach (var b in held) state = state.WithButton(b);
+            InputSystem.QueueStateEvent(UnityEngine.InputSystem.Mouse.current, state);
+            Wait(frames);
+        }
+
+        /// <summary>Turns the player's view onto the middle of the object's collider, as moving the mouse would.</summary>
+        public void Aim(Component target) => PlayerController.Instance.LookAt(target.GetComponentInChildren<Collider>().bounds.center);
+
+        /// <summary>Looks at the object and presses E.</summary>
+        public void Use(Component target)
+        {
+            Aim(target);
+            Do("key E");
         }
 
         public void Dispose()

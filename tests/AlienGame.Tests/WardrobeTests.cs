@@ -57,7 +57,7 @@ namespace AlienGame.Tests
         {
             using var hub = new HubGame(s => s.credits = 5000);
             var terminal = HubGame.Find<WardrobeTerminal>();
-            terminal.Interact(hub.Interactor);
+            hub.Game.Use(terminal);
             hub.Game.Wait(1);
             hub.Game.Do("click GLASSES");
             string name = Cosmetics.Items.Find(i => i.slot == CosmeticSlot.Glasses && i.price <= 5000).name;
