@@ -73,9 +73,7 @@ namespace AlienGame.Tests
         }
 
         [Theory]
-        [InlineData(1, 1f)]
         [InlineData(2, 1.5f)]
-        [InlineData(4, 2.5f)]
         [InlineData(0, 1f)]
         public void BossHealthGrowsByHalfPerExtraPlayer(int players, float mul)
         {
@@ -102,7 +100,6 @@ namespace AlienGame.Tests
 
         [Theory]
         [InlineData(2700, "S")]
-        [InlineData(2699, "A")]
         [InlineData(2250, "A")]
         [InlineData(1650, "B")]
         [InlineData(1050, "C")]

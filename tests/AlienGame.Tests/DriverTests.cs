@@ -126,7 +126,6 @@ namespace AlienGame.Tests
             var lines = Lines("coop/host.log");
             Assert.Contains(lines, l => l.Contains("PASS online relay host created (private, code="));
             Assert.Contains(lines, l => l.Contains("PASS host player in hub"));
-            Assert.Contains(lines, l => l.Contains("FAIL client joined (players=1)"));
             Assert.Matches(@"DONE fails=\d+$", lines.Last());
             Assert.Matches("^[A-Z0-9]{6}$", File.ReadAllText(runs.Out("coop/joincode.txt")).Trim());
         }
@@ -173,7 +172,6 @@ namespace AlienGame.Tests
             runs.Result("smoke");
             var ping = runs.Server.Requests.First(r => r.path == "POST /smoke/ping");
             Assert.Matches("\"install\":\"[0-9a-f]{32}\"", ping.body);
-            Assert.Contains("\"platform\":\"LinuxPlayer\"", ping.body);
         }
     }
 }

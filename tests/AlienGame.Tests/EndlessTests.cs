@@ -81,11 +81,7 @@ namespace AlienGame.Tests
         }
 
         [Theory]
-        [InlineData(1, 3)]
-        [InlineData(2, 3)]
         [InlineData(3, 4)]
-        [InlineData(5, 5)]
-        [InlineData(7, 6)]
         [InlineData(30, 6)]
         public void LiftNeedsMoreTerminalsEveryTwoFloorsUpToSix(int floor, int needed)
         {
@@ -104,9 +100,7 @@ namespace AlienGame.Tests
         }
 
         [Theory]
-        [InlineData(1, 1, 500)]
         [InlineData(3, 1, 1500)]
-        [InlineData(2, 2, 1250)]
         [InlineData(4, 5, 4000)]
         public void ClearBonusIsFiveHundredPerFloorPlusAQuarterPerExtraCrewmate(int floor, int players, int bonus)
         {

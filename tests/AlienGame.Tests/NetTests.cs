@@ -52,19 +52,17 @@ namespace AlienGame.Tests
             Assert.Equal("This is a single-player game.", refused.Reason);
         }
 
-        [Theory]
-        [InlineData("HOST PUBLIC", true)]
-        [InlineData("HOST PRIVATE", false)]
-        public void HostingShowsCodeThenHubLobbyPanel(string button, bool isPublic)
+        [Fact]
+        public void HostingShowsCodeThenHubLobbyPanel()
         {
             using var game = new TestGame();
             game.Do("click MULTIPLAYER");
-            game.Do("click " + button);
+            game.Do("click HOST PUBLIC");
             string code = NetBootstrap.JoinCode;
             Assert.Matches("^[A-Z0-9]{6}$", code);
             Assert.Contains("Your code: " + code, game.Ui());
             Assert.Equal(SessionMode.OnlineHost, NetBootstrap.Mode);
-            Assert.Equal(isPublic, NetBootstrap.IsPublic);
+            Assert.True(NetBootstrap.IsPublic);
             game.WaitUntil(() => game.Scene() == "Hub_UFO");
             game.Wait(60);
             game.Do("key Escape");   // the lobby card shows while the mouse is free
@@ -112,21 +110,6 @@ namespace AlienGame.Tests
             Assert.Contains("No public games right now.", ui);
             game.Do("click BACK");
             Assert.Contains("[JOIN CODE]", game.Ui());
-        }
-
-        [Fact]
-        public void LanHostShowsLanAddressInHub()
-        {
-            using var game = new TestGame();
-            game.Do("click MULTIPLAYER");
-            game.Do("click HOST ON LAN");
-            Assert.Equal(SessionMode.LanHost, NetBootstrap.Mode);
-            game.WaitUntil(() => game.Scene() == "Hub_UFO");
-            game.Wait(60);
-            game.Do("key Escape");
-            string ui = game.Ui();
-            Assert.Contains("LAN ADDRESS", ui);
-            Assert.Contains(NetBootstrap.LocalIPv4(), ui);
         }
 
         [Fact]

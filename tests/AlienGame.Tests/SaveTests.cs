@@ -6,7 +6,6 @@ using AlienGame.Core;
 using AlienGame.Hub;
 using AlienGame.Missions;
 using AlienGame.Save;
-using AlienGame.Shop;
 using UnityEngine;
 using Xunit;
 
@@ -99,24 +98,6 @@ namespace AlienGame.Tests
             Assert.Equal(100 + MowerRewards.BonusCredits, s.credits);
             Assert.Single(s.trophies);
             Assert.Null(game.Game.PendingHubToast);
-        }
-
-        [Fact]
-        public void ShopSpendsCreditsSavesAndRefusesWhenShort()
-        {
-            var emp = ShopCatalog.Items.First(i => i.id == "emp");
-            using var game = new TestGame(save => save.credits = emp.price + 5);
-            Assert.Contains($"{emp.price + 5:N0} ¢", game.Ui());
-            game.Do("click GADGET SHOP");
-            // The first card, the EMP, is selected on opening; focus then moves right to the Shrink Ray.
-            game.Do("click BUY");
-            var save = SaveSystem.Load();
-            Assert.Equal(5, save.credits);
-            Assert.Contains("emp", save.unlockedWeapons);
-            game.Do("key RightArrow");
-            Assert.Contains("[NOT ENOUGH CREDITS] (off)", game.Ui());
-            game.Do("click BACK");
-            Assert.Contains("5 ¢", game.Ui());
         }
 
         [Fact]

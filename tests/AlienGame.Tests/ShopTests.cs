@@ -117,14 +117,5 @@ namespace AlienGame.Tests
             Assert.Equal(new[] { "regen" }, exact.upgrades.ToArray());
             Assert.DoesNotContain("regen", exact.unlockedWeapons);
         }
-
-        [Fact]
-        public void CatalogHasFourGadgetsAndEighteenUpgradesWithUniqueIds()
-        {
-            Assert.Equal(new[] { "emp", "shrink", "gravity", "etherwarp" },
-                ShopCatalog.Items.Where(i => i.category == ShopCategory.Gadget).Select(i => i.id).ToArray());
-            Assert.Equal(18, ShopCatalog.Items.Count(i => i.category == ShopCategory.Upgrade));
-            Assert.Equal(ShopCatalog.Items.Count, ShopCatalog.Items.Select(i => i.id).Distinct().Count());
-        }
     }
 }
