@@ -17,8 +17,6 @@ namespace AlienGame.Core
         public const int Player = 8;
         public const int NPC = 9;
         public const int FPHands = 10;
-        /// <summary>The first-person viewmodel (hands and held gadget), drawn by the hands camera only: the FPHands layer.</summary>
-        public const int Viewmodel = FPHands;
         public const int Props = 11;
         public const int Trigger = 12;
         public const int Hologram = 13;

@@ -59,7 +59,6 @@ namespace UnityEngine.AI
         public float angularSpeed { get; set; } = 120f;
         public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
-        public float radius { get; set; } = 0.5f;
         public bool autoBraking { get; set; } = true;
         public bool updateRotation { get; set; } = true;
         public bool isStopped { get; set; }
@@ -94,11 +93,6 @@ namespace UnityEngine.AI
         }
 
         public void Move(Vector3 offset) { transform.position += offset; }
-
-        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
-        {
-            return NavMesh.CalculatePath(transform.position, targetPosition, NavMesh.AllAreas, path);
-        }
 
         protected internal override void EngineUpdate()
         {

@@ -19,7 +19,6 @@ namespace UnityEngine
         public static bool isBatchMode => false;
         public static bool isPlaying => true;
         public static string version => PlayerLoop.Version;
-        public static string productName => "AlienGame";
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "AlienGame_Data");
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }

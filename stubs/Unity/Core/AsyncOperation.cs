@@ -10,8 +10,6 @@ namespace UnityEngine
 
         public bool isDone { get; private set; }
         public float progress { get; internal set; }
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
 
         /// <summary>Raised when the operation is done; a handler added afterwards runs at once.</summary>
         public event Action<AsyncOperation> completed

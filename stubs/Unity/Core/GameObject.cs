@@ -42,7 +42,6 @@ namespace UnityEngine
         public bool activeInHierarchy => !destroyed && !isAsset && activeSelfField && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public Scene scene => isAsset ? default : new Scene(transform.root.gameObject.sceneHandle);
 
         public bool CompareTag(string t) => tag == t;
@@ -110,13 +109,6 @@ namespace UnityEngine
                 if (includeInactive || t.gameObject.activeInHierarchy)
                     foreach (var c in t.gameObject.components) if (c is T r) return r;
             return default;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            GetComponentsInParent(includeInactive, list);
-            return list.ToArray();
         }
 
         public void GetComponentsInParent<T>(bool includeInactive, List<T> results)

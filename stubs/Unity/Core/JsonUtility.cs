@@ -33,8 +33,6 @@ namespace UnityEngine
             return target;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => FromJsonOverwrite(json, ref objectToOverwrite);
-
         static void FromJsonOverwrite(string json, ref object target)
         {
             using var doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });

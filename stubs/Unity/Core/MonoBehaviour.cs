@@ -31,16 +31,10 @@ namespace UnityEngine
 
         public void StopCoroutine(Coroutine routine) => PlayerLoop.StopCoroutines(this, c => c == routine);
         public void StopCoroutine(string methodName) => PlayerLoop.StopCoroutines(this, c => c.methodName == methodName);
-        public void StopCoroutine(IEnumerator routine) => PlayerLoop.StopCoroutines(this, c => c.Root == routine);
         public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this, c => true);
 
         /// <summary>Calls the named method after <paramref name="time"/> seconds of scaled time.</summary>
         public void Invoke(string methodName, float time) => PlayerLoop.AddInvoke(this, methodName, time);
-        public void CancelInvoke() => PlayerLoop.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => PlayerLoop.CancelInvoke(this, methodName);
-        public bool IsInvoking(string methodName) => PlayerLoop.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -55,7 +49,6 @@ namespace UnityEngine
         internal double waitUntil;
         internal bool done;
         internal string methodName;
-        internal IEnumerator Root => stack.Count > 0 ? stack[0] : null;
     }
 
     /// <summary>Waits the given seconds of scaled time.</summary>

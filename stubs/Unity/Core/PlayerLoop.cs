@@ -307,7 +307,7 @@ namespace UnityEngine
             }
             if (require)
                 foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-                    foreach (var t in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
+                    foreach (var t in new[] { r.m_Type0, r.m_Type1 })
                         if (t != null && !t.IsAbstract && go.GetComponent(t) == null) AddComponent(go, t, true);
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = go;
@@ -644,12 +644,6 @@ namespace UnityEngine
 
         internal static void AddInvoke(MonoBehaviour target, string name, float delay)
             => invokes.Add(new InvokeItem { target = target, name = name, due = Time.timeAsDouble + delay });
-
-        internal static void CancelInvoke(MonoBehaviour target, string name)
-            => invokes.RemoveAll(i => ReferenceEquals(i.target, target) && (name == null || i.name == name));
-
-        internal static bool IsInvoking(MonoBehaviour target, string name)
-            => invokes.Any(i => ReferenceEquals(i.target, target) && i.name == name);
 
         static void RunInvokes()
         {

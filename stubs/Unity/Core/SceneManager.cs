@@ -18,10 +18,7 @@ namespace UnityEngine.SceneManagement
         public string name => SceneManager.Info(h)?.name;
         public string path => SceneManager.Info(h) is SceneManager.SceneInfo i && i.buildIndex >= 0 ? SceneUtility.GetScenePathByBuildIndex(i.buildIndex) : "";
         public int buildIndex => SceneManager.Info(h)?.buildIndex ?? -1;
-        public bool isLoaded => SceneManager.Info(h) != null;
-        public int rootCount => GetRootGameObjects().Length;
 
-        public bool IsValid() => SceneManager.Info(h) != null;
         public GameObject[] GetRootGameObjects() => PlayerLoop.Roots(h);
 
         public bool Equals(Scene other) => h == other.h;
@@ -59,25 +56,13 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => scenes.Count - (scenes.ContainsKey(DontDestroyHandle) ? 1 : 0);
         public static int sceneCountInBuildSettings => PlayerLoop.BuildScenes?.Length ?? 0;
 
         public static Scene GetActiveScene() => new Scene(ActiveHandle);
 
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.IsValid()) return false;
-            var old = GetActiveScene();
-            ActiveHandle = scene.handle;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
-
         /// <summary>Loads the scene at the end of the current frame.</summary>
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
             => pending.Add(new PendingLoad { name = sceneName, mode = mode, frame = PlayerLoop.InFrame ? Time.frameCount - 1 : Time.frameCount });
-
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => LoadScene(NameOf(sceneBuildIndex), mode);
 
         /// <summary>Loads the scene at the end of the next frame; the operation's isDone, progress and completed report it.</summary>
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
@@ -170,8 +155,5 @@ namespace UnityEngine.SceneManagement
             var list = PlayerLoop.BuildScenes ?? new string[0];
             return buildIndex >= 0 && buildIndex < list.Length ? "Assets/Scenes/" + list[buildIndex] + ".unity" : "";
         }
-
-        public static int GetBuildIndexByScenePath(string scenePath)
-            => Array.IndexOf(PlayerLoop.BuildScenes ?? new string[0], System.IO.Path.GetFileNameWithoutExtension(scenePath));
     }
 }

@@ -14,7 +14,6 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float deltaTime => delta;
         public static float unscaledDeltaTime => frameCount == 0 ? 0f : (float)FrameSeconds;
-        public static float fixedUnscaledDeltaTime => (float)FrameSeconds;
         public static float time => (float)now;
         public static double timeAsDouble => now;
         public static float unscaledTime => (float)unscaledNow;
@@ -22,7 +21,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)unscaledNow;
         public static double realtimeSinceStartupAsDouble => unscaledNow;
         public static float timeSinceLevelLoad => (float)(now - levelLoad);
-        public static float fixedTime => (float)now;
 
         internal static void BeginFrame()
         {

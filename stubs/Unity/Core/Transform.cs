@@ -60,8 +60,6 @@ namespace UnityEngine
             return parentT == null ? q : parentT.TransformPoint(q);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-
         /// <summary>Maps a point from world space to this transform's local space.</summary>
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -92,7 +90,6 @@ namespace UnityEngine
         }
 
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -155,11 +152,6 @@ namespace UnityEngine
             var list = parentT.children;
             list.Remove(this);
             list.Insert(System.Math.Clamp(index, 0, list.Count), this);
-        }
-
-        public void DetachChildren()
-        {
-            foreach (var c in children.ToArray()) c.SetParent(null, true);
         }
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();

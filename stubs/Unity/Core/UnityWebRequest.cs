@@ -13,9 +13,6 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbPOST = "POST";
-
         static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
 
@@ -24,8 +21,6 @@ namespace UnityEngine.Networking
             this.url = url;
             this.method = method;
         }
-
-        public UnityWebRequest(string url) : this(url, kHttpVerbGET) { }
 
         public string url { get; set; }
         public string method { get; set; }
@@ -36,8 +31,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public bool isDone { get; private set; }
-
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET) { downloadHandler = new DownloadHandlerBuffer() };
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
 

@@ -141,8 +141,6 @@ namespace UnityEngine.InputSystem
 
     public class Pointer : InputDevice
     {
-        public static Pointer current => InputSystem.Current<Pointer>();
-
         public Vector2Control position { get; }
         public Vector2Control delta { get; }
 
@@ -158,7 +156,7 @@ namespace UnityEngine.InputSystem
 
     public class Mouse : Pointer
     {
-        public new static Mouse current => InputSystem.Current<Mouse>();
+        public static Mouse current => InputSystem.Current<Mouse>();
 
         public Vector2Control scroll { get; }
         public ButtonControl leftButton { get; }

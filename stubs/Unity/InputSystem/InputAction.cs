@@ -53,10 +53,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionType type { get; }
         public bool enabled { get; private set; }
-        public bool triggered => WasPressedThisFrame();
-
-        /// <summary>The control that currently drives the action most, or null.</summary>
-        public InputControl activeControl => enabled ? Evaluate().control : null;
 
         public void Enable()
         {
@@ -66,19 +62,11 @@ namespace UnityEngine.InputSystem
             enabledActions.Add(this);
         }
 
-        public void Disable()
-        {
-            if (!enabled) return;
-            enabled = false;
-            wasActuated = false;
-            enabledActions.Remove(this);
-        }
-
         public BindingSyntax AddBinding(string path, string interactions = null, string processors = null, string groups = null)
         {
             var b = new Binding { path = path, processors = processors };
             bindingList.Add(b);
-            return new BindingSyntax(b);
+            return new BindingSyntax();
         }
 
         public CompositeSyntax AddCompositeBinding(string composite, string interactions = null, string processors = null)
@@ -103,7 +91,6 @@ namespace UnityEngine.InputSystem
         public bool IsPressed() => enabled && Evaluate().actuation >= ButtonControl.PressPoint;
         public bool WasPressedThisFrame() => enabled && pressedFrame == InputSystem.frame;
         public bool WasReleasedThisFrame() => enabled && releasedFrame == InputSystem.frame;
-        public bool WasPerformedThisFrame() => WasPressedThisFrame();
 
         /// <summary>Takes every enabled action's press and release edges for the new frame.</summary>
         internal static void EngineUpdateAll()
@@ -252,20 +239,6 @@ namespace UnityEngine.InputSystem
 
         public struct BindingSyntax
         {
-            readonly Binding binding;
-
-            internal BindingSyntax(Binding b)
-            {
-                binding = b;
-            }
-
-            public BindingSyntax WithProcessor(string processor)
-            {
-                binding.processors = string.IsNullOrEmpty(binding.processors) ? processor : binding.processors + ";" + processor;
-                return this;
-            }
-
-            public BindingSyntax WithInteraction(string interaction) => this;
         }
 
         public struct CompositeSyntax

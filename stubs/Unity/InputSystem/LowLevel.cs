@@ -37,9 +37,6 @@ namespace UnityEngine.InputSystem.LowLevel
             else high = state ? high | bit : high & ~bit;
         }
 
-        public void Press(Key key) => Set(key, true);
-        public void Release(Key key) => Set(key, false);
-
         internal bool Has(Key key)
         {
             int i = (int)key;

@@ -42,7 +42,6 @@ namespace Unity.Collections
     {
         readonly string text;
         public FixedString64Bytes(string source) { text = FixedText.Fit(source, 61); }
-        public int Length => Encoding.UTF8.GetByteCount(text ?? "");
         public static implicit operator FixedString64Bytes(string s) => new FixedString64Bytes(s);
         public bool Equals(FixedString64Bytes other) => ToString() == other.ToString();
         public override bool Equals(object obj) => obj is FixedString64Bytes o && Equals(o);

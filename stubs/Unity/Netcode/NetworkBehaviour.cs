@@ -14,8 +14,6 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsSpawned => spawned;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public ulong OwnerClientId => NetObject ? NetObject.OwnerClientId : 0;
         /// <summary>True when spawned and owned by this process's client.</summary>
         public bool IsOwner => spawned && NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;

@@ -77,9 +77,6 @@ namespace Unity.Netcode
         /// <summary>Starts the server and connects its local client (id 0) through approval.</summary>
         public bool StartHost() => StartServerSide(true);
 
-        /// <summary>Starts the server without a local client.</summary>
-        public bool StartServer() => StartServerSide(false);
-
         bool StartServerSide(bool host)
         {
             if (!BeginStart()) return false;

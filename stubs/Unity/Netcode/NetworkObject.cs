@@ -39,14 +39,6 @@ namespace Unity.Netcode
             foreach (var b in behaviours) b.InternalSpawn(this);
         }
 
-        /// <summary>Server only: despawns the object and, by default, destroys it.</summary>
-        public void Despawn(bool destroy = true)
-        {
-            if (!IsSpawned) return;
-            if (!manager || !manager.IsServer) throw new InvalidOperationException("Only the server can despawn a NetworkObject.");
-            DespawnInternal(destroy);
-        }
-
         internal void DespawnInternal(bool destroy)
         {
             if (!IsSpawned) return;

@@ -12,8 +12,6 @@ namespace UnityEngine
 
         public T Get<T>(int id, T fallback) { return values.TryGetValue(id, out var v) && v is T t ? t : fallback; }
 
-        public bool Has(int id) { return values.ContainsKey(id); }
-
         public void Clear() { values.Clear(); }
 
         public void CopyFrom(PropertyStore other)

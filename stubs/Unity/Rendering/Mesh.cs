@@ -94,15 +94,6 @@ namespace UnityEngine
             if (normals.Length != verts.Length) normals = new Vector3[verts.Length];
         }
 
-        internal Mesh Copy()
-        {
-            var m = new Mesh { name = name, verts = (Vector3[])verts.Clone(), normals = normals, uv = uv, colors = colors,
-                boneWeights = boneWeights, bindposes = bindposes, bounds = bounds };
-            m.subMeshes.Clear();
-            foreach (var s in subMeshes) m.subMeshes.Add((int[])s.Clone());
-            return m;
-        }
-
         static readonly Dictionary<PrimitiveType, Mesh> primitives = new Dictionary<PrimitiveType, Mesh>();
 
         /// <summary>The shared mesh of a built-in primitive: no vertices, with the primitive's bounds.</summary>

@@ -82,9 +82,6 @@ namespace UnityEngine.Rendering
     /// <summary>A GPU read-back: completes at once.</summary>
     public struct AsyncGPUReadbackRequest
     {
-        public bool done => true;
-        public bool hasError => false;
-
         public void WaitForCompletion() { }
     }
 
@@ -109,9 +106,7 @@ namespace UnityEngine.Rendering
     {
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
-        public float weight { get; set; } = 1f;
         public VolumeProfile sharedProfile { get; set; }
-        public VolumeProfile profile { get => sharedProfile; set => sharedProfile = value; }
     }
 
     /// <summary>A set of volume effects.</summary>
@@ -127,14 +122,6 @@ namespace UnityEngine.Rendering
             if (overrides) c.SetAllOverrides(true);
             components.Add(c);
             return c;
-        }
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            foreach (var c in components)
-                if (c is T t) { component = t; return true; }
-            component = null;
-            return false;
         }
     }
 

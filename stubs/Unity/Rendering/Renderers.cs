@@ -182,18 +182,5 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        /// <summary>This filter's own copy of its mesh, made on first use.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh && !ownMesh) { sharedMesh = sharedMesh.Copy(); ownMesh = true; }
-                return sharedMesh;
-            }
-            set { sharedMesh = value; ownMesh = true; }
-        }
-
-        bool ownMesh;
     }
 }

@@ -37,7 +37,7 @@ namespace Unity.Services.Vivox
 
     public static class VivoxInitializationOptionsExtensions
     {
-        /// <summary>Records the Vivox server and credentials; nothing connects to them.</summary>
+        /// <summary>Takes the Vivox server and credentials and keeps none of them; returns the options unchanged.</summary>
         public static InitializationOptions SetVivoxCredentials(this InitializationOptions options, string server, string domain, string issuer, string key)
             => options;
     }

@@ -63,7 +63,6 @@ namespace UnityEngine.EventSystems
         }
 
         public EventSystem eventSystem { get; }
-        public GameObject selectedObject => eventSystem ? eventSystem.currentSelectedGameObject : null;
     }
 
     public class AxisEventData : BaseEventData

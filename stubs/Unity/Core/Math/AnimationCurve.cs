@@ -23,7 +23,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A curve through keys, cubic Hermite between neighbours, held flat beyond the ends.</summary>
+    /// <summary>A curve through keys.</summary>
     [Serializable]
     public class AnimationCurve
     {
@@ -42,8 +42,6 @@ namespace UnityEngine
             }
         }
 
-        public int length => m_Keys.Length;
-
         /// <summary>A flat curve of the value between the two times.</summary>
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
             new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
@@ -59,23 +57,5 @@ namespace UnityEngine
         /// <summary>An S-curve between the two keys with flat ends.</summary>
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-        /// <summary>The curve's value at the time.</summary>
-        public float Evaluate(float time)
-        {
-            int n = m_Keys.Length;
-            if (n == 0) return 0f;
-            if (time <= m_Keys[0].time) return m_Keys[0].value;
-            if (time >= m_Keys[n - 1].time) return m_Keys[n - 1].value;
-            int i = 1;
-            while (m_Keys[i].time < time) i++;
-            Keyframe k0 = m_Keys[i - 1], k1 = m_Keys[i];
-            float dt = k1.time - k0.time;
-            if (dt <= 0f) return k1.value;
-            float t = (time - k0.time) / dt, t2 = t * t, t3 = t2 * t;
-            if (float.IsInfinity(k0.outTangent) || float.IsInfinity(k1.inTangent)) return k0.value;
-            return (2f * t3 - 3f * t2 + 1f) * k0.value + (t3 - 2f * t2 + t) * dt * k0.outTangent
-                + (-2f * t3 + 3f * t2) * k1.value + (t3 - t2) * dt * k1.inTangent;
-        }
     }
 }
