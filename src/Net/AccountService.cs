@@ -368,6 +368,7 @@ namespace AlienGame.Net
             GameManager.Instance.Save.credits += got.amount;
             GameManager.Instance.SaveGame();
             GiftReceived?.Invoke(got);
+            Changed?.Invoke();
         }
 
         /// <summary>Fire a gift notice with a given sender and amount — preview the pop-up without
