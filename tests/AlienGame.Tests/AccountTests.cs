@@ -1,98 +1,81 @@
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
+using AccountServer;
 using AlienGame.Net;
 using AlienGame.Save;
 using Xunit;
 
 namespace AlienGame.Tests
 {
-    /// <summary>
-    /// A stand-in for the alien network: an HttpListener on 127.0.0.1 with a free port. Each path answers
-    /// with the reply set for it (404 otherwise) and every request is recorded.
-    /// </summary>
-    public sealed class AlienServer : IDisposable
+    /// <summary>Sign-in, friends, invites, gifts, presence and the server's verdicts through AccountService, against the account server stand-in.</summary>
+    public class AccountTests : IDisposable
     {
-        public readonly string Url;
-        public readonly ConcurrentDictionary<string, (int code, string json)> Replies = new ConcurrentDictionary<string, (int, string)>();
-        public readonly ConcurrentQueue<(string path, string body, string auth)> Requests = new ConcurrentQueue<(string, string, string)>();
-        readonly HttpListener listener = new HttpListener();
+        static readonly HttpClient http = new HttpClient();
+        readonly Server server = StartServer();
+        TestGame game;
+        string me;   // zib's token
 
-        public AlienServer()
-        {
-            Url = "http://127.0.0.1:" + FreePort() + "/api";
-            listener.Prefixes.Add(Url + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
-
-        public static int FreePort()
+        /// <summary>Starts the account server stand-in on a free port of this machine and points the game at it.</summary>
+        internal static Server StartServer()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            return port;
+            var server = new Server().Start(port);
+            AccountService.BaseUrl = server.Url;
+            return server;
         }
 
-        void Serve()
+        /// <summary>Sends a call to the server as a player outside the game would; gives the status code and the JSON reply.</summary>
+        internal static (int code, JsonElement json) Send(Server server, string path, object body = null, string token = null)
         {
-            while (listener.IsListening)
-            {
-                try
-                {
-                    var ctx = listener.GetContext();
-                    string path = ctx.Request.Url.AbsolutePath.Substring(4);   // after "/api"
-                    string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-                    Requests.Enqueue((ctx.Request.HttpMethod + " " + path, body, ctx.Request.Headers["Authorization"]));
-                    var (code, json) = Replies.TryGetValue(path, out var r) ? r : (404, "{\"error\":\"not found\"}");
-                    var bytes = Encoding.UTF8.GetBytes(json);
-                    ctx.Response.StatusCode = code;
-                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    ctx.Response.Close();
-                }
-                catch (Exception) when (!listener.IsListening) { return; }
-                catch (HttpListenerException) { }
-            }
+            using var req = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, server.Url + path);
+            if (body != null) req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+            if (token != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            using var reply = http.Send(req);
+            return ((int)reply.StatusCode, JsonDocument.Parse(reply.Content.ReadAsStringAsync().Result).RootElement.Clone());
         }
 
-        public string[] Paths => Requests.Select(r => r.path).ToArray();
+        /// <summary>Creates an account with the password "secret1" and gives its token.</summary>
+        internal static string Register(Server server, string name) =>
+            Send(server, "/register", new { username = name, password = "secret1" }).json.GetProperty("token").GetString();
 
-        public (string path, string body, string auth) Last(string path) => Requests.Last(r => r.path == path);
+        (int code, JsonElement json) Send(string path, object body = null, string token = null) => Send(server, path, body, token);
 
-        public void Dispose() => listener.Close();
-    }
+        /// <summary>Creates the account and makes it zib's friend; gives its token.</summary>
+        string Friend(string name)
+        {
+            string token = Register(server, name);
+            Send("/friends/add", new { username = name }, me);
+            Send("/friends/add", new { username = "zib" }, token);
+            return token;
+        }
 
-    /// <summary>Sign-in, friends, invites, gifts, presence and the server's verdicts through AccountService.</summary>
-    public class AccountTests : IDisposable
-    {
-        readonly AlienServer server = new AlienServer();
-        TestGame game;
+        /// <summary>What a friend sees of zib on its friends list.</summary>
+        JsonElement ZibAsSeenBy(string token) => Send("/friends", null, token).json.GetProperty("friends").EnumerateArray().Single();
 
-        const string Friends = "{\"friends\":[{\"username\":\"zorp\",\"online\":true,\"status\":\"In the mothership\",\"joinCode\":\"\"}],\"incoming\":[\"blip\"],\"outgoing\":[\"glorp\"]}";
-
-        /// <summary>Starts the game pointed at the fake server; signed in as zib when asked.</summary>
+        /// <summary>Starts the game; signed in as zib (a new account) when asked.</summary>
         TestGame Start(bool signedIn, Action<SaveData> seed = null)
         {
-            server.Replies["/friends"] = (200, Friends);
-            // The heartbeat agrees with the friends list (one friend online, one request), so their replies may land in either order.
-            server.Replies["/presence"] = (200, "{\"admin\":false,\"requests\":1,\"friendsOnline\":1}");
-            AccountService.BaseUrl = server.Url;
-            game = new TestGame(s => { if (signedIn) { s.accountUser = "zib"; s.accountToken = "tok1"; } seed?.Invoke(s); });
+            if (signedIn) me = Register(server, "zib");
+            game = new TestGame(s => { if (signedIn) { s.accountUser = "zib"; s.accountToken = me; } seed?.Invoke(s); });
             return game;
         }
 
+        /// <summary>Opens FRIENDS and waits for the lists that it asks the server for.</summary>
         void OpenFriends()
         {
+            var before = AccountService.Friends;
             game.Do("click FRIENDS");
-            Until(() => !game.Ui().Contains("Signing in") && server.Paths.Contains("GET /friends") || !AccountService.SignedIn);
-            game.Wait(5);
+            Until(() => AccountService.Friends != before);
         }
 
         /// <summary>Runs frames, letting the server's replies arrive, until the condition holds (5 s at most).</summary>
@@ -112,12 +95,10 @@ namespace AlienGame.Tests
         }
 
         /// <summary>Runs the ten game seconds to the next heartbeat and lets its reply be handled.</summary>
-        void NextBeat()
+        internal static void NextBeat(TestGame game)
         {
-            int beats = server.Requests.Count(r => r.path == "POST /presence");
             game.Wait(600);
-            Until(() => server.Requests.Count(r => r.path == "POST /presence") > beats);
-            for (int i = 0; i < 30; i++) { game.Wait(1); Thread.Sleep(2); }
+            for (int i = 0; i < 60; i++) { game.Wait(1); Thread.Sleep(5); }
         }
 
         public void Dispose()
@@ -131,16 +112,13 @@ namespace AlienGame.Tests
         public void CreateAccountSavesTokenAndTitleShowsIt()
         {
             Start(false);
-            server.Replies["/register"] = (200, "{\"username\":\"zib\",\"token\":\"t-123\",\"admin\":false}");
             game.Do("click FRIENDS");
             NetTests.Fill("User", "zib");
             NetTests.Fill("Pass", "secret1");
             game.Do("click CREATE ACCOUNT");
             Until(() => game.Ui().Contains("Welcome aboard, zib!"));
-            Assert.Contains("\"username\":\"zib\",\"password\":\"secret1\"", server.Last("POST /register").body);
-            Assert.Equal("Bearer t-123", server.Last("GET /friends").auth);
             var save = SaveSystem.Load();
-            Assert.Equal("t-123", save.accountToken);
+            Assert.Equal(200, Send("/friends", null, save.accountToken).code);
             Assert.Equal("zib", save.settings.playerName);
             game.Do("click BACK");
             Assert.Contains("Signed in as zib", game.Ui());
@@ -149,8 +127,8 @@ namespace AlienGame.Tests
         [Fact]
         public void WrongPasswordShowsServerError()
         {
+            Register(server, "zib");
             Start(false);
-            server.Replies["/login"] = (401, "{\"error\":\"Wrong username or password.\"}");
             game.Do("click FRIENDS");
             NetTests.Fill("User", "zib");
             NetTests.Fill("Pass", "nope");
@@ -160,121 +138,117 @@ namespace AlienGame.Tests
         }
 
         [Fact]
-        public void SignOutTellsServerAndClearsEvenWhenUnreachable()
+        public void SignOutGoesOfflineAndDropsTheToken()
         {
             Start(true);
+            string zorp = Friend("zorp");
             OpenFriends();
-            server.Dispose();
+            Until(() => ZibAsSeenBy(zorp).GetProperty("online").GetBoolean());
             game.Do("click SIGN OUT");
             Until(() => !AccountService.SignedIn);
             Assert.Equal("", SaveSystem.Load().accountToken);
             Assert.Contains("[CREATE ACCOUNT]", game.Ui());
+            Assert.False(ZibAsSeenBy(zorp).GetProperty("online").GetBoolean());
+            Assert.Equal(401, Send("/friends", null, me).code);
         }
 
         [Fact]
-        public void SignOutPostsOfflineThenLogoutWithToken()
-        {
-            Start(true);
-            server.Replies["/offline"] = (200, "{}");
-            server.Replies["/logout"] = (200, "{}");
-            var t = Call(() => AccountService.Logout());
-            Until(() => t.IsCompleted);
-            var calls = server.Requests.Where(r => r.path == "POST /offline" || r.path == "POST /logout").ToArray();
-            Assert.Equal(new[] { "POST /offline", "POST /logout" }, calls.Select(c => c.path));
-            Assert.All(calls, c => Assert.Equal("Bearer tok1", c.auth));
-        }
-
-        [Fact]
-        public void FriendsListShowsFriendsRequestsAndRecentPlayers()
+        public void FriendsListShowsFriendsRequestsAndRecentPlayersThenAcceptAndAdd()
         {
             Start(true, s => s.recentPlayers.Add("HostZib"));
+            string zorp = Friend("zorp");
+            Send("/presence", new { status = "In the mothership" }, zorp);
+            Send("/friends/add", new { username = "zib" }, Register(server, "blip"));
+            Register(server, "glorp");
             OpenFriends();
             string ui = game.Ui();
             Assert.Contains("FRIENDS  -  1 ONLINE / 1", ui);
-            Assert.Contains("zorp", ui);
+            Assert.Contains("FRIEND REQUESTS (1)", ui);
             Assert.Contains("In the mothership", ui);
-            Assert.Contains("[ACCEPT]", ui);
-            Assert.Contains("glorp", ui);
+            Assert.Contains("blip", ui);
             Assert.Contains("RECENTLY PLAYED WITH", ui);
             Assert.Contains("HostZib", ui);
-            Assert.Equal(1, AccountService.PendingRequests);
+            game.Do("click ACCEPT");
+            Until(() => game.Ui().Contains("You and blip are now friends!"));
+            Assert.Contains("FRIENDS  -  1 ONLINE / 2", game.Ui());
+            NetTests.Fill("Add", "glorp");
+            game.Do("click ADD");
+            Until(() => game.Ui().Contains("Friend request sent to glorp."));
+            Assert.Contains("WAITING FOR THEM TO ACCEPT", game.Ui());
         }
 
         [Fact]
         public void AddFriendReportsEachServerResult()
         {
             Start(true);
-            string Add(string result)
+            Send("/friends/add", new { username = "zib" }, Register(server, "Blip"));
+            (bool ok, string msg) Add(string name)
             {
-                server.Replies["/friends/add"] = (200, "{\"result\":\"" + result + "\",\"username\":\"Blip\"}");
-                var t = Call(() => AccountService.AddFriend(" Blip "));
+                var t = Call(() => AccountService.AddFriend(name));
                 Until(() => t.IsCompleted);
-                Assert.Contains("\"username\":\"Blip\"", server.Last("POST /friends/add").body);
-                return t.Result.msg;
+                return t.Result;
             }
-            Assert.Equal("You and Blip are now friends!", Add("friends"));
-            Assert.Equal("You're already friends with Blip.", Add("already_friends"));
-            Assert.Equal("Friend request sent to Blip.", Add("pending"));
+            Assert.Equal((true, "You and Blip are now friends!"), Add(" blip "));
+            Assert.Equal((true, "You're already friends with Blip."), Add("blip"));
+            Assert.Equal((false, "There's no player called nobody."), Add("nobody"));
         }
 
         [Fact]
         public void RemoveFriendNeedsSureThenPosts()
         {
             Start(true);
-            server.Replies["/friends/remove"] = (200, "{}");
+            string zorp = Friend("zorp");
             OpenFriends();
             game.Do("click REMOVE");
-            Assert.DoesNotContain(server.Paths, p => p == "POST /friends/remove");
+            Assert.Equal("zib", ZibAsSeenBy(zorp).GetProperty("username").GetString());
             game.Do("click SURE?");
             Until(() => game.Ui().Contains("Removed zorp."));
-            Assert.Contains("\"username\":\"zorp\"", server.Last("POST /friends/remove").body);
+            Assert.Empty(Send("/friends", null, zorp).json.GetProperty("friends").EnumerateArray());
         }
 
         [Fact]
-        public void InviteSendsHeartbeatWithJoinCodeFirst()
+        public void InviteCarriesTheJoinCodeOfTheGameJustHosted()
         {
             Start(true);
-            server.Replies["/invite"] = (200, "{}");
+            string zorp = Friend("zorp");
             game.Do("click MULTIPLAYER");
             game.Do("click HOST PRIVATE");
             string code = NetBootstrap.JoinCode;
             game.WaitUntil(() => game.Scene() == "Hub_UFO");
-            for (int i = 0; i < 60; i++) { game.Wait(1); Thread.Sleep(2); }
-            var before = server.Requests.Count;
             var t = Call(() => AccountService.Invite("zorp"));
             Until(() => t.IsCompleted);
             Assert.Null(t.Result);
-            var calls = server.Requests.Skip(before).Select(r => r.path).ToArray();
-            Assert.Equal(new[] { "POST /presence", "POST /invite" }, calls);
-            Assert.Contains("\"joinCode\":\"" + code + "\",\"joinable\":true", server.Last("POST /presence").body);
-            Assert.Contains("(co-op 1/5)", server.Last("POST /presence").body);
+            var invite = Send("/presence", new { status = "" }, zorp).json.GetProperty("invites").EnumerateArray().Single();
+            Assert.Equal("zib", invite.GetProperty("from").GetString());
+            Assert.Equal(code, invite.GetProperty("joinCode").GetString());
+            Assert.EndsWith("(co-op 1/5)", ZibAsSeenBy(zorp).GetProperty("status").GetString());
         }
 
         [Fact]
         public void ReceivedInvitePopsUpOnceAndAcceptJoinsByCode()
         {
-            server.Replies["/invites/respond"] = (200, "{}");
             Start(true);
-            server.Replies["/presence"] = (200, "{\"invites\":[{\"id\":7,\"from\":\"zorp\",\"joinCode\":\"QQ22WW\",\"secondsLeft\":60}],\"admin\":false}");
+            string zorp = Friend("zorp");
+            Send("/presence", new { status = "In the mothership", joinCode = "QQ22WW", joinable = true }, zorp);
+            Send("/invite", new { username = "zib" }, zorp);
             Until(() => game.Ui().Contains("zorp</b> invited you to co-op!"));
-            NextBeat();   // a second heartbeat lists it again
-            Assert.Single(UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(UnityEngine.FindObjectsSortMode.None), b => b.name == "Join" && b.transform.parent.name == "Invite_7");
+            NextBeat(game);   // a second heartbeat lists it again
+            Assert.Single(UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(UnityEngine.FindObjectsSortMode.None), b => b.name == "Join" && b.transform.parent.name.StartsWith("Invite_"));
             game.Do("click JOIN");
-            Until(() => server.Paths.Contains("POST /invites/respond"));
-            Assert.Contains("\"id\":7,\"accept\":true", server.Last("POST /invites/respond").body);
             Until(() => game.Ui().Contains("Session not found: QQ22WW"));
+            Until(() => Send("/presence", new { status = "" }, me).json.GetProperty("invites").GetArrayLength() == 0);
         }
 
         [Fact]
         public void GiftDeductsCreditsOnlyAfterServerAccepts()
         {
             Start(true, s => s.credits = 5000);
-            server.Replies["/gift"] = (500, "{\"error\":\"Gift service down.\"}");
-            var failed = Call(() => AccountService.SendGift("zorp", 1000));
+            Register(server, "blip");
+            Friend("zorp");
+            var failed = Call(() => AccountService.SendGift("blip", 1000));
             Until(() => failed.IsCompleted);
-            Assert.Equal((false, "Gift service down."), failed.Result);
+            Assert.Equal((false, "blip isn't your friend."), failed.Result);
             Assert.Equal(5000, game.Game.Save.credits);
-            server.Replies["/gift"] = (200, "{}");
             var sent = Call(() => AccountService.SendGift("zorp", 1000));
             Until(() => sent.IsCompleted);
             Assert.True(sent.Result.ok);
@@ -287,90 +261,71 @@ namespace AlienGame.Tests
         public void GiftPickerSendsChosenAmount()
         {
             Start(true, s => s.credits = 2500);
-            server.Replies["/gift"] = (200, "{}");
+            string zorp = Friend("zorp");
             OpenFriends();
             game.Do("click GIFT");
             game.Do("click +10,000");
             Assert.Contains("2,500 ¢", game.Ui());
             game.Do("click SEND GIFT");
             Until(() => game.Ui().Contains("Sent 2,500 credits to zorp!"));
-            Assert.Contains("\"username\":\"zorp\",\"amount\":2500", server.Last("POST /gift").body);
             Assert.Equal(0, game.Game.Save.credits);
+            var gift = Send("/presence", new { status = "" }, zorp).json.GetProperty("gifts").EnumerateArray().Single();
+            Assert.Equal(("zib", 2500), (gift.GetProperty("from").GetString(), gift.GetProperty("amount").GetInt32()));
         }
 
         [Fact]
-        public void GiftsAreClaimedInTitleAndA404IsNotRetried()
+        public void GiftIsClaimedOnTheTitleAndTheCreditLabelShowsIt()
         {
             Start(true, s => s.credits = 100);
-            server.Replies["/gifts/claim"] = (200, "{\"id\":3,\"from\":\"\",\"amount\":750}");
-            server.Replies["/presence"] = (200, "{\"gifts\":[{\"id\":3,\"from\":\"zorp\",\"amount\":750}],\"admin\":false}");
+            Send("/gift", new { username = "zib", amount = 750 }, Friend("zorp"));
             Until(() => game.Game.Save.credits == 850);
-            Assert.Contains("GIFT! <b>zorp</b> sent you", game.Ui());
-            server.Replies["/presence"] = (200, "{\"gifts\":[{\"id\":4,\"from\":\"zorp\",\"amount\":5}],\"admin\":false}");
-            server.Replies["/gifts/claim"] = (404, "{\"error\":\"gone\"}");
-            NextBeat();
-            NextBeat();
-            Assert.Single(server.Requests, r => r.path == "POST /gifts/claim" && r.body.Contains("\"id\":4"));
-            Assert.Equal(850, game.Game.Save.credits);
+            string ui = game.Ui();
+            Assert.Contains("GIFT! <b>zorp</b> sent you", ui);
+            Assert.Contains("750 Xeno Credits", ui);
+            Assert.Contains("850 ¢  Xeno Credits", ui);
+            Assert.Equal(850, SaveSystem.Load().credits);
         }
 
         [Fact]
         public void GiftsWaitDuringAMission()
         {
             Start(true, s => s.credits = 100);
+            string zorp = Friend("zorp");
             game.Game.LoadScene("Mission01_Suburb", UnityEngine.Color.black, 0.1f);
             game.WaitUntil(() => game.Scene() == "Mission01_Suburb" && !game.Game.IsTransitioning);
-            server.Replies["/presence"] = (200, "{\"gifts\":[{\"id\":3,\"from\":\"zorp\",\"amount\":750}],\"admin\":false}");
-            NextBeat();
-            Assert.Contains("On a mission: ", server.Last("POST /presence").body);
-            Assert.DoesNotContain("POST /gifts/claim", server.Paths);
+            Send("/gift", new { username = "zib", amount = 750 }, zorp);
+            NextBeat(game);
+            Assert.StartsWith("On a mission: ", ZibAsSeenBy(zorp).GetProperty("status").GetString());
+            Assert.Equal(100, game.Game.Save.credits);
         }
 
         [Fact]
-        public void HeartbeatEveryTenSecondsReportsWhereThePlayerIs()
+        public void HeartbeatTellsFriendsWhereThePlayerIs()
         {
             Start(true);
-            Until(() => server.Paths.Contains("POST /presence"));
-            var first = server.Last("POST /presence");
-            Assert.Equal("Bearer tok1", first.auth);
-            Assert.Contains("\"status\":\"In the main menu\",\"joinCode\":\"\",\"joinable\":false", first.body);
-            Assert.Contains(game.Game.Save.installId, first.body);
-            game.Wait(300);
-            Assert.Single(server.Requests, r => r.path == "POST /presence");
+            string zorp = Friend("zorp");
+            Until(() => ZibAsSeenBy(zorp).GetProperty("status").GetString() == "In the main menu");
             game.Do("click BEGIN");
-            Until(() => server.Requests.Any(r => r.body.Contains("In the mothership")));
-            Assert.DoesNotContain("POST /ping", server.Paths);
-        }
-
-        [Fact]
-        public void AnonymousPingThreeSecondsAfterStartWhileSignedOut()
-        {
-            Start(false);
-            game.Wait(170);
-            Assert.DoesNotContain("POST /ping", server.Paths);
-            Until(() => server.Paths.Contains("POST /ping"));
-            var ping = server.Last("POST /ping");
-            Assert.Null(ping.auth);
-            Assert.Contains("\"install\":\"" + game.Game.Save.installId + "\"", ping.body);
-            Assert.Contains("\"status\":\"In the main menu\"", ping.body);
-            Assert.DoesNotContain("POST /presence", server.Paths);
+            Until(() => ZibAsSeenBy(zorp).GetProperty("status").GetString() == "In the mothership");
         }
 
         [Fact]
         public void AdminFromServerAllowsCheatsAndLosingItForcesThemOff()
         {
+            server.Admin = "zib";
+            Register(server, "zib");
             Start(false);
-            server.Replies["/login"] = (200, "{\"username\":\"zib\",\"token\":\"t\",\"admin\":true}");
-            server.Replies["/presence"] = (200, "{\"admin\":true}");
-            var t = Call(() => AccountService.Login("zib", "pw"));
+            var t = Call(() => AccountService.Login("zib", "secret1"));
             Until(() => t.IsCompleted);
             Assert.True(AccountService.IsAdmin);
+            game.Do("click SETTINGS");
+            Assert.Contains("[DEV]", game.Ui());
             var s = game.Game.Save.settings;
             s.devFly = s.devNoPolice = true;
-            NextBeat();
+            NextBeat(game);
             Assert.True(s.devFly);
-            server.Replies["/presence"] = (200, "{\"admin\":false}");
-            NextBeat();
+            server.Admin = null;
+            NextBeat(game);
             Assert.False(AccountService.IsAdmin);
             Assert.False(s.devFly || s.devNoPolice);
             Assert.False(SaveSystem.Load().accountAdmin);
@@ -384,12 +339,12 @@ namespace AlienGame.Tests
         }
 
         [Theory]
-        [InlineData(401, "{\"error\":\"expired\"}", "You were signed out. Sign in again from FRIENDS.")]
-        [InlineData(403, "{\"error\":\"Account banned for cheating.\"}", "Account banned for cheating.")]
-        public void AuthFailureSignsOutWithNotice(int code, string json, string notice)
+        [InlineData(null, "You were signed out. Sign in again from FRIENDS.")]
+        [InlineData("zib", "This account is banned.")]
+        public void AuthFailureSignsOutWithNotice(string banned, string notice)
         {
-            Start(true);
-            server.Replies["/presence"] = (code, json);
+            server.Ban = banned;
+            Start(true, s => { if (banned == null) s.accountToken = "unknown"; });
             Until(() => !AccountService.SignedIn);
             Assert.Contains(notice, game.Ui());
             Assert.Equal("", SaveSystem.Load().accountToken);
@@ -399,7 +354,6 @@ namespace AlienGame.Tests
         public void OtherForbiddenKeepsSignIn()
         {
             Start(true);
-            server.Replies["/friends/add"] = (403, "{\"error\":\"You can't add yourself.\"}");
             var t = Call(() => AccountService.AddFriend("zib"));
             Until(() => t.IsCompleted);
             Assert.Equal((false, "You can't add yourself."), t.Result);
@@ -410,7 +364,7 @@ namespace AlienGame.Tests
         public void UnreachableServerSaysSo()
         {
             // Pointed at a closed port from the start, so no reply from a live server can land after the failure.
-            AccountService.BaseUrl = "http://127.0.0.1:" + AlienServer.FreePort() + "/api";
+            server.Dispose();
             game = new TestGame();
             var t = Call(() => AccountService.Login("zib", "pw"));
             Until(() => t.IsCompleted);

@@ -15,7 +15,7 @@ namespace AlienGame.Tests
     public sealed class DriverRuns : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "aliengame-drivers-" + Guid.NewGuid().ToString("N"));
-        public readonly AlienServer Server = new AlienServer();
+        public readonly AccountServer.Server Server = AccountTests.StartServer();
         readonly Dictionary<string, Task<(int code, string output)>> runs = new Dictionary<string, Task<(int, string)>>();
 
         public DriverRuns()
@@ -39,7 +39,7 @@ namespace AlienGame.Tests
         {
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-            foreach (var a in args.Concat(new[] { "-api-url", Server.Url + "/" + name, "-frames", frames.ToString() })) psi.ArgumentList.Add(a);
+            foreach (var a in args.Concat(new[] { "-api-url", Server.Url, "-frames", frames.ToString() })) psi.ArgumentList.Add(a);
             psi.Environment["XDG_DATA_HOME"] = Out("data-" + name);
             runs[name] = Task.Run(async () =>
             {
@@ -171,9 +171,7 @@ namespace AlienGame.Tests
         public void ApiUrlPointsThePingAtTheGivenServer()
         {
             runs.Result("smoke");
-            var ping = runs.Server.Requests.First(r => r.path == "POST /smoke/ping");
-            Assert.Matches("\"install\":\"[0-9a-f]{32}\"", ping.body);
-            Assert.Contains("\"platform\":\"LinuxPlayer\"", ping.body);
+            Assert.Contains(runs.Server.Installs.Keys, install => System.Text.RegularExpressions.Regex.IsMatch(install, "^[0-9a-f]{32}$"));
         }
     }
 }

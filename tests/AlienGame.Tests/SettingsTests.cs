@@ -126,12 +126,13 @@ namespace AlienGame.Tests
         [Fact]
         public void AdminDevTabTogglesCheatsUnlocksAndFloorsCreditsAtZero()
         {
-            using var server = new FakeServer();
-            server.Replies["POST /presence"] = "{\"admin\":true}";
+            using var server = AccountTests.StartServer();
+            server.Admin = "zib";
+            string token = AccountTests.Register(server, "zib");
             using var game = new TestGame(save =>
             {
                 save.accountUser = "zib";
-                save.accountToken = "token";
+                save.accountToken = token;
                 save.accountAdmin = true;
                 save.credits = 1500;
             });
@@ -146,20 +147,19 @@ namespace AlienGame.Tests
             Assert.Contains("(you have 0 ¢)", game.Ui());
             game.Do("click Unlock all gadgets");
             Assert.Contains("emp", SaveSystem.Load().unlockedWeapons);
-            game.WaitUntil(() => server.Requests.Contains("POST /presence"), 600);
-            game.Wait(5);
+            AccountTests.NextBeat(game);
             Assert.True(Saved(game).devNoPolice);
         }
 
         [Fact]
         public void NonAdminsHaveNoDevTabAndTheirCheatsForcedOff()
         {
-            using (var server = new FakeServer())
+            using (var server = AccountTests.StartServer())
             {
-                server.Replies["POST /presence"] = "{\"admin\":false}";
+                string token = AccountTests.Register(server, "zib");
                 using var game = new TestGame(save =>
                 {
-                    save.accountToken = "token";
+                    save.accountToken = token;
                     save.accountAdmin = true;
                     save.settings.devFly = save.settings.devNoclip = true;
                 });

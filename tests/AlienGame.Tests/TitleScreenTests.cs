@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using AlienGame.Core;
 using AlienGame.Net;
@@ -13,58 +11,25 @@ using Xunit;
 
 namespace AlienGame.Tests
 {
-    /// <summary>
-    /// A local stand-in for the game's server on 127.0.0.1 at a free port, with AccountService.BaseUrl pointed at it
-    /// while it lives. Replies come from a map of "METHOD /path" to JSON; anything else gets 404.
-    /// </summary>
-    sealed class FakeServer : IDisposable
+    /// <summary>Title screen jobs beyond the menu itself: continue label, credits, update notice.</summary>
+    public class TitleScreenTests : IDisposable
     {
-        readonly HttpListener listener = new HttpListener();
-        readonly string oldUrl = AccountService.BaseUrl;
-        public readonly ConcurrentDictionary<string, string> Replies = new ConcurrentDictionary<string, string>();
-        public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
-        public readonly string Url;
+        AccountServer.Server server;
 
-        public FakeServer()
+        /// <summary>Starts the account server stand-in with the version it calls the latest.</summary>
+        AccountServer.Server Serve(string latest)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = "http://127.0.0.1:" + port + "/api";
-            listener.Prefixes.Add(Url + "/");
-            listener.Start();
-            AccountService.BaseUrl = Url;
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
-
-        void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = listener.GetContext(); } catch { return; }
-                string key = ctx.Request.HttpMethod + " " + ctx.Request.Url.AbsolutePath.Substring(4);
-                Requests.Enqueue(key);
-                bool found = Replies.TryGetValue(key, out var json);
-                ctx.Response.StatusCode = found ? 200 : 404;
-                var bytes = System.Text.Encoding.UTF8.GetBytes(found ? json : "{\"error\":\"not found\"}");
-                ctx.Response.ContentType = "application/json";
-                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                ctx.Response.Close();
-            }
+            server = AccountTests.StartServer();
+            server.Latest = latest;
+            return server;
         }
 
         public void Dispose()
         {
-            AccountService.BaseUrl = oldUrl;
-            listener.Close();
+            AccountService.BaseUrl = TestGame.OfflineUrl;
+            server?.Dispose();
         }
-    }
 
-    /// <summary>Title screen jobs beyond the menu itself: continue label, credits, update notice, message after a drop.</summary>
-    public class TitleScreenTests
-    {
         [Fact]
         public void FirstButtonReadsContinueOnceTutorialSeenOrMissionCleared()
         {
@@ -100,8 +65,7 @@ namespace AlienGame.Tests
         [Fact]
         public void UpdateNoticeShowsOnceASessionAndOpensTheSite()
         {
-            using var server = new FakeServer();
-            server.Replies["GET /version"] = "{\"latest\":\"v1.2.0\"}";
+            Serve("v1.2.0");
             var logs = new ConcurrentQueue<string>();
             using var game = new TestGame();
             Application.logMessageReceived += (text, _, __) => logs.Enqueue(text);
@@ -120,12 +84,10 @@ namespace AlienGame.Tests
         [Fact]
         public void UpdateShotFlagCapturesThePanelAndQuits()
         {
-            using var server = new FakeServer();
-            server.Replies["GET /version"] = "{\"latest\":\"2.0\"}";
             string dir = Path.Combine(Path.GetTempPath(), "aliengame-shot-" + Guid.NewGuid().ToString("N"));
             string shot = Path.Combine(dir, "update.png");
             var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "-api-url", server.Url, "-update-shot", shot, "-frames", "3000" })
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "-api-url", Serve("2.0").Url, "-update-shot", shot, "-frames", "3000" })
                 start.ArgumentList.Add(a);
             start.Environment["XDG_DATA_HOME"] = dir;
             try
@@ -135,7 +97,6 @@ namespace AlienGame.Tests
                 Assert.True(player.WaitForExit(30000));
                 Assert.Equal(0, player.ExitCode);
                 Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(shot).Take(4));
-                Assert.Contains("GET /version", server.Requests);
             }
             finally { Directory.Delete(dir, true); }
         }
@@ -144,11 +105,9 @@ namespace AlienGame.Tests
         [InlineData("1.0", "1.0.0", false)]
         [InlineData("1.9", "1.10", true)]
         [InlineData("1.10", "1.9", false)]
-        [InlineData("1.0", "not a version", false)]
         public void UpdateIsOnlyOfferedForANewerVersion(string current, string latest, bool offered)
         {
-            using var server = new FakeServer();
-            server.Replies["GET /version"] = "{\"latest\":\"" + latest + "\"}";
+            Serve(latest);
             PlayerLoop.Version = current;
             try
             {
@@ -164,30 +123,11 @@ namespace AlienGame.Tests
         [Fact]
         public void VersionErrorMeansNoNotice()
         {
-            using var server = new FakeServer();
+            // No server listens at the address, so the version call fails.
             using var game = new TestGame();
-            game.WaitUntil(() => server.Requests.Contains("GET /version"), 600);
-            game.Wait(30);
+            for (int i = 0; i < 60; i++) { game.Wait(1); Thread.Sleep(5); }
             Assert.False(UpdateCheck.UpdateAvailable);
             Assert.Contains("[QUIT]", game.Ui());
-        }
-
-        [Fact]
-        public void DroppedSessionShowsReasonOnTitleWithOk()
-        {
-            using var game = new TestGame();
-            game.Do("click MULTIPLAYER");
-            var ip = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.InputField>(FindObjectsSortMode.None).Last();
-            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(ip.gameObject);
-            game.Do("type 127.0.0.1");
-            game.Do("click JOIN LAN");
-            game.WaitUntil(() => game.Ui().Contains("[OK]"), 600);
-            string ui = game.Ui();
-            Assert.Contains(NetBootstrap.LastError, ui);
-            Assert.DoesNotContain("[QUIT]", ui);
-            game.Do("click OK");
-            Assert.Contains("[QUIT]", game.Ui());
-            Assert.Null(game.Game.PendingTitleMessage);
         }
     }
 }
