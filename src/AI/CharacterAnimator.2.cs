@@ -423,16 +423,14 @@ namespace AlienGame.AI
                     break;
                 case CharPose.GetUp:
                 {
-                    // same squat-to-stand unroll as the humanoid
+                    // same squat-to-stand unroll timing as the humanoid, starting from the dog sit pose
                     float u = Mathf.Clamp01(poseTime / 1.5f);
                     float k = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 1f, u));
-                    Set("LegUpper_L", -95f * k, 0, 0); Set("LegUpper_R", -60f * k, 0, 0);
-                    Set("LegLower_L", 120f * k, 0, 0); Set("LegLower_R", 95f * k, 0, 0);
-                    Set("Torso", 55f * k + Mathf.Sin(poseTime * 9f) * 3f * k, 0, 0);
+                    Set("Leg_BL", -60f * k, 0, 0); Set("Leg_BR", -60f * k, 0, 0);
+                    Set("Leg_FL", 25f * k, 0, 0); Set("Leg_FR", 25f * k, 0, 0);
+                    Set("Body", -25f * k + Mathf.Sin(poseTime * 9f) * 3f * k, 0, 0);
                     Set("Head", -25f * k + 10f * (1f - k) * Mathf.Sin(poseTime * 4f), 0, 0);
-                    Set("ArmUpper_L", -70f * k, 0, 10f); Set("ArmUpper_R", -70f * k, 0, -10f);
-                    Set("ArmLower_L", -10f * k, 0, 0); Set("ArmLower_R", -10f * k, 0, 0);
-                    off = new Vector3(0, -0.5f * k, 0);
+                    off = new Vector3(0, -0.06f * k, 0);
                     break;
                 }
                 case CharPose.Sleep:
