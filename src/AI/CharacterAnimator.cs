@@ -457,13 +457,11 @@ namespace AlienGame.AI
                 {
                     float prog = Mathf.Clamp01(poseTime / 1.5f);
                     float rise = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 1f, prog));
-                    Set("LegUpper_L", -95f * rise); Set("LegUpper_R", -60f * rise);
-                    Set("LegLower_L", 120f * rise); Set("LegLower_R", 95f * rise);
-                    Set("Torso", 55f * rise + Mathf.Sin(poseTime * 9f) * 3f * rise);
+                    Set("Leg_BL", -60f * rise); Set("Leg_BR", -60f * rise);
+                    Set("Leg_FL", 25f * rise); Set("Leg_FR", 25f * rise);
+                    Set("Body", -25f * rise + Mathf.Sin(poseTime * 9f) * 3f * rise);
                     Set("Head", -25f * rise + 10f * (1f - rise) * Mathf.Sin(poseTime * 4f));
-                    Set("ArmUpper_L", -70f * rise, 0, 10f); Set("ArmUpper_R", -70f * rise, 0, -10f);
-                    Set("ArmLower_L", -10f * rise); Set("ArmLower_R", -10f * rise);
-                    off = new Vector3(0f, -0.50f * rise, 0f);
+                    off = new Vector3(0f, -0.06f * rise, 0f);
                     break;
                 }
                 case CharPose.Sleep:
