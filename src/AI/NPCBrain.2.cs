@@ -234,8 +234,8 @@ namespace AlienGame.AI
             // Stunned and Routine keep a seated NPC where it is, so a stun does not pull it off
             // the seat and a routine step can hold the pose; every other state stands it back up
             // onto the mesh first.
-            if (s != BrainState.Stunned && s != BrainState.Routine) Unseat();
             State = s;
+            if (s != BrainState.Stunned && s != BrainState.Routine) Unseat();
             stateTimer = 0f;
             UpdatePerceptionFlags();
         }
@@ -679,8 +679,8 @@ namespace AlienGame.AI
 
         CharPose TickCarried(float dt)
         {
-            // Both timers keep counting down while carried, so a stun or hypnosis can end mid-beam
-            // and the NPC starts screaming.
+            // Both timers keep counting down while carried, except a knocked-out body's stun, so a
+            // stun or hypnosis can end mid-beam and the NPC starts screaming.
             bool loose = stunTimer > 0f || hypnoTimer > 0f;   // knocked out / hypnotized: limp in the carry pose
             if (!loose)
             {
@@ -693,7 +693,8 @@ namespace AlienGame.AI
                     NoiseSystem.Emit(transform.position, 11f, NoiseKind.Voice, gameObject, true);
                 }
             }
-            stunTimer -= dt; hypnoTimer -= dt;
+            if (!KnockedOut) stunTimer -= dt;
+            hypnoTimer -= dt;
             if (!loose) return kind != NPCKind.Dog ? CharPose.Carried : CharPose.Panic;
             return stunTimer > 0f ? CharPose.Stunned : CharPose.Hypnotized;
         }
@@ -733,9 +734,9 @@ namespace AlienGame.AI
             if (State == BrainState.Abducted) return;
             AudioManager.Play(kind == NPCKind.Dog ? "dog_yelp" : "stun_voice", transform.position, 0.7f, 0.06f, 30f);
             stunTimer = seconds;
-            // A carried NPC only stores the stun; TickCarried and the landing in TickFalling apply
-            // it.
-            if (State == BrainState.Carried) return;
+            // A carried or falling NPC only stores the stun; TickCarried and the landing in
+            // TickFalling apply it.
+            if (State == BrainState.Carried || State == BrainState.Falling) return;
             if (State == BrainState.CallingPolice) Say("...", 1f);
             if (commandedTask != null) { commandedTask.Abort(this); commandedTask = null; }
             hypnoTimer = 0f;
@@ -772,6 +773,7 @@ namespace AlienGame.AI
             AudioManager.Play(kind == NPCKind.Dog ? "dog_yelp" : "stun_voice", transform.position, 0.8f, 0.06f, 30f);
             if (health <= 0f)
             {
+                if (KnockedOut) return;     // already down for good
                 // Called before KnockedOut is set because EmpKnockdown returns early on beamed or
                 // inactive states.
                 EmpKnockdown(shooterPos, 2.2f, permanent: true);
