@@ -277,8 +277,8 @@ namespace AlienGame.AI
         void SetState(BrainState s)
         {
             // Routine and Stunned keep a seated body in its seat. Any other state gets up first.
-            if (s != BrainState.Routine && s != BrainState.Stunned) Unseat();
             State = s;
+            if (s != BrainState.Routine && s != BrainState.Stunned) Unseat();
             stateTimer = 0f;
             UpdatePerceptionFlags();
         }
@@ -831,9 +831,9 @@ namespace AlienGame.AI
                     AlienGame.Stealth.NoiseSystem.Emit(transform.position, 11f, NoiseKind.Voice, gameObject, fromPlayer: true);
                 }
             }
-            // Both timers keep running while carried. A short stun can wear off mid-beam, and the
-            // screaming then starts.
-            stunTimer -= dt;
+            // Both timers keep running while carried, except the stun of a knocked-out body. A
+            // short stun can wear off mid-beam, and the screaming then starts.
+            if (!KnockedOut) stunTimer -= dt;
             hypnoTimer -= dt;
             return panicking ? (stunTimer > 0f ? CharPose.Stunned : CharPose.Hypnotized)
                              : (IsAnimal ? CharPose.Panic : CharPose.Carried);
@@ -895,9 +895,9 @@ namespace AlienGame.AI
             if (IsAnimal) PlayAnimalSfx("hurt", 0.7f, 0.1f, 30f);
             else AudioManager.Play("stun_voice", transform.position, 0.7f, 0.06f, 30f);
             stunTimer = seconds;
-            // A carried body keeps its state, but the stun time is still stored. TickCarried
-            // counts it down, and TickFalling turns it into Stunned on landing.
-            if (State == BrainState.Carried) return;     // beamed NPCs don't need stunning, but do hear "hurt"
+            // A carried or falling body keeps its state, but the stun time is still stored.
+            // TickCarried counts it down, and TickFalling turns it into Stunned on landing.
+            if (State == BrainState.Carried || State == BrainState.Falling) return;     // beamed NPCs don't need stunning, but do hear "hurt"
             if (State == BrainState.CallingPolice) Say("...", 1f);   // got interrupted mid-call
             if (commandedTask != null) { commandedTask.Abort(this); commandedTask = null; }
             hypnoTimer = 0f;
@@ -962,6 +962,7 @@ namespace AlienGame.AI
             else AudioManager.Play("stun_voice", transform.position, 0.8f, 0.06f, 30f);
             if (health <= 0f)
             {
+                if (KnockedOut) return;     // already down for good
                 // knocked DOWN for good: a permanent ragdoll away from the shooter
                 EmpKnockdown(shooterPos, 2.2f, permanent: true);
                 // KnockedOut is set only after EmpKnockdown has run, so the Stunned flags it

@@ -158,6 +158,23 @@ namespace AlienGame.Tests
         }
 
         [Fact]
+        public void WitnessStunnedWhileFallingFromTheBeamStillFalls()
+        {
+            using var game = new TestGame();
+            var gary = Witness(game);
+            Level.PastIntro(game);
+            gary.BeginBeam();
+            for (int i = 0; i < 120; i++) { gary.BeamTick(new Vector3(0, 6f, 4), 1f / 60f); game.Wait(1); }
+            float high = gary.transform.position.y;
+            Assert.True(high > 3f);
+            gary.EndBeam(Vector3.zero);
+            game.Wait(1);
+            gary.Stun(4f, gary.transform.position, Vector3.forward);
+            game.Wait(30);
+            Assert.True(gary.transform.position.y < high - 1f, "hangs at " + gary.transform.position.y + " in " + gary.State);
+        }
+
+        [Fact]
         public void WipingTheCallersMemoryCancelsThePolice()
         {
             using var game = new TestGame();
