@@ -581,7 +581,7 @@ namespace AlienGame.Boss.Mower
             GameObject cone = null; Material coneM = null;
             // Engine hum for the whole attack, pitched down for the whirlwind.
             var hum = AlienGame.Audio.AudioManager.CreateLoop("mower_loop", boss.transform, 0.9f, true);
-            if (hum) { hum.pitch = pull ? 0.7f : 1.6f; hum.maxDistance = 60; hum.Play(); }
+            if (hum) { Track(hum.gameObject); hum.pitch = pull ? 0.7f : 1.6f; hum.maxDistance = 60; hum.Play(); }
             float hurtTick = 0;
             // Ends early if the boss dies or is destroyed. The cleanup after the loop still runs.
             while (t < tele + dur && boss && !boss.Dead)
@@ -972,7 +972,7 @@ namespace AlienGame.Boss.Mower
                 MaterialLibrary.SafeDestroy(g.GetComponent<Collider>());
                 g.name = "Puff";
                 g.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                t = g.transform;
+                t = Track(g).transform;
             }
             t.gameObject.SetActive(true);
             t.position = at;
