@@ -162,10 +162,11 @@ namespace AlienGame.Boss
         IEnumerator Volley(int count, float speed)
         {
             var targets = BossArena.PlayerPositions();
+            if (targets.Count == 0) yield break;
             for (int i = 0; i < count; i++)
             {
                 // Wraps over targets so a volley larger than the player count cycles through them;
-                // an empty list would throw here.
+                // an empty list ends the volley before this loop.
                 var t = targets[i % targets.Count];
                 Vector2 off = Random.insideUnitCircle * 4f;
                 Vector3 from = transform.position + Vector3.up * 3f + transform.right * Random.Range(-1.4f, 1.4f);
