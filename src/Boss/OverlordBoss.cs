@@ -162,6 +162,7 @@ namespace AlienGame.Boss
         IEnumerator Volley(int count, float speed)
         {
             var targets = BossArena.PlayerPositions();
+            if (targets.Count == 0) yield break;
             for (int i = 0; i < count; i++)
             {
                 var off = UnityEngine.Random.insideUnitCircle * 4f;

@@ -210,8 +210,8 @@ namespace AlienGame.Boss.Mower
         {
             var arena = MowerArena.Instance;
             var players = BossArena.PlayerPositions();
-            // Needs at least one player: Random.Range(0, 0) returns 0 and indexing an empty list
-            // throws.
+            // With no player to aim at, it waits a moment and lets the brain try again.
+            if (players.Count == 0) { yield return new WaitForSeconds(0.5f); yield break; }
             Vector3 target = players[Random.Range(0, players.Count)];
             // Pause after each attack: 1.3 s in phase 1, 1.0 s in phase 2, 0.7 s in phase 3, 0.45
             // s in frenzy.
