@@ -121,7 +121,7 @@ namespace AlienGame.Core
             // before the network is shut down and the app quits.
             yield return new WaitForSecondsRealtime(1f);
             NetBootstrap.Shutdown();
-            Application.Quit();
+            Application.Quit(fails > 0 ? 1 : 0);
         }
 
         // the marker shown over a mate's head (which player it is, who is SPECTATING)

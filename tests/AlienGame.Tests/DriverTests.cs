@@ -122,11 +122,13 @@ namespace AlienGame.Tests
         [Fact]
         public void CoopTestHostCreatesOnlineGameAndEndsWithDone()
         {
-            Assert.Equal(0, runs.Result("coop").code);
+            int code = runs.Result("coop").code;
             var lines = Lines("coop/host.log");
             Assert.Contains(lines, l => l.Contains("PASS online relay host created (private, code="));
             Assert.Contains(lines, l => l.Contains("PASS host player in hub"));
             Assert.Matches(@"DONE fails=\d+$", lines.Last());
+            // The exit code says whether any check failed.
+            Assert.Equal(lines.Last().EndsWith("DONE fails=0") ? 0 : 1, code);
             Assert.Matches("^[A-Z0-9]{6}$", File.ReadAllText(runs.Out("coop/joincode.txt")).Trim());
         }
 
