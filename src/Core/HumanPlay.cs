@@ -45,6 +45,7 @@ namespace AlienGame.Core
         private bool interactHeld;
         private bool fireHeld;
         private Vector2 mouseDelta;
+        private bool calibrating;
         private Vector3? lookAt;
 
         // Mouse response, measured live: how much the camera actually turns per unit of mouse
@@ -970,9 +971,11 @@ namespace AlienGame.Core
             var p0 = Elevation();
             // Hold a real delta for several frames, then let it settle before measuring, so the
             // reading reflects the response rather than the delay.
+            calibrating = true;
             for (int k = 0; k < 4; k++) { mouseDelta = new Vector2(20f, 10f); yield return null; }
             mouseDelta = Vector2.zero;
             for (int k = 0; k < 4; k++) yield return null;
+            calibrating = false;
             var dy = Mathf.DeltaAngle(y0, pc.transform.eulerAngles.y);
             var dp = Elevation() - p0;
             // Calibrate holds (20, 10) for four frames, 80 units of X and 40 of Y in all, so these
@@ -1000,7 +1003,7 @@ namespace AlienGame.Core
         {
             // Without a player the pose is not updated, but the current stick and flags are still
             // fed.
-            if (pad == null || !pc) { Feed(); return; }
+            if (pad == null || !pc || calibrating) { Feed(); return; }
             // The stick eases toward its goal at 6 per second of dt. Centre to full deflection
             // takes about 0.17 s, and full forward to full back about 0.33 s.
             var dt = Time.deltaTime;
