@@ -50,7 +50,7 @@ namespace AlienGame.Core
             if (!active)
             {
                 // Detect silent Input System keyboard death: key pressed, no ISX event arrived.
-                if (Input.anyKeyDown && !Input.GetMouseButtonDown(0) && !Input.GetMouseButtonDown(1) && !Input.GetMouseButtonDown(2))
+                if (Input.anyKeyDown && !Input.GetMouseButtonDown(0) && !Input.GetMouseButtonDown(1) && !Input.GetMouseButtonDown(2) && !JoystickButtonDown())
                 {
                     bool isxSaw = false;
                     foreach (var d in InputSystem.devices) if (d is Keyboard kb && kb.anyKey.isPressed) { isxSaw = true; break; }
@@ -86,6 +86,13 @@ namespace AlienGame.Core
         }
 
         readonly List<Key> pressed = new List<Key>(16);
+
+        static bool JoystickButtonDown()
+        {
+            for (var k = KeyCode.JoystickButton0; k <= KeyCode.Joystick8Button19; k++)
+                if (Input.GetKeyDown(k)) return true;
+            return false;
+        }
 
         static Dictionary<KeyCode, Key> BuildMap()
         {

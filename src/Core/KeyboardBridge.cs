@@ -54,7 +54,7 @@ namespace AlienGame.Core
             if (!active)
             {
                 // a classic key went down; check whether any Input System keyboard saw it too
-                if (Input.anyKeyDown && !Input.GetMouseButtonDown(0) && !Input.GetMouseButtonDown(1) && !Input.GetMouseButtonDown(2))
+                if (Input.anyKeyDown && !Input.GetMouseButtonDown(0) && !Input.GetMouseButtonDown(1) && !Input.GetMouseButtonDown(2) && !JoystickButtonDown())
                 {
                     bool seen = false;
                     foreach (var d in InputSystem.devices)
@@ -96,6 +96,13 @@ namespace AlienGame.Core
             if (virtualKeyboard != null && virtualKeyboard.added)
                 InputSystem.RemoveDevice(virtualKeyboard);
             Active = false;
+        }
+
+        private static bool JoystickButtonDown()
+        {
+            for (var k = KeyCode.JoystickButton0; k <= KeyCode.Joystick8Button19; k++)
+                if (Input.GetKeyDown(k)) return true;
+            return false;
         }
 
         private static Dictionary<KeyCode, Key> BuildMap()

@@ -13,6 +13,7 @@ namespace UnityEngine
         Delete = 127, KeypadEnter = 271, UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End,
         PageUp, PageDown, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt, RightCommand, LeftCommand,
+        JoystickButton0 = 330, Joystick8Button19 = 509,
     }
 
     /// <summary>
@@ -32,6 +33,8 @@ namespace UnityEngine
         }
 
         public static bool GetKey(KeyCode key) => Control(key)?.isPressed ?? false;
+
+        public static bool GetKeyDown(KeyCode key) => Control(key)?.wasPressedThisFrame ?? false;
 
         public static bool GetMouseButtonDown(int button) => MouseButton(button)?.wasPressedThisFrame ?? false;
 
