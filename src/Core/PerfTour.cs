@@ -329,6 +329,7 @@ namespace AlienGame.Core
             var asset = GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
             GameSettings st = GameManager.Instance.Save.settings;
             var extraLights = new List<Light>();
+            bool depthTex = false, opaqueTex = false;
             foreach (var (name, apply, revert) in new (string, Action, Action)[]
             {
                 ("no point/spot lights",
@@ -345,10 +346,12 @@ namespace AlienGame.Core
                         { var d = c.GetUniversalAdditionalCameraData();
                           if (d) d.renderPostProcessing = false; } },
                     () => GraphicsApplier.ApplyCameras(st)),
-                ("no depth/opaque tex", () => { asset.supportsCameraDepthTexture = false;
+                ("no depth/opaque tex", () => { depthTex = asset.supportsCameraDepthTexture;
+                                                opaqueTex = asset.supportsCameraOpaqueTexture;
+                                                asset.supportsCameraDepthTexture = false;
                                                 asset.supportsCameraOpaqueTexture = false; },
-                    () => { asset.supportsCameraDepthTexture = true;
-                            asset.supportsCameraOpaqueTexture = true; }),
+                    () => { asset.supportsCameraDepthTexture = depthTex;
+                            asset.supportsCameraOpaqueTexture = opaqueTex; }),
                 ("no shadows", () => asset.shadowDistance = 0, () => GraphicsApplier.Apply(st)),
                 ("render scale x0.5", () => asset.renderScale *= 0.5f,
                     () => GraphicsApplier.Apply(st)),
