@@ -225,7 +225,7 @@ namespace AlienGame.Core
             var examiner = Alien(exam - side * 3.4f - aim * 1.2f, focus, Crew[0], 0);
             PoseAim(examiner, true);
             Beam(examiner.muzzle, focus, new Color(0.4f, 2f, 0.9f, 0.6f), 0.45f);
-            staged.Add(examiner.root.gameObject);
+            staged.Insert(4, examiner.root.gameObject);
 
             Vector3 c1 = center - aim * 7.5f + side * 1.5f + Vector3.up * 2.2f;
             Vector3 c2 = center - aim * 7f - side * 6.5f + Vector3.up * 4.8f;
