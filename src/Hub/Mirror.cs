@@ -32,9 +32,9 @@ namespace AlienGame.Hub
 
             mat = new Material(Shader.Find("Universal Render Pipeline/Unlit"));
             mat.SetTexture("_BaseMap", rt);
-            // A -1 y scale with a +1 offset flips the texture vertically when it is sampled.
-            mat.SetTextureScale("_BaseMap", new Vector2(1f, -1f));
-            mat.SetTextureOffset("_BaseMap", new Vector2(0f, 1f));
+            // A -1 x scale with a +1 offset flips the texture horizontally when it is sampled.
+            mat.SetTextureScale("_BaseMap", new Vector2(-1f, 1f));
+            mat.SetTextureOffset("_BaseMap", new Vector2(1f, 0f));
             rend.sharedMaterial = mat;
         }
 
