@@ -27,7 +27,7 @@ namespace AlienGame.Hub
             // Visible() tests both boxes in the parent's space.
             Vector3 lp = (transform.parent ? transform.parent : transform)
                 .InverseTransformPoint(transform.position);
-            hallLocal = new Bounds(new Vector3(0f, 3f, -1.2f),
+            hallLocal = new Bounds(lp + new Vector3(0f, 3f, -1.2f),
                 new Vector3(area.x + 4f, 7f, area.y + 10.5f));
             doorLocal = new Bounds(new Vector3(0f, 1.6f, lp.z - area.y / 2f - 4f),
                 new Vector3(2.4f, 3.2f, 0.6f));
