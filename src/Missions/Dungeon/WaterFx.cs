@@ -273,10 +273,10 @@ namespace AlienGame.Missions.Dungeon.Levels
         protected override int StateFlags() => (Vulnerable ? 1 : 0) | (Stunned ? 2 : 0);
         protected override void ApplyFlags(int flags)
         {
-            // A received flag opens only a 0.3 s window, so it lapses 0.3 s after flags stop
-            // arriving. A window already open locally is left alone.
-            if ((flags & 1) != 0 && !Vulnerable) exposedUntil = Time.time + 0.3f;
-            if ((flags & 2) != 0 && !Stunned) stunnedUntil = Time.time + 0.3f;
+            // A received flag keeps the window 0.3 s ahead, so it lapses 0.3 s after flags stop
+            // arriving. A longer window already open locally is left alone.
+            if ((flags & 1) != 0) exposedUntil = Mathf.Max(exposedUntil, Time.time + 0.3f);
+            if ((flags & 2) != 0) stunnedUntil = Mathf.Max(stunnedUntil, Time.time + 0.3f);
         }
 
         protected override void Update()

@@ -117,10 +117,10 @@ namespace AlienGame.Missions.Dungeon.Levels
         // clients: keep the flagged states alive for a short while between sync updates
         protected override void ApplyFlags(int flags)
         {
-            // Only a lapsed window is refreshed, so the full 7.5 s set by EvCrack is not cut down
-            // to 0.3 s.
-            if ((flags & 1) != 0 && !Vulnerable) exposedUntil = Time.time + 0.3f;
-            if ((flags & 2) != 0 && !Stunned) stunnedUntil = Time.time + 0.3f;
+            // Each flag keeps the window at least 0.3 s ahead, so the full 7.5 s set by EvCrack is
+            // not cut down to 0.3 s.
+            if ((flags & 1) != 0) exposedUntil = Mathf.Max(exposedUntil, Time.time + 0.3f);
+            if ((flags & 2) != 0) stunnedUntil = Mathf.Max(stunnedUntil, Time.time + 0.3f);
             if ((flags & 8) != 0) slamUntil = Time.time + 0.3f;
         }
 

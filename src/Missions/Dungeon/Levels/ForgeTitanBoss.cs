@@ -91,7 +91,7 @@ namespace AlienGame.Missions.Dungeon.Levels
             // Each flag arrival extends the state by 0.3s, so it holds between updates and lapses
             // about 0.3s after the flag stops. A stone time already running, e.g. from OnQuench,
             // is not cut short.
-            if ((flags & 1) != 0 && !Stone) stoneUntil = Time.time + 0.3f;
+            if ((flags & 1) != 0) stoneUntil = Mathf.Max(stoneUntil, Time.time + 0.3f);
             if ((flags & 2) != 0) healingUntil = Time.time + 0.3f;
             if ((flags & 4) != 0) slamUntil = Time.time + 0.3f;
         }

@@ -125,10 +125,10 @@ namespace AlienGame.Missions.Dungeon.Levels
         protected override int StateFlags() => (Vulnerable ? 1 : 0) | (Stalled ? 2 : 0);
         protected override void ApplyFlags(int flags)
         {
-            // The flags carry no end time, so a set flag only opens a short 0.3 s window. A longer
+            // The flags carry no end time, so a set flag keeps a short window 0.3 s ahead. A longer
             // local window from EvStall is left as is.
-            if ((flags & 1) != 0 && !Vulnerable) exposedUntil = Time.time + 0.3f;
-            if ((flags & 2) != 0 && !Stalled) stalledUntil = Time.time + 0.3f;
+            if ((flags & 1) != 0) exposedUntil = Mathf.Max(exposedUntil, Time.time + 0.3f);
+            if ((flags & 2) != 0) stalledUntil = Mathf.Max(stalledUntil, Time.time + 0.3f);
         }
 
         protected override void Update()

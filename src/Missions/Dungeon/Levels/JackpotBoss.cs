@@ -136,8 +136,8 @@ namespace AlienGame.Missions.Dungeon.Levels
         {
             // Each received flag keeps the local timer 0.3 s ahead, so it lapses shortly after the
             // flag stops arriving; longer local timers are left alone.
-            if ((flags & 1) != 0 && !Vulnerable) exposedUntil = Time.time + 0.3f;
-            if ((flags & 2) != 0 && !Stunned) stunnedUntil = Time.time + 0.3f;
+            if ((flags & 1) != 0) exposedUntil = Mathf.Max(exposedUntil, Time.time + 0.3f);
+            if ((flags & 2) != 0) stunnedUntil = Mathf.Max(stunnedUntil, Time.time + 0.3f);
             // The roulette flag latches on; nothing here turns it off.
             if ((flags & 4) != 0 && !rouletteOn) { rouletteOn = true; if (roulette) roulette.running = true; }
         }
