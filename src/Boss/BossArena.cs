@@ -60,7 +60,8 @@ namespace AlienGame.Boss
             pc.gravity = moonGravity;            // Moon gravity
             pc.jumpVelocity = 6.6f;
 
-            health = pc.GetComponent<PlayerHealth>() ?? pc.gameObject.AddComponent<PlayerHealth>();
+            health = pc.GetComponent<PlayerHealth>();
+            if (!health) health = pc.gameObject.AddComponent<PlayerHealth>();
             health.Revive();
             health.Died += OnDied;
 

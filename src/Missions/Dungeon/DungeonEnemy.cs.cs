@@ -92,7 +92,8 @@ namespace AlienGame.Missions.Dungeon
             }
             if (!room) room = GetComponentInParent<DungeonRoom>();
             // Added at runtime so the authored prefabs don't have to be re-saved.
-            anim = GetComponent<EnemyAnimator>() ?? gameObject.AddComponent<EnemyAnimator>();
+            anim = GetComponent<EnemyAnimator>();
+            if (!anim) anim = gameObject.AddComponent<EnemyAnimator>();
         }
 
         void OnEnable() => Damageables.Register(this);

@@ -263,7 +263,8 @@ namespace AlienGame.Missions.Endless
             while ((pc = PlayerController.Instance) == null && t < 15f) { t += Time.deltaTime; yield return null; }
             if (pc)
             {
-                health = pc.GetComponent<PlayerHealth>() ?? pc.gameObject.AddComponent<PlayerHealth>();
+                health = pc.GetComponent<PlayerHealth>();
+                if (!health) health = pc.gameObject.AddComponent<PlayerHealth>();
                 health.max = 100f; health.regenPerSecond = 4f; health.regenDelay = 4f;
                 health.Revive();
                 health.Died += OnDied;
@@ -437,7 +438,7 @@ namespace AlienGame.Missions.Endless
             Theme theme = themes.Count == 0 ? new Theme()
                 : foyer ? themes[0]
                 : district != null && district.Length != 0 ? themes[district[rng.Next(district.Length)]]
-                : themes[1 + rng.Next(Mathf.Max(1, themes.Count - 1))];
+                : themes[Mathf.Min(themes.Count - 1, 1 + rng.Next(Mathf.Max(1, themes.Count - 1)))];
             var room = new Room { cell = c, theme = theme };
             var go = new GameObject($"Room_{c.x}_{c.y}");
             go.transform.SetParent(roomsRoot, false);
