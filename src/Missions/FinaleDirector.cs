@@ -95,7 +95,7 @@ namespace AlienGame.Missions
             {
                 t += Time.deltaTime;
                 // Dissolve eases from 1 to 0 over six seconds; SetShell hides the renderer only
-                // while the value is at least 0.999.
+                // once the value is at most 0.001.
                 SetShell(1f - Mathf.SmoothStep(0, 1, t / 6f));
                 OrbitFleet();
                 // Rotates about the world origin, not the planet, so this orbits the earth only
@@ -220,7 +220,7 @@ namespace AlienGame.Missions
             alienShell.SetPropertyBlock(mpb);
             // Disabling the renderer at near-zero dissolve avoids drawing a fully transparent
             // shell.
-            alienShell.enabled = dissolve < 0.999f;
+            alienShell.enabled = dissolve > 0.001f;
         }
 
         void OrbitFleet()
