@@ -301,6 +301,37 @@ namespace AlienGame.Tests
         }
 
         [Fact]
+        public void APuckPickedUpInTheNetAndDroppedThereScoresNoSecondGoal()
+        {
+            using var game = new TestGame();
+            AlienGame.Missions.Hockey.PuckGoalObjective goal = null;
+            BeamableProp puck = null;
+            Level.Place(s =>
+            {
+                if (!MissionController.Instance || MissionCatalog.GetByScene(s) == null) return;
+                var net = new GameObject("Net").transform;
+                net.position = new Vector3(0f, 0.5f, 15f);
+                var spot = new GameObject("Spot").transform;
+                puck = Level.Obj<BeamableProp>("Puck", p => { p.gameObject.AddComponent<Rigidbody>(); p.transform.position = new Vector3(0f, 0.5f, 5f); });
+                goal = Level.Obj<AlienGame.Missions.Hockey.PuckGoalObjective>("Goals", o =>
+                {
+                    o.puck = puck.GetComponent<Rigidbody>(); o.puckSpot = spot; o.goalZone = net;
+                    o.halfExtents = new Vector3(3f, 3f, 3f); o.required = 3; o.description = "Score";
+                });
+            });
+            Level.Start(game, "m05b_hockey");
+            Level.PastIntro(game);
+            var rb = puck.GetComponent<Rigidbody>();
+            rb.position = puck.transform.position = new Vector3(0f, 0.5f, 15f);   // a shot lands in the net
+            game.WaitUntil(() => goal.Goals == 1);
+            puck.BeginBeam();                                                      // picked up before the respot
+            game.Wait(150);
+            puck.EndBeam(Vector3.zero);                                            // and dropped in the net again
+            game.Wait(150);
+            Assert.Equal(1, goal.Goals);
+        }
+
+        [Fact]
         public void ScoreAddsItsPartsAndRanksAtTheThresholds()
         {
             var best = Scoring.Compute(3, 1, 2, 100f, 200f, 0, true, 0);

@@ -126,6 +126,7 @@ namespace AlienGame.Missions.Hockey
             // The pending respawn is cleared even when the puck is then left alone, so a carried
             // puck is not retried every frame.
             respawnAt = -1f; outsideTimer = 0f;
+            if (Carried) enteredCarried = true;
             if (!puck || !puckSpot) return;
             // never touch a puck someone's carrying/shooting
             if (!puck.useGravity) return;
