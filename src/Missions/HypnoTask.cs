@@ -99,6 +99,7 @@ namespace AlienGame.Missions
             // waypoint.
             pathIndex = 1;
             if (path.Count > 1) who.TaskMoveTo(path[1], who.walkSpeed * 0.8f);
+            if (loop) Destroy(loop.gameObject);
             if (!string.IsNullOrEmpty(loopSound))
             {
                 loop = AudioManager.CreateLoop(loopSound, carriedProp ? carriedProp : transform, 0.8f, true);
