@@ -332,6 +332,32 @@ namespace AlienGame.Tests
         }
 
         [Fact]
+        public void LeavingTheLaunchPadMidRideLeavesTheElevatorUsableNextTime()
+        {
+            using var game = new TestGame();
+            AlienGame.Missions.Launch.GantryElevator panel = null;
+            Level.Place(s =>
+            {
+                if (!MissionController.Instance || MissionCatalog.GetByScene(s) == null) return;
+                var bottom = new GameObject("Bottom").transform;
+                var top = new GameObject("Top").transform;
+                top.position = new Vector3(0f, 30f, 0f);
+                var cage = new GameObject("Cage").transform;
+                panel = Level.Obj<AlienGame.Missions.Launch.GantryElevator>("Panel", p => { p.cage = cage; p.bottomStop = bottom; p.topStop = top; });
+            });
+            Level.Start(game, "m07b_launch");
+            Level.PastIntro(game);
+            panel.Interact(null);
+            game.Wait(30);
+            Assert.False(panel.CanInteract(null));
+            game.Game.ReturnToHub();
+            game.WaitUntil(() => game.Scene() == "Hub_UFO" && !game.Game.IsTransitioning);
+            Level.Start(game, "m07b_launch", viaHub: false);
+            Level.PastIntro(game);
+            Assert.True(panel.CanInteract(null));
+        }
+
+        [Fact]
         public void ScoreAddsItsPartsAndRanksAtTheThresholds()
         {
             var best = Scoring.Compute(3, 1, 2, 100f, 200f, 0, true, 0);

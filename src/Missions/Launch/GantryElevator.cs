@@ -20,6 +20,7 @@ namespace AlienGame.Missions.Launch
         /// panels of a pair hide their prompt during it.
         /// </summary>
         private static bool riding;
+        private bool ownsRide; // true while this panel's ride coroutine holds the shared flag
 
         public string GetPrompt(PlayerInteractor who) { return riding ? null : (goesUp ? "Ride the elevator UP the tower" : "Ride the elevator DOWN"); }
         public bool CanInteract(PlayerInteractor who) { return !riding && cage && bottomStop && topStop; }
@@ -28,6 +29,12 @@ namespace AlienGame.Missions.Launch
             var pc = PlayerController.Instance;
             if (!pc || riding) return;
             StartCoroutine(Ride(pc));
+        }
+
+        private void OnDisable()
+        {
+            // Unity stops this panel's coroutines here, so release the shared flag it was holding.
+            if (ownsRide) { riding = false; ownsRide = false; }
         }
 
         private void Update()
@@ -42,6 +49,7 @@ namespace AlienGame.Missions.Launch
         private IEnumerator Ride(PlayerController pc)
         {
             riding = true;
+            ownsRide = true;
             Vector3 from = goesUp ? bottomStop.position : topStop.position;
             Vector3 to = goesUp ? topStop.position : bottomStop.position;
             AudioManager.PlayLocal("power_on", from + Vector3.up, 0.7f, 20f);
@@ -70,6 +78,7 @@ namespace AlienGame.Missions.Launch
             if (hum) Destroy(hum.gameObject);
             AudioManager.PlayLocal("ui_click", to + Vector3.up, 0.8f, 15f);
             riding = false;
+            ownsRide = false;
         }
     }
 }
