@@ -210,6 +210,7 @@ namespace AlienGame.Missions
 
             if (pc)
                 yield return Intro(pc, pc.transform.position);
+            else running = true;
         }
 
         /// <summary>Applies the player's permanent upgrades once, to the fresh avatar.</summary>

@@ -187,6 +187,7 @@ namespace AlienGame.Missions
             AudioManager.PlayMusic(AudioManager.HasMusic(missionId) ? missionId : musicSet);
 
             if (pc) yield return Intro(pc, pc.transform.position);
+            else running = true;
         }
 
         static void ApplyUpgrades(PlayerController pc)
