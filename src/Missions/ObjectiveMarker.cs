@@ -35,10 +35,10 @@ namespace AlienGame.Missions
 
         void Update()
         {
-            // Hiding this object stops its own Update, so once solved or collected the marker
+            // Only the diamond is hidden, so once solved or collected the marker
             // never shows again.
             if ((station && station.IsSolved) || (collectible && collectible.IsCollected))
-            { gameObject.SetActive(false); return; }
+            { diamond.gameObject.SetActive(false); return; }
             // Bobs 0.05 above and below the base at 2.5 rad/s, about one cycle every 2.5 s.
             diamond.localPosition = basePos + Vector3.up * Mathf.Sin(Time.time * 2.5f) * 0.05f;
             diamond.rotation = Quaternion.Euler(45, Time.time * 90f, 45);
