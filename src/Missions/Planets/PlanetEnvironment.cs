@@ -80,7 +80,8 @@ namespace AlienGame.Missions.Planets
             pc.jumpVelocity = origJump * jumpScale;
 
             // Planet settings are written before Revive and before subscribing to Died.
-            Health = pc.GetComponent<PlayerHealth>() ?? pc.gameObject.AddComponent<PlayerHealth>();
+            Health = pc.GetComponent<PlayerHealth>();
+            if (!Health) Health = pc.gameObject.AddComponent<PlayerHealth>();
             Health.max = maxHealth;
             Health.regenPerSecond = regenPerSecond;
             Health.regenDelay = regenDelay;
