@@ -77,9 +77,9 @@ namespace AlienGame.Missions.Hockey
                         // The note rises over 15 ms and fades over 661.5 samples (30 ms) before
                         // its end, so notes don't click.
                         float env = Mathf.Clamp01(t / 0.015f) * Mathf.Clamp01((len - k) / 661.5f);
-                        float vib = 1f + 0.006f * Mathf.Sin(t * 38f);
+                        float vib = -0.006f / 38f * Mathf.Cos(t * 38f);
                         // This phase is in radians. The ×0.5 partial adds a tone an octave below.
-                        float ph = 2f * Mathf.PI * f * vib * t;
+                        float ph = 2f * Mathf.PI * f * (t + vib);
                         float v = Mathf.Sin(ph) * 0.5f + Mathf.Sin(ph * 2f) * 0.3f
                                 + Mathf.Sin(ph * 3f) * 0.18f + Mathf.Sin(ph * 4f) * 0.1f   // organ-ish
                                 + Mathf.Sin(ph * 0.5f) * 0.25f;                            // sub

@@ -346,8 +346,8 @@ namespace AlienGame.Missions.Tower
                         float t = j / (float)Rate;
                         // 20 ms attack and a 30 ms release that ends exactly at the note's end.
                         float env = Mathf.Clamp01(t / 0.02f) * Mathf.Clamp01((len - j) / (Rate * 0.03f));
-                        float vib = 1f + 0.005f * Mathf.Sin(t * 33f); // a warm violin wobble
-                        d[pos + j] += (Mathf.Sin(2 * Mathf.PI * f * vib * t) * 0.8f
+                        float vib = -0.005f / 33f * Mathf.Cos(t * 33f); // a warm violin wobble
+                        d[pos + j] += (Mathf.Sin(2 * Mathf.PI * f * (t + vib)) * 0.8f
                                      + Mathf.Sin(2 * Mathf.PI * f * 2 * t) * 0.12f) * 0.22f * env;
                     }
                 }
