@@ -49,6 +49,8 @@ namespace AlienGame.Player
         /// Brought back whenever a weapon id has no model.
         /// </summary>
         Transform defaultGadget;
+        Transform defaultMuzzle;
+        Renderer defaultGlow;
         Transform held;
         string heldId;
         PlayerController pc;
@@ -74,6 +76,8 @@ namespace AlienGame.Player
             // fingertips ahead.
             if (right.root) right.baseRot *= Quaternion.Euler(0f, 0f, -90f);
             defaultGadget = gadget;
+            defaultMuzzle = gadgetMuzzle;
+            defaultGlow = gadgetGlow;
             mpb = new MaterialPropertyBlock();
             // Includes inactive children, so hidden parts are also covered by the cloak swap.
             GetComponentsInChildren<Renderer>(true, handRenderers);
@@ -162,6 +166,9 @@ namespace AlienGame.Player
             if (!prefab)
             {   // no model: fall back to the default gadget
                 if (defaultGadget) { defaultGadget.gameObject.SetActive(true); gadget = defaultGadget; }
+                gadgetMuzzle = defaultMuzzle;
+                gadgetGlow = defaultGlow;
+                SetGadgetColor(glowColor);
                 return;
             }
             if (defaultGadget) defaultGadget.gameObject.SetActive(false);
