@@ -122,7 +122,13 @@ namespace AlienGame.UI
             canvas.enabled = live;
             // Leaving multiplayer while typing must still close, or the focus stack would keep the
             // player locked.
-            if (!live) { if (typing) Close(); return; }
+            if (!live)
+            {
+                if (closeFrames > 0 && --closeFrames == 0)
+                    InputFocus.Pop(this);
+                if (typing) Close();
+                return;
+            }
 
             for (int i = 0; i < lines.Count; i++)
             {
