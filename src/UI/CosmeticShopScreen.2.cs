@@ -30,7 +30,7 @@ namespace AlienGame.UI
         Button actionButton;
         List<Button> tabs;
         Tab tab = Tab.Hats;
-        CosmeticItem selected;
+        CosmeticItem selected, focusPicked;
 
         string tryHat, tryGlasses, tryOutfit, tryFace;
         string pendingSkin;
@@ -302,7 +302,8 @@ namespace AlienGame.UI
         {
             // A first press selects and tries the item on; a second press on the same item runs
             // the action. This lets Confirm mean preview first, then commit.
-            if (selected == item) DoAction(); else Select(item);
+            if (selected == item && focusPicked != item) DoAction(); else Select(item);
+            focusPicked = null;
         }
 
         void DoAction()
@@ -412,7 +413,7 @@ namespace AlienGame.UI
             if (sel && tab != Tab.Colors)
             {
                 foreach (var (ci, b) in cards)
-                    if (b.gameObject == sel && ci is CosmeticItem item && item != selected) Select(item);
+                    if (b.gameObject == sel && ci is CosmeticItem item && item != selected) { Select(item); focusPicked = item; }
             }
         }
 
