@@ -213,7 +213,7 @@ namespace AlienGame.UI
 
             // Keep pad focus on a sensible row (the one you had, else the first).
             Button focus = firstButton != null ? firstButton
-                         : (selected && selected.activeInHierarchy) ? null
+                         : (selected && selected.activeInHierarchy && !selected.transform.IsChildOf(list)) ? null
                          : sameButton;   // nothing focusable any more: park on the first row
             // A null focus leaves the current selection untouched.
             if (focus) EventSystem.current?.SetSelectedGameObject(focus.gameObject);
