@@ -58,6 +58,7 @@ namespace AlienGame.UI
             // Only the registered instance clears Instance, so a later HUD that has already taken
             // over is left alone.
             if (Instance == this) Instance = null;
+            if (weapons) weapons.OnEquipped -= SetWeapon;
         }
 
         Image weaponIcon, weaponIconBg;
