@@ -225,6 +225,8 @@ namespace AlienGame.UI
             Select(selected != null && selected.category == category ? selected
                 : cards.Count > 0 ? cards[0].item : null);
 
+            foreach (var c in cards)
+                if (c.item == selected) firstButton = c.button;
             if (firstButton)
                 UnityEngine.EventSystems.EventSystem.current?.SetSelectedGameObject(firstButton.gameObject);
         }
