@@ -31,6 +31,7 @@ namespace AlienGame.UI
         private readonly List<(ShopItem item, Button btn)> cards = new List<(ShopItem, Button)>();
         private float openedAt;
         private Text hintText;
+        private bool mouseHeld;
 
         /// <summary>
         /// Builds the screen immediately under the given canvas. onClose is invoked once the screen
@@ -299,9 +300,15 @@ namespace AlienGame.UI
         private void Update()
         {
             if (GameInput.UICancel.WasPressedThisFrame()) Close();
-            // Selecting a card with the gamepad (or clicking it) previews it in the detail panel.
+            // Selecting a card with the gamepad or keys previews it in the detail panel. A mouse press
+            // focuses its card before the click, so while the button is held and on the frame after,
+            // the click selects through PressCard.
+            var mouse = UnityEngine.InputSystem.Mouse.current;
+            bool held = mouse != null && mouse.leftButton.isPressed;
+            bool pointer = held || mouseHeld;
+            mouseHeld = held;
             var selectedGo = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
-            if (selectedGo)
+            if (selectedGo && !pointer)
                 foreach (var (item, btn) in cards)
                     if (btn.gameObject == selectedGo && item != selected) Select(item);
         }

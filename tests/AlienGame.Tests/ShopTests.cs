@@ -5,6 +5,7 @@ using AlienGame.Save;
 using AlienGame.Shop;
 using AlienGame.Weapons;
 using UnityEngine;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UI;
 using Xunit;
 
@@ -53,6 +54,36 @@ namespace AlienGame.Tests
             Assert.Contains("[NOT ENOUGH CREDITS] (off)", game.Ui());
             game.Do("click BACK");
             Assert.Contains("[GADGET SHOP]", game.Ui());
+        }
+
+        [Fact]
+        public void AMouseClickHeldOnAnotherCardOnlyPreviewsIt()
+        {
+            using var game = new TestGame(s => s.credits = 20000);
+            game.Do("click GADGET SHOP");
+            game.Wait(30);   // past the opening guard
+            var card = GameObject.Find("Card_shrink");
+            // The press focuses the card, and the button stays down a few frames before the release clicks it.
+            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(card);
+            game.Mouse(3, MouseButton.Left);
+            card.GetComponent<Button>().onClick.Invoke();
+            game.Mouse(1);
+            Assert.Equal(20000, SaveSystem.Load().credits);
+            Assert.Contains("[BUY]", game.Ui());
+        }
+
+        [Fact]
+        public void ArrowKeysPreviewTheFocusedCardAndEnterBuysIt()
+        {
+            using var game = new TestGame(s => s.credits = 20000);
+            game.Do("click GADGET SHOP");
+            game.Wait(30);
+            game.Do("key RightArrow");
+            string id = UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject.name.Substring("Card_".Length);
+            Assert.NotEqual("emp", id);
+            Assert.Contains("Buy " + ShopCatalog.Get(id).name, game.Ui());
+            game.Do("key Enter");
+            Assert.Contains(id, SaveSystem.Load().unlockedWeapons);
         }
 
         [Fact]
