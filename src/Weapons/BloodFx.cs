@@ -39,7 +39,7 @@ namespace AlienGame.Weapons
             go.transform.position = point;
             // The cone emits along local +Z. A direction with squared length under 0.001 falls
             // back to straight up instead of a degenerate LookRotation.
-            go.transform.rotation = Quaternion.LookRotation(awayFromShooter.sqrMagnitude > 1e-3f ? -awayFromShooter : Vector3.up);
+            go.transform.rotation = Quaternion.LookRotation(awayFromShooter.sqrMagnitude > 1e-3f ? awayFromShooter : Vector3.up);
 
             var ps = go.AddComponent<ParticleSystem>();
             // A new system plays on awake, and settings such as duration can't be changed while it
