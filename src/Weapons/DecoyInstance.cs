@@ -32,6 +32,14 @@ namespace AlienGame.Weapons
         }
 
         bool counted;
+        Transform holo;
+
+        void OnDisable()
+        {
+            // A disabled projector's run has ended, so it goes away along with its hologram.
+            if (holo) Destroy(holo.gameObject);
+            Destroy(gameObject);
+        }
 
         void OnDestroy()
         {
@@ -53,7 +61,7 @@ namespace AlienGame.Weapons
 
             // The hologram isn't parented to the projector, so both are destroyed explicitly at
             // the end.
-            var holo = new GameObject("Hologram").transform;
+            holo = new GameObject("Hologram").transform;
             holo.position = transform.position + Vector3.up * 0.1f;
             var mat = MaterialLibrary.BeamInstance(new Color(1.6f, 1.2f, 0.4f, 0.9f), 30, 1.2f, 1.2f);
             mat.SetFloat("_VerticalFade", 0);

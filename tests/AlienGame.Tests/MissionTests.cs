@@ -221,6 +221,24 @@ namespace AlienGame.Tests
         }
 
         [Fact]
+        public void AMeltedDecoyTakesItsHologramAndFreesItsSlot()
+        {
+            using var game = new TestGame();
+            Level.Basic();
+            Level.Start(game, "m01_suburb");
+            Level.PastIntro(game);
+            int before = DecoyInstance.ActiveCount;
+            DecoyInstance.Spawn(new Vector3(0, 0.1f, 4), Vector3.zero, true);
+            var projector = GameObject.Find("DecoyProjector");
+            game.WaitUntil(() => GameObject.Find("Hologram") != null, 120);
+            Assert.Equal(before + 1, DecoyInstance.ActiveCount);
+            Disintegrator.Melt(projector);   // what the laser's zap does to it
+            game.Wait(60);
+            Assert.Null(GameObject.Find("Hologram"));
+            Assert.Equal(before, DecoyInstance.ActiveCount);
+        }
+
+        [Fact]
         public void WitnessSpotsPlayerCallsPoliceAndMissionFails()
         {
             using var game = new TestGame();
