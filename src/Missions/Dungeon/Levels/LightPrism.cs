@@ -37,7 +37,7 @@ namespace AlienGame.Missions.Dungeon.Levels
         {
             if (puzzle && puzzle.Done) { return; }
             // Spin one step (45°).
-            DungeonNet.Send(101, transform.position, Vector3.zero, index, (step + 1) % 8);
+            DungeonNet.Send(GlimmerLevel.EvPrismTurn, transform.position, Vector3.zero, index, (step + 1) % 8);
         }
 
         /// <summary>Applies a facing step (wrapped to 0-7).</summary>

@@ -96,7 +96,7 @@ namespace AlienGame.Missions.Dungeon.Levels
         {
             if (!golem || !golem.Active || golem.Dead || shattered) { return; }
             // Turn it to face the golem.
-            DungeonNet.Send(103, transform.position, Vector3.zero, index, StepTowards(golem.transform.position));
+            DungeonNet.Send(GlimmerLevel.EvPillarTurn, transform.position, Vector3.zero, index, StepTowards(golem.transform.position));
         }
 
         /// <summary>Applies a facing step (wrapped to 0-7).</summary>

@@ -135,7 +135,7 @@ namespace AlienGame.Missions.Dungeon.Levels
         public void CompleteServer()
         {
             if (done) { return; }
-            DungeonNet.Send(102, Position, Vector3.zero, index, 1f);
+            DungeonNet.Send(GlimmerLevel.EvPuzzleSolved, Position, Vector3.zero, index, 1f);
             done = true;
         }
 
