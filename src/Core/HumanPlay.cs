@@ -527,7 +527,7 @@ namespace AlienGame.Core
             // Stepping the solver by hand allows a 0.14–0.26 s pause after each null step. Solving
             // is capped at 30 s and ends early once the puzzle closes or the solver runs out.
             // Yielding solver.Current passes the solver's own waits through to Unity.
-            while (MinigameBase.Active == (MinigameBase)game
+            while (MinigameBase.Active == game
                    && Time.time - solveStart < 30f && solver.MoveNext())
             {
                 yield return solver.Current;
@@ -1218,7 +1218,7 @@ namespace AlienGame.Core
             var solveStart = Time.time;
             // Same stepping as SolveOpen: paced null steps, a 30 s cap, and an early exit when the
             // puzzle closes or the solver finishes.
-            while (MinigameBase.Active == (MinigameBase)game && Time.time - solveStart < 30f && solver.MoveNext())
+            while (MinigameBase.Active == game && Time.time - solveStart < 30f && solver.MoveNext())
             {
                 yield return solver.Current;
                 if (solver.Current == null) yield return new WaitForSeconds(UnityEngine.Random.Range(0.14f, 0.26f));

@@ -130,10 +130,10 @@ namespace AlienGame.Net
             // NPC extras
             if (e.kind == NetEntityKind.NPC)
             {
-                buffer.Add((byte)(int)e.pose);
+                buffer.Add((byte)e.pose);
                 buffer.Add((byte)Mathf.Clamp(Mathf.RoundToInt(e.speed * 20f), 0, 255));
                 buffer.Add((byte)Mathf.Clamp(Mathf.RoundToInt(e.suspicion * 255f), 0, 255));
-                buffer.Add((byte)(int)e.awareness);
+                buffer.Add((byte)e.awareness);
                 buffer.Add(e.glyph);
                 buffer.Add((byte)Mathf.Clamp(Mathf.RoundToInt(e.scale * 100f), 0, 255));
             }

@@ -266,7 +266,7 @@ namespace AlienGame.UI
             }
             // Put the highlight on the selected card.
             foreach (var (it, card) in cards)
-                if (selected != null && it == (object)selected && tab != Tab.Colors) first = card;
+                if (selected != null && it == selected && tab != Tab.Colors) first = card;
             if (first) EventSystem.current?.SetSelectedGameObject(first.gameObject);
             preview.Apply(trySkin, tryHat, tryGlasses, tryOutfit, tryFace);
         }

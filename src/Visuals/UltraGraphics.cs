@@ -151,8 +151,8 @@ namespace AlienGame.Visuals
             // Re-setup runs when the active scene changes or when other code installs a skybox
             // that is neither ours nor the original. Without the second check, a runtime skybox
             // swap would replace the procedural sky for good.
-            if ((int)sceneNow.handle != sceneHandle || (skyMat && RenderSettings.skybox != skyMat && RenderSettings.skybox != originalSky))
-                SetupScene((int)sceneNow.handle);
+            if (sceneNow.handle != sceneHandle || (skyMat && RenderSettings.skybox != skyMat && RenderSettings.skybox != originalSky))
+                SetupScene(sceneNow.handle);
 
             sunSearch -= Time.unscaledDeltaTime;
             // While no usable sun is found, the scene is searched at most once per unscaled
@@ -525,7 +525,7 @@ namespace AlienGame.Visuals
             // first renders.
             if (noiseTask != null) { noiseTask.Wait(); inst.FinishNoise(); }
             var sceneNow = SceneManager.GetActiveScene();
-            if ((int)sceneNow.handle != inst.sceneHandle) inst.SetupScene((int)sceneNow.handle);
+            if (sceneNow.handle != inst.sceneHandle) inst.SetupScene(sceneNow.handle);
             inst.UpdateSky();
             inst.grass?.BuildAll(pos);
             // Forces an immediate probe render at the warm-up position.

@@ -93,7 +93,7 @@ namespace AlienGame.Weapons
             // A wider aim tolerance than FireDown's 0.3 lets the player keep lock through small
             // wobble; losing the target or its destruction cancels the whole charge.
             IHypnotizable t = AimFor<IHypnotizable>(range, 0.45f, out _);
-            if (t != (object)charging || !(charging as Object)) { StopCharge(); return; }
+            if (t != charging || !(charging as Object)) { StopCharge(); return; }
             charge += dt;
             DrawSpiral(charging.transform.position + Vector3.up * 1.5f);
             if (warble) warble.pitch = 0.8f + ChargeProgress * 0.6f;

@@ -116,7 +116,7 @@ namespace AlienGame.Weapons
                 {
                     // Damage builds up per target and is applied every 0.1 s. At 70/s that is
                     // about 7 per application. Switching targets throws away what was pending.
-                    if ((object)dmg != (object)dmgTarget) { dmgTarget = dmg; dmgPending = 0; }
+                    if (dmg != dmgTarget) { dmgTarget = dmg; dmgPending = 0; }
                     dmgPending += damagePerSecond * dt;
                     dmgTimer -= dt;
                     if (dmgTimer <= 0) { dmgTimer = 0.1f; Damageables.Apply(dmg, dmgPending); dmgPending = 0; }
