@@ -44,7 +44,7 @@ namespace AlienGame.Missions.Storm
                     // The server tests the centre of mass against the rod's socketRadius. Clients
                     // test the body position against a fixed 0.3 m and skip the rest and speed
                     // checks.
-                    var refPos = Net.Net.IsServer ? sp.worldCenterOfMass : (Vector3)sp.position;
+                    var refPos = Net.Net.IsServer ? sp.worldCenterOfMass : sp.position;
                     var d = refPos - rod.socket.position;
                     // Example: a spike 0.8 m straight above the socket measures 0.4 m.
                     d.y *= 0.5f; // vertical distance counts half
