@@ -20,9 +20,9 @@ namespace AlienGame.Boss
         {
             get
             {
-                // The bool cast uses Unity's destroyed-object check, so a host destroyed by a
+                // The bool test uses Unity's destroyed-object check, so a host destroyed by a
                 // scene change is recreated on the next call.
-                if (!(bool)runner)
+                if (!runner)
                     runner = new GameObject("BossAttacks").AddComponent<Runner>();
                 return runner;
             }
@@ -35,7 +35,7 @@ namespace AlienGame.Boss
         public static void ClearAll()
         {
             foreach (var go in live)
-                if ((bool)go)
+                if (go)
                     Object.Destroy(go);
             live.Clear();
         }
@@ -56,7 +56,7 @@ namespace AlienGame.Boss
         private static void Hurt(float dmg)
         {
             var h = PlayerHealth.Local;
-            if ((bool)h) h.Damage(dmg);
+            if (h) h.Damage(dmg);
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace AlienGame.Boss
             float life = 0f;
             // Six seconds is the maximum flight time; an orb that hits nothing is removed when it
             // expires.
-            while ((bool)t && life < 6f)
+            while (t && life < 6f)
             {
                 float dt = Time.deltaTime;
                 life += dt;
@@ -153,7 +153,7 @@ namespace AlienGame.Boss
                 yield return null;
             }
 
-            if ((bool)t)
+            if (t)
                 Object.Destroy(t.gameObject);
         }
 
@@ -192,7 +192,7 @@ namespace AlienGame.Boss
             // size.
             float r = .5f;
             bool hit = false;
-            while ((bool)t && r < 40f)
+            while (t && r < 40f)
             {
                 r += speed * Time.deltaTime;
                 for (int i = 0; i < lr.positionCount; i++)
@@ -206,7 +206,7 @@ namespace AlienGame.Boss
 
                 var pc = LocalPlayer;
                 // The flag limits a shockwave to one hit per player.
-                if (!hit && (bool)pc)
+                if (!hit && pc)
                 {
                     Vector3 d = pc.transform.position - c;
                     // This holds the vertical offset of the feet from the centre, despite its
@@ -225,7 +225,7 @@ namespace AlienGame.Boss
                 yield return null;
             }
 
-            if ((bool)t)
+            if (t)
                 Object.Destroy(t.gameObject);
         }
 
@@ -298,7 +298,7 @@ namespace AlienGame.Boss
 
             // Warning flicker before it goes live.
             float t0 = 0f;
-            while ((bool)t && t0 < 1f)
+            while (t && t0 < 1f)
             {
                 t0 += Time.deltaTime;
                 // During the warning second the beam is thin (0.03 to 0.06) and deals no damage.
@@ -309,7 +309,7 @@ namespace AlienGame.Boss
 
             float time = 0f;
             float tick = 0f;
-            while ((bool)t && time < dur)
+            while (t && time < dur)
             {
                 time += Time.deltaTime;
                 // The angle moves linearly from a0 to a0 + sweep over dur. Example: a0 = 0, sweep
@@ -322,7 +322,7 @@ namespace AlienGame.Boss
                 tick -= Time.deltaTime;
                 // Damage comes in 0.25 s ticks of dps × 0.25. The cooldown starts only after a
                 // hit, so the first contact hurts at once.
-                if ((bool)pc && tick <= 0f)
+                if (pc && tick <= 0f)
                 {
                     Vector3 pp = pc.transform.position;
                     Vector3 dir = Quaternion.Euler(0f, a, 0f) * Vector3.forward;
@@ -350,7 +350,7 @@ namespace AlienGame.Boss
                 yield return null;
             }
 
-            if ((bool)t)
+            if (t)
                 Object.Destroy(t.gameObject);
         }
 
@@ -386,7 +386,7 @@ namespace AlienGame.Boss
             Vector3 sky = target + new Vector3(8f, 45f, 6f);
 
             float t = 0f;
-            while (t < delay && (bool)mark)
+            while (t < delay && mark)
             {
                 t += Time.deltaTime;
                 float k = t / delay;
@@ -396,10 +396,10 @@ namespace AlienGame.Boss
                 rock.transform.position = Vector3.Lerp(sky, target, k * k);
                 yield return null;
             }
-            if ((bool)mark) Object.Destroy(mark.gameObject);
+            if (mark) Object.Destroy(mark.gameObject);
             // If the marker is destroyed early, for example by ClearAll, the loop ends and the
             // explosion still happens at once.
-            if ((bool)rock) Object.Destroy(rock);
+            if (rock) Object.Destroy(rock);
 
             Explosion(target + Vector3.up * .5f, 3f, true, 30f);
         }
@@ -429,7 +429,7 @@ namespace AlienGame.Boss
                 var pc = LocalPlayer;
                 // The damage radius is 0.5 larger than the visual radius, measured to the player's
                 // centre.
-                if ((bool)pc && (PlayerCenter(pc) - at).magnitude < radius + .5f)
+                if (pc && (PlayerCenter(pc) - at).magnitude < radius + .5f)
                     Hurt(damage);
             }
 
@@ -439,7 +439,7 @@ namespace AlienGame.Boss
         private static IEnumerator Boom(Transform t, Light l, float radius)
         {
             float k = 0f;
-            while ((bool)t && k < 1f)
+            while (t && k < 1f)
             {
                 k += Time.deltaTime / .45f;
                 // The square root makes the sphere grow quickly at first and then slow down,
@@ -448,7 +448,7 @@ namespace AlienGame.Boss
                 l.intensity = 5f * (1f - k);
                 yield return null;
             }
-            if ((bool)t) Object.Destroy(t.gameObject);
+            if (t) Object.Destroy(t.gameObject);
         }
 
         /// <summary>An energy cell or a health pack that bobs until grabbed or for twenty
@@ -481,24 +481,24 @@ namespace AlienGame.Boss
         private static IEnumerator PickupRoutine(Transform t, int kind)
         {
             float life = 0f;
-            while ((bool)t && life < 20f)
+            while (t && life < 20f)
             {
                 life += Time.deltaTime;
                 var pc = LocalPlayer;
                 // The grab check compares 0.8 above the player's feet with the pickup centre,
                 // using BeamHeight (1.3) as the reach.
-                if ((bool)pc && ((pc.transform.position + Vector3.up * .8f) - t.position).magnitude < BeamHeight)
+                if (pc && ((pc.transform.position + Vector3.up * .8f) - t.position).magnitude < BeamHeight)
                 {
                     if (kind == 0)
                     {
                         var e = pc.GetComponent<PlayerEnergy>();
-                        if ((bool)e) e.Refill(50f);
+                        if (e) e.Refill(50f);
                         PlayerHUD.Instance?.ShowToast("+50 energy");
                     }
                     else
                     {
                         var h = PlayerHealth.Local;
-                        if ((bool)h) h.Heal(25f);
+                        if (h) h.Heal(25f);
                         PlayerHUD.Instance?.ShowToast("+25 health");
                     }
                     AudioManager.Play2D("pickup", .7f, .03f);
@@ -506,7 +506,7 @@ namespace AlienGame.Boss
                 }
                 yield return null;
             }
-            if ((bool)t) Object.Destroy(t.gameObject);
+            if (t) Object.Destroy(t.gameObject);
         }
 
         private class Runner : MonoBehaviour { }

@@ -21,7 +21,7 @@ namespace AlienGame.Net
         /// True only after a join has finished; a join still in progress leaves channel null, so
         /// every speaking query returns false until then.
         /// </summary>
-        public static bool Connected => (bool)Instance && Instance.channel != null;
+        public static bool Connected => Instance && Instance.channel != null;
         public static string Status { get; private set; } = "";
         public static readonly string[] ModeNames = { "Open mic", "Push-to-talk (B / D-pad Up)", "Off" };
 
