@@ -135,7 +135,7 @@ namespace AlienGame.Minigames
         /// <summary>
         /// Five steps 77.5 apart: 34, 111.5, 189, 266.5 and 344. The 380 matches ColH.
         /// </summary>
-        static float StepY(int s) => 34f + s * ((380f - 70f) / (Steps - 1));
+        static float StepY(int s) => 34f + s * ((ColH - 70f) / (Steps - 1));
 
         void Apply(int p)
         {
