@@ -64,8 +64,8 @@ namespace AlienGame.Minigames
         /// Flag value 2 is the shared solved bit that ApplyOutcomeServer sets; flag value 4 makes
         /// the station count as in use. Without a NetEntity only local state counts.
         /// </summary>
-        public bool IsSolved => solved || (Entity && (Entity.flags & 2) != 0);
-        bool InUse => LocalInUse || (Entity && (Entity.flags & 4) != 0);
+        public bool IsSolved => solved || (Entity && (Entity.flags & NetEntity.FlagSolved) != 0);
+        bool InUse => LocalInUse || (Entity && (Entity.flags & NetEntity.FlagInUse) != 0);
 
         public string GetPrompt(PlayerInteractor who)
         {
@@ -187,7 +187,7 @@ namespace AlienGame.Minigames
                 // station.
                 if (solved) return;
                 solved = true;
-                if (Entity) Entity.flags |= 2;
+                if (Entity) Entity.flags |= NetEntity.FlagSolved;
                 if (statusLight) statusLight.color = new Color(0.4f, 1f, 0.5f);
                 ApplySolvedVisuals();
                 if (!string.IsNullOrEmpty(solvedToast))
