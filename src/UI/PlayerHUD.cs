@@ -87,8 +87,7 @@ namespace AlienGame.UI
             UIFactory.Stretch(cloakOverlay.rectTransform, 0);
 
             // Off-screen indicator lives directly under the canvas (entries are placed absolutely).
-            RectTransform indicatorRoot = UIFactory.Stretch(UIFactory.Rect("Indicators", root), 0);
-            this.indicatorRoot = indicatorRoot;
+            indicatorRoot = UIFactory.Stretch(UIFactory.Rect("Indicators", root), 0);
 
             // Crosshair: a white dot inside a thin ring.
             crosshair = UIFactory.Image("Crosshair", root, new Color(1, 1, 1, 0.85f), UIFactory.RingSprite);

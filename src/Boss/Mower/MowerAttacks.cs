@@ -490,8 +490,7 @@ namespace AlienGame.Boss.Mower
             {
                 t += Time.deltaTime; float d = t / flight;
                 // Straight-line travel plus a sine arc peaking 14 units up at mid-flight.
-                Vector3 p = Vector3.Lerp(from, target, d) + Vector3.up * (Mathf.Sin(d * Mathf.PI) * 14);
-                ball.transform.position = p;
+                ball.transform.position = Vector3.Lerp(from, target, d) + Vector3.up * (Mathf.Sin(d * Mathf.PI) * 14);
                 ball.transform.localScale = new Vector3(1.3f, 1.3f + Mathf.Sin(t * 20) * 0.15f, 1.3f);
                 // 6.4 is the 3.2 radius doubled. The disc grows from 35% to full size as the blob
                 // lands.
