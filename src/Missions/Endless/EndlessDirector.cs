@@ -446,7 +446,7 @@ namespace AlienGame.Missions.Endless
             room.root = go;
             rooms[c] = room;
             Transform t = go.transform;
-            float height = foyer ? 4.2f : Heights[rng.Next(Heights.Length)];
+            float height = foyer ? WallHeight : Heights[rng.Next(Heights.Length)];
             // The foyer and the lift skip this draw. They return before Layout, and every later
             // draw in them shifts by one.
             int layout = foyer || lift ? -1 : rng.Next(6);
