@@ -110,7 +110,7 @@ namespace AlienGame.Player
             appliedHat = hat; appliedGlasses = glasses; appliedOutfit = outfit; appliedFace = face;
             appliedSkin = save.skinColor;
 
-            CosmeticDresser.Dress(visual, save.skinColor, outfit, face, 14);
+            CosmeticDresser.Dress(visual, save.skinColor, outfit, face, FPBodyLayer);
 
             if (hatGo) Destroy(hatGo);
             if (glassesGo) Destroy(glassesGo);
