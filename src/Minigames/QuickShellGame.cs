@@ -98,8 +98,7 @@ namespace AlienGame.Minigames
             pickedCup = -1;
             // wins is only 0 or 1 here, because the second find ends the game. Normal mode gives 6
             // then 8 swaps, and hard gives 9 then 11. A strike replays with the same count.
-            int swaps = difficulty >= 2 ? 9 + wins * 2 : 6 + wins * 2;   // extra swaps after showing
-            swapsLeft = swaps;
+            swapsLeft = difficulty >= 2 ? 9 + wins * 2 : 6 + wins * 2;   // extra swaps after showing
             // Each swap takes 0.42 s, then 0.38 s after the first find. On hard it takes 0.32 s,
             // then 0.28 s.
             swapDur = (difficulty >= 2 ? 0.32f : 0.42f) - wins * 0.04f;
