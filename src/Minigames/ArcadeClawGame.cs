@@ -132,11 +132,11 @@ namespace AlienGame.Minigames
                 new Color(1f, 0.60f, 0.75f), new Color(0.55f, 0.8f, 1f),
                 new Color(1f, 0.9f, 0.45f), new Color(0.85f, 0.6f, 1f), new Color(1f, 0.7f, 0.45f) };
             // One plushie sits right over the tag.
-            var in1 = new Plush { pos = megaPos + tagLocal + Random.insideUnitCircle * 10f,
+            var tagPlush = new Plush { pos = megaPos + tagLocal + Random.insideUnitCircle * 10f,
                 r = SmallR, onMega = true, col = cols[0] };
             // A second one sits elsewhere on him.
-            Vector3 striped = Quaternion.Euler(0, 0, Random.Range(120f, 240f)) * (Vector3)tagLocal;
-            var dec = new Plush { pos = megaPos + (Vector2)(striped) * 0.9f,
+            Vector3 rotatedTag = Quaternion.Euler(0, 0, Random.Range(120f, 240f)) * (Vector3)tagLocal;
+            var secondPlush = new Plush { pos = megaPos + (Vector2)(rotatedTag) * 0.9f,
                 r = SmallR, onMega = true, col = cols[1] };
             int n = 0, guard = 0;
             var others = new List<Plush>();
@@ -159,10 +159,10 @@ namespace AlienGame.Minigames
                 n++;
             }
             plushes.AddRange(others);
-            // in1 and dec go last so they are drawn over Mega Zorpy and the loose plushies, and
-            // TopUnder, which scans from the end, hits them first. dec follows in1, so where the
-            // two overlap dec is on top.
-            plushes.Add(in1); plushes.Add(dec);
+            // tagPlush and secondPlush go last so they are drawn over Mega Zorpy and the loose plushies, and
+            // TopUnder, which scans from the end, hits them first. secondPlush follows tagPlush, so where the
+            // two overlap secondPlush is on top.
+            plushes.Add(tagPlush); plushes.Add(secondPlush);
 
             foreach (var p in plushes) p.rt = DrawPlush(p);
 
