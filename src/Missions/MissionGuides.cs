@@ -270,9 +270,7 @@ namespace AlienGame.Missions
                 // Bonus guides always sort after primaries. The extraction guide counts as a
                 // primary unless its objective is a bonus.
                 if (a.bonus != b.bonus) return a.bonus ? 1 : -1;
-                var da = a.position - me;
-                float db = da.sqrMagnitude;
-                return db.CompareTo((b.position - me).sqrMagnitude);
+                return (a.position - me).sqrMagnitude.CompareTo((b.position - me).sqrMagnitude);
             });
             // Only the first MaxShown (5) survive, so distant bonus targets are the first to be
             // dropped.
