@@ -79,10 +79,10 @@ namespace AlienGame.Minigames
                 UIFactory.Place(UIFactory.Image("Bar" + g, grill.transform, new Color(0.30f, 0.30f, 0.32f)).rectTransform,
                     new Vector2(0.5f, 0.5f), new Vector2(0, -120 + g * 60), new Vector2(580, 6));
 
-            patties = new Button[6];
-            pattyImg = new Image[6];
-            isGoo = new bool[6];
-            for (int i = 0; i < 6; i++)
+            patties = new Button[Patties];
+            pattyImg = new Image[Patties];
+            isGoo = new bool[Patties];
+            for (int i = 0; i < Patties; i++)
             {
                 int idx = i;
                 // Columns sit at x -190, 0 and 190. Indices 0-2 make the top row at y 20, and 3-5
@@ -96,7 +96,7 @@ namespace AlienGame.Minigames
                 pattyImg[i] = img;
             }
             // Explicit 3x2 navigation.
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Patties; i++)
             {
                 var nav = new Navigation { mode = Navigation.Mode.Explicit };
                 // The index is cy * 3 + cx, so left/right stay in the row and up/down step by 3.
@@ -185,18 +185,18 @@ namespace AlienGame.Minigames
             Rumble.Pulse(0.2f, 0.4f, 0.08f);
             UpdateCount();
             // Returns before the focus search, since no plain patty would be left.
-            if (swapped >= 6) { Finish(true); return; }
+            if (swapped >= Patties) { Finish(true); return; }
             // Move the focus somewhere useful: next non-goo burger (hotkeys target the focus).
-            for (int k = 1; k <= 6; k++)
+            for (int k = 1; k <= Patties; k++)
             {
-                int n = (i + k) % 6;
+                int n = (i + k) % Patties;
                 if (!isGoo[n]) { EventSystem.current?.SetSelectedGameObject(patties[n].gameObject); break; }
             }
         }
 
         void UpdateCount()
         {
-            countText.text = $"GOO-BURGERS {swapped}/{6}";
+            countText.text = $"GOO-BURGERS {swapped}/{Patties}";
         }
 
         protected override void Tick(float dt)
@@ -234,7 +234,7 @@ namespace AlienGame.Minigames
             }
 
             // Gentle flicker on remaining patties to suggest heat.
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Patties; i++)
                 if (!isGoo[i]) pattyImg[i].color = Color.Lerp(Beef, new Color(0.6f, 0.3f, 0.1f), 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 4f + i));
         }
     }
