@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 namespace AlienGame.UI
 {
     /// <summary>
-    /// A selectable with left/right arrows — the pattern requested for the splash screen and
+    /// A selectable with left/right arrows — the pattern used by the splash screen and
     /// the customizer: focus a choice, then press left/right to cycle it. Mouse clicks on the
     /// arrow half work too. Independent rows (one per attribute) need no separate focus
     /// tracking — EventSystem focus already fits both keyboard and gamepad.
