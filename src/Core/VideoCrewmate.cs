@@ -72,7 +72,7 @@ namespace AlienGame.Core
             // The prefab's colliders are removed; the crewmate moves only by navmesh.
             foreach (var c in visual.GetComponentsInChildren<Collider>()) Destroy(c);
             var skin = Cosmetics.SkinColors[Mathf.Clamp(look.skin, 0, Cosmetics.SkinColors.Length - 1)].Item2;
-            CosmeticDresser.Dress(visual, skin, look.outfit, look.face, 8);
+            CosmeticDresser.Dress(visual, skin, look.outfit, look.face, Layers.Player);
             var head = Find(visual, "Head");
             // Missing anchors fall back to the head.
             var hatGo = string.IsNullOrEmpty(look.hat) ? null : Cosmetics.Attach("Hat_" + look.hat, Find(visual, "HatAnchor") ?? head);
@@ -90,7 +90,7 @@ namespace AlienGame.Core
 
             // Layer 8 is excluded from both FloorMask and WallMask, so the crewmate's own parts
             // never block its ground or sight rays.
-            Layers.SetLayerRecursive(gameObject, 8);
+            Layers.SetLayerRecursive(gameObject, Layers.Player);
             var tagGo = new GameObject("NameTag");
             tagGo.transform.SetParent(transform, false);
             tagGo.transform.localPosition = new Vector3(0, 2.15f, 0);
@@ -118,7 +118,7 @@ namespace AlienGame.Core
             // Update calls this every frame; the early return avoids reattaching the same gadget.
             if (heldGadget == id) return;
             heldGadget = id;
-            muzzle = HeldGadget.Attach(visual, id, 8);
+            muzzle = HeldGadget.Attach(visual, id, Layers.Player);
             if (!beam) return;
             var tractor = id == "tractor";
             // Colour channels above 1 are HDR intensities.
@@ -166,7 +166,7 @@ namespace AlienGame.Core
             return p;
         }
         // Every layer except 8, 9 and 12.
-        const int FloorMask = ~((1 << 8) | (1 << 9) | (1 << 12));
+        const int FloorMask = ~((1 << Layers.Player) | (1 << Layers.NPC) | (1 << Layers.Trigger));
         // Every layer except 2 and 8–14.
         static int WallMask => ~0x7F04;
 

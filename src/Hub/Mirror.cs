@@ -27,7 +27,7 @@ namespace AlienGame.Hub
             mirrorCam = go.AddComponent<Camera>();
             mirrorCam.targetTexture = rt;
             mirrorCam.enabled = true;
-            mirrorCam.cullingMask = ~((1 << 5) | (1 << 10)); // everything except layers 5 and 10
+            mirrorCam.cullingMask = ~((1 << 5) | (1 << Core.Layers.FPHands)); // everything except layers 5 and 10
             mirrorCam.nearClipPlane = 0.05f;
 
             mat = new Material(Shader.Find("Universal Render Pipeline/Unlit"));
@@ -80,7 +80,7 @@ namespace AlienGame.Hub
             Vector3 vpNormal = view.MultiplyVector(n).normalized;
             Vector4 clip = new Vector4(vpNormal.x, vpNormal.y, vpNormal.z, -Vector3.Dot(vpPoint, vpNormal));
             mirrorCam.projectionMatrix = mirrorCam.CalculateObliqueMatrix(clip);
-            mirrorCam.cullingMask = ~((1 << 5) | (1 << 10));
+            mirrorCam.cullingMask = ~((1 << 5) | (1 << Core.Layers.FPHands));
         }
 
         private void OnDestroy()

@@ -132,7 +132,7 @@ namespace AlienGame.Net
         {
             Net.Players.Add(this);
             DontDestroyOnLoad(gameObject);
-            gameObject.layer = 8;
+            gameObject.layer = Layers.Player;
             name = IsOwner ? "LocalPlayer" : $"RemotePlayer_{OwnerClientId}";
             JoinIndex = ComputeJoinIndex();
 

@@ -142,7 +142,7 @@ namespace AlienGame.Net
             anim.Setup();
             // The same layer number is passed below to the speaking icon, dresser, held gadget and
             // cosmetics. Changing one alone leaves those parts on a different layer from the body.
-            Core.Layers.SetLayerRecursive(gameObject, 8);
+            Core.Layers.SetLayerRecursive(gameObject, Layers.Player);
 
             // replace the model's colliders with a single capsule
             var legacy = GetComponentsInChildren<Collider>();
@@ -173,7 +173,7 @@ namespace AlienGame.Net
                 tagGo.GetComponent<MeshRenderer>().sharedMaterial = font.material;
             }
 
-            SpeakingIcon.Build(transform, owner, 2.5f, 8);
+            SpeakingIcon.Build(transform, owner, 2.5f, Layers.Player);
 
             mpb = new MaterialPropertyBlock();
             cloakMat = MaterialLibrary.BeamInstance(new Color(0.5f, 1.2f, 1.5f, 0.35f), 40f, 0.6f, 0.8f);
@@ -203,7 +203,7 @@ namespace AlienGame.Net
             if (!owner) return;
             nameTag.text = owner.PlayerName.Value.ToString();
             nameTag.color = Color.Lerp(owner.SkinColor.Value, Color.white, 0.4f);
-            CosmeticDresser.Dress(visual, owner.SkinColor.Value, owner.Outfit.Value.ToString(), owner.Face.Value.ToString(), 8);
+            CosmeticDresser.Dress(visual, owner.SkinColor.Value, owner.Outfit.Value.ToString(), owner.Face.Value.ToString(), Layers.Player);
             // X-ray ghost renderers are left out, so the cloak swap and the material snapshot
             // never touch them.
             renderers = System.Array.FindAll(
@@ -226,8 +226,8 @@ namespace AlienGame.Net
             if (hatGo) propeller = Find(hatGo.transform, "Propeller");
             // Antennae show when no hat is worn or the worn hat keeps them.
             if (antennae) antennae.gameObject.SetActive(hatGo == null || Cosmetics.KeepsAntennae(hat));
-            if (hatGo) Layers.SetLayerRecursive(hatGo, 8);
-            if (glassesGo) Layers.SetLayerRecursive(glassesGo, 8);
+            if (hatGo) Layers.SetLayerRecursive(hatGo, Layers.Player);
+            if (glassesGo) Layers.SetLayerRecursive(glassesGo, Layers.Player);
             // The new renderers start on their original materials. This forces the next LateUpdate
             // to reapply the cloak, and to hide the fresh hat and glasses, if the owner is still
             // cloaked.
@@ -266,7 +266,7 @@ namespace AlienGame.Net
                 heldRaw = wid;
                 string w = wid.ToString();
                 heldId = w;
-                muzzle = HeldGadget.Attach(visual, w, 8);
+                muzzle = HeldGadget.Attach(visual, w, Layers.Player);
             }
             anim.AimRight = muzzle && !owner.Cloaked.Value;
 

@@ -75,7 +75,7 @@ namespace AlienGame.Player
             // -1025 is ~(1 << 10). Body and hands share the 0.3 threshold, so they swap in the
             // same frame.
             int mask = -1025;                                  // everything except layer 10
-            if (!bodyOn) mask &= ~(1 << 14);
+            if (!bodyOn) mask &= ~(1 << Layers.LocalBody);
             cam.cullingMask = mask;
             // The hands rig only renders in first person.
             if (handsCam) handsCam.enabled = b < 0.3f;

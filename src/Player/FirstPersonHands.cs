@@ -187,7 +187,7 @@ namespace AlienGame.Player
             right.root.localPosition = rigPos; right.root.localRotation = rigRot;
             // Layer 10 is the layer the main camera never draws, so only the hands camera renders
             // the weapon.
-            Core.Layers.SetLayerRecursive(held.gameObject, 10);
+            Core.Layers.SetLayerRecursive(held.gameObject, Layers.FPHands);
             // The viewmodel carries no colliders into the world.
             foreach (var col in held.GetComponentsInChildren<Collider>()) Destroy(col);
             foreach (var r in held.GetComponentsInChildren<Renderer>(true))

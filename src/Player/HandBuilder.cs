@@ -62,7 +62,7 @@ namespace AlienGame.Player
 
             // Colliders are removed so the camera-attached arms never push the player or block
             // shots.
-            Layers.SetLayerRecursive(root.gameObject, 10); // first-person hands layer
+            Layers.SetLayerRecursive(root.gameObject, Layers.FPHands); // first-person hands layer
             foreach (var c in root.GetComponentsInChildren<Collider>(true))
                 MaterialLibrary.SafeDestroy(c);
             return hands;

@@ -220,7 +220,7 @@ namespace AlienGame.Player
             // Noclip: skip the CharacterController so the player passes through walls.
             var target = transform.position + velocity * dt;
             // Snap to ground so we never end up sunk in a floor when the player lands on one.
-            if (Physics.Raycast(new Vector3(target.x, transform.position.y + 0.6f, target.z), Vector3.down, out var gh, 60f, ~((1 << 8) | (1 << 14)), QueryTriggerInteraction.Ignore) && gh.normal.y > 0.5f)
+            if (Physics.Raycast(new Vector3(target.x, transform.position.y + 0.6f, target.z), Vector3.down, out var gh, 60f, ~((1 << Layers.Player) | (1 << Layers.LocalBody)), QueryTriggerInteraction.Ignore) && gh.normal.y > 0.5f)
             {
                 if (target.y < gh.point.y) { target.y = gh.point.y; if (velocity.y < 0) velocity.y = fly ? 0f : -2f; }
             }
@@ -342,7 +342,7 @@ namespace AlienGame.Player
                     // Aim assist — eases the stick a touch when something is in the crosshair ray.
                     float assist = 1f;
                     // The stick slows by up to 55%; the default assist of 0.5 scales it by 0.725.
-                    if (aimAssist > 0f && mainCamera && Physics.SphereCast(mainCamera.transform.position, 0.3f, mainCamera.transform.forward, out _, 25f, 1 << 9, QueryTriggerInteraction.Ignore)) assist = 1f - aimAssist * 0.55f;
+                    if (aimAssist > 0f && mainCamera && Physics.SphereCast(mainCamera.transform.position, 0.3f, mainCamera.transform.forward, out _, 25f, 1 << Layers.NPC, QueryTriggerInteraction.Ignore)) assist = 1f - aimAssist * 0.55f;
                     // 190 deg/s at full deflection.
                     look = curved * (190f * padSensitivity * assist * Time.unscaledDeltaTime);
                 }

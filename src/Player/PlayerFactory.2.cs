@@ -21,7 +21,7 @@ namespace AlienGame.Player
         public static PlayerController BuildLocalRig(GameObject go, bool withWeapons = true)
         {
             // The player body goes on layer 8.
-            go.layer = 8;
+            go.layer = Layers.Player;
             go.tag = "Player";
             // An existing CharacterController on the object is reused rather than doubled.
             if (!go.GetComponent<CharacterController>()) go.AddComponent<CharacterController>();
@@ -51,7 +51,7 @@ namespace AlienGame.Player
             mainCam.fieldOfView = GameManager.Instance ? GameManager.Instance.Save.settings.fieldOfView : 80f;
             // Every layer but 10 renders here; layer 10 belongs to the hands camera, so
             // first-person hands never draw in the world view.
-            mainCam.cullingMask = ~(1 << 10);
+            mainCam.cullingMask = ~(1 << Layers.FPHands);
             var mainData = mainCam.GetUniversalAdditionalCameraData();
             mainData.renderPostProcessing = true;
             mainData.antialiasing = AntialiasingMode.SubpixelMorphologicalAntiAliasing;
@@ -65,7 +65,7 @@ namespace AlienGame.Player
             handsCam.fieldOfView = 62f;
             // Only layer 10 is drawn; the short 0.01–5 range and its own field of view keep hands
             // stable whatever the main camera's field of view.
-            handsCam.cullingMask = 1 << 10;
+            handsCam.cullingMask = 1 << Layers.FPHands;
             var handsData = handsCam.GetUniversalAdditionalCameraData();
             // As an overlay in the main camera's stack it draws over the main image without
             // clearing it; it must be added to cameraStack below or it renders nothing.

@@ -330,7 +330,7 @@ namespace AlienGame.Player
                 Quaternion.LookRotation(pivot + q * Vector3.right * 0.35f - smoothedPos));
 
             // Everything but layer 10.
-            cam.cullingMask = ~(1 << 10);
+            cam.cullingMask = ~(1 << Layers.FPHands);
             if (handsCam) handsCam.enabled = false;
 
             ShowBanner(true);

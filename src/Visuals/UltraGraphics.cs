@@ -471,7 +471,7 @@ namespace AlienGame.Visuals
                 probe.shadowDistance = 0f;
                 probe.clearFlags = ReflectionProbeClearFlags.Skybox;
                 // Layers 8, 10, 12, 13 and 14 are left out of the probe capture.
-                probe.cullingMask = ~((1 << 8) | (1 << 10) | (1 << 12) | (1 << 13) | (1 << 14));
+                probe.cullingMask = ~((1 << Core.Layers.Player) | (1 << Core.Layers.FPHands) | (1 << Core.Layers.Trigger) | (1 << Core.Layers.Hologram) | (1 << Core.Layers.LocalBody));
             }
             probeTimer -= Time.unscaledDeltaTime;
             if (probeTimer > 0f) return;

@@ -23,7 +23,7 @@ namespace AlienGame.Weapons
 
         static readonly Dictionary<NPCBrain, float> lastKnock = new Dictionary<NPCBrain, float>();
 
-        static int WallMask => Layers.AimMask & ~((1 << 9) | (1 << 11) | (1 << 13));
+        static int WallMask => Layers.AimMask & ~((1 << Layers.NPC) | (1 << Layers.Props) | (1 << Layers.Hologram));
 
         public static void Server(Vector3 origin, Vector3 dir)
         {

@@ -87,7 +87,7 @@ namespace AlienGame.Boss.Mower
         /// Layer 2 is Unity's Ignore Raycast layer. The other excluded layers are left out of every
         /// environment query in this class.
         /// </summary>
-        static int EnvMask => ~(1 << 2 | 1 << 8 | 1 << 9 | 1 << 10 | 1 << 12 | 1 << 13 | 1 << 14);
+        static int EnvMask => ~(1 << 2 | 1 << Layers.Player | 1 << Layers.NPC | 1 << Layers.FPHands | 1 << Layers.Trigger | 1 << Layers.Hologram | 1 << Layers.LocalBody);
         static float GroundY(Vector3 p)
         {
             // Casts from 3 units above down to 40 units. If the first thing hit belongs to the
@@ -684,7 +684,7 @@ namespace AlienGame.Boss.Mower
                         // A hit needs the player within 34 units and 24° of the gust, with no
                         // scenery in the way. This linecast also ignores layer 11, and cover on
                         // any layer is checked separately below.
-                        if (dist < 34 && ang < 24 && !Physics.Linecast(origin, pc.transform.position + Vector3.up, EnvMask & ~(1 << 11), QueryTriggerInteraction.Ignore)
+                        if (dist < 34 && ang < 24 && !Physics.Linecast(origin, pc.transform.position + Vector3.up, EnvMask & ~(1 << Layers.Props), QueryTriggerInteraction.Ignore)
                             && !BehindCover(origin, pc.transform.position))
                         {
                             if (cc && cc.enabled) cc.Move((fwd * 7.2f + Vector3.up * 0.4f) * dt);
