@@ -239,9 +239,9 @@ namespace AlienGame.Audio
             }
             // All stems are scheduled on the same DSP time 0.1 s ahead, so the layered loops start
             // in sync.
-            double dpsp = AudioSettings.dspTime + 0.1;
+            double startTime = AudioSettings.dspTime + 0.1;
             foreach (var s in stems)
-                if (s.clip) s.PlayScheduled(dpsp);
+                if (s.clip) s.PlayScheduled(startTime);
             if (stems[0].clip == null) Debug.LogWarning($"[Audio] Missing music '{set}'");
             musicIntensity = 0f;
         }
