@@ -133,10 +133,10 @@ namespace AlienGame.Minigames
                 // Ticks sit at 10 + BarH*t/10, the same scale the fill uses, so level 5 lines up
                 // with y=190.
                 for (int t = 1; t < MaxLevel; t++)
-                    UIFactory.Place(UIFactory.Image("Tick", tube.rectTransform, new Color(1, 1, 1, .12f)).rectTransform, new Vector2(.5f, 0), new Vector2(0, 10 + BarH * t / 10f), new Vector2(64, 2));
+                    UIFactory.Place(UIFactory.Image("Tick", tube.rectTransform, new Color(1, 1, 1, .12f)).rectTransform, new Vector2(.5f, 0), new Vector2(0, 10 + BarH * t / MaxLevel), new Vector2(64, 2));
                 // Target mark with arrow head
                 RectTransform mark = UIFactory.Image("Target", tube.rectTransform, UIFactory.AlienGreen).rectTransform;
-                UIFactory.Place(mark, new Vector2(.5f, 0), new Vector2(0, 10 + BarH * target[i] / 10f), new Vector2(104, 6));
+                UIFactory.Place(mark, new Vector2(.5f, 0), new Vector2(0, 10 + BarH * target[i] / MaxLevel), new Vector2(104, 6));
                 Text arrow = UIFactory.Text("Arrow", mark, "<", 30, TextAnchor.MiddleLeft, UIFactory.AlienGreen);
                 arrow.fontStyle = FontStyle.Bold;
                 UIFactory.Place(arrow.rectTransform, new Vector2(1, .5f), new Vector2(6, 0), new Vector2(30, 40), new Vector2(0, .5f));   // right edge of mark
