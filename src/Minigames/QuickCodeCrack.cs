@@ -229,7 +229,7 @@ namespace AlienGame.Minigames
             if (kb == null) return;
             // Relies on Digit1..Digit6 and Numpad1..Numpad6 being consecutive in the Input System
             // Key enum.
-            for (int i = 1; i <= 6; i++)
+            for (int i = 1; i <= Digits; i++)
                 if (kb[(Key)((int)Key.Digit1 + i - 1)].wasPressedThisFrame
                     || kb[(Key)((int)Key.Numpad1 + i - 1)].wasPressedThisFrame)
                     Type(i);
