@@ -48,7 +48,7 @@ namespace AlienGame.Missions.Dungeon.Levels
             // every copy of this pump listens for the stroke event
             all.RemoveAll(p => !p);
             if (!all.Contains(this)) all.Add(this);
-            ForgeEvents.On(101, OnPumpEvent);
+            ForgeEvents.On(ForgeEvents.Pump, OnPumpEvent);
             if (showWhenDone != null)
                 foreach (var g in showWhenDone) if (g) g.SetActive(false);
         }
@@ -85,7 +85,7 @@ namespace AlienGame.Missions.Dungeon.Levels
             // The flag is set before the send, so the completion is already recorded when clients
             // act on the event.
             if (done >= strokes && entity) entity.flags |= 2;
-            DungeonNet.Send((byte)101, transform.position, Vector3.zero, index, done);
+            DungeonNet.Send(ForgeEvents.Pump, transform.position, Vector3.zero, index, done);
             if (done >= strokes) Toasts.All("Coolant pump primed! The pipes run cold.");
         }
 
