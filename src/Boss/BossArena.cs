@@ -221,7 +221,7 @@ namespace AlienGame.Boss
                     if (!drones.ContainsKey(i)) drones[i] = BossDrone.Spawn(this, i, a, f);
                     break;
 
-                case BossEvent.DroneShot:    // origin a, aim b, owner i
+                case BossEvent.DroneShot:    // aim a, drone id i
                     if (drones.TryGetValue(i, out var d) && d)
                         BossAttacks.Orb(d.Muzzle, (a - d.Muzzle).normalized, 17f, 0, 3f, false);
                     break;
