@@ -27,14 +27,14 @@ namespace AlienGame.Hub
             mirrorCam = go.AddComponent<Camera>();
             mirrorCam.targetTexture = rt;
             mirrorCam.enabled = true;
-            mirrorCam.cullingMask = ~((1 << 5) | (1 << 10)); // everything except layers 5 and 10
+            mirrorCam.cullingMask = ~((1 << 5) | (1 << Core.Layers.FPHands)); // everything except layers 5 and 10
             mirrorCam.nearClipPlane = 0.05f;
 
             mat = new Material(Shader.Find("Universal Render Pipeline/Unlit"));
             mat.SetTexture("_BaseMap", rt);
-            // A -1 y scale with a +1 offset flips the texture vertically when it is sampled.
-            mat.SetTextureScale("_BaseMap", new Vector2(1f, -1f));
-            mat.SetTextureOffset("_BaseMap", new Vector2(0f, 1f));
+            // A -1 x scale with a +1 offset flips the texture horizontally when it is sampled.
+            mat.SetTextureScale("_BaseMap", new Vector2(-1f, 1f));
+            mat.SetTextureOffset("_BaseMap", new Vector2(1f, 0f));
             rend.sharedMaterial = mat;
         }
 
@@ -80,7 +80,7 @@ namespace AlienGame.Hub
             Vector3 vpNormal = view.MultiplyVector(n).normalized;
             Vector4 clip = new Vector4(vpNormal.x, vpNormal.y, vpNormal.z, -Vector3.Dot(vpPoint, vpNormal));
             mirrorCam.projectionMatrix = mirrorCam.CalculateObliqueMatrix(clip);
-            mirrorCam.cullingMask = ~((1 << 5) | (1 << 10));
+            mirrorCam.cullingMask = ~((1 << 5) | (1 << Core.Layers.FPHands));
         }
 
         private void OnDestroy()

@@ -158,6 +158,23 @@ namespace AlienGame.Tests
         }
 
         [Fact]
+        public void WitnessStunnedWhileFallingFromTheBeamStillFalls()
+        {
+            using var game = new TestGame();
+            var gary = Witness(game);
+            Level.PastIntro(game);
+            gary.BeginBeam();
+            for (int i = 0; i < 120; i++) { gary.BeamTick(new Vector3(0, 6f, 4), 1f / 60f); game.Wait(1); }
+            float high = gary.transform.position.y;
+            Assert.True(high > 3f);
+            gary.EndBeam(Vector3.zero);
+            game.Wait(1);
+            gary.Stun(4f, gary.transform.position, Vector3.forward);
+            game.Wait(30);
+            Assert.True(gary.transform.position.y < high - 1f, "hangs at " + gary.transform.position.y + " in " + gary.State);
+        }
+
+        [Fact]
         public void WipingTheCallersMemoryCancelsThePolice()
         {
             using var game = new TestGame();
@@ -201,6 +218,24 @@ namespace AlienGame.Tests
             game.WaitUntil(() => gnome.IsAbducted, 200);
             Assert.False(gnome.gameObject.activeSelf);
             Assert.Equal("Welcome Wagon", SaveSystem.Load().trophies.Single(t => t.id == "garden_gnome").mission);
+        }
+
+        [Fact]
+        public void AMeltedDecoyTakesItsHologramAndFreesItsSlot()
+        {
+            using var game = new TestGame();
+            Level.Basic();
+            Level.Start(game, "m01_suburb");
+            Level.PastIntro(game);
+            int before = DecoyInstance.ActiveCount;
+            DecoyInstance.Spawn(new Vector3(0, 0.1f, 4), Vector3.zero, true);
+            var projector = GameObject.Find("DecoyProjector");
+            game.WaitUntil(() => GameObject.Find("Hologram") != null, 120);
+            Assert.Equal(before + 1, DecoyInstance.ActiveCount);
+            Disintegrator.Melt(projector);   // what the laser's zap does to it
+            game.Wait(60);
+            Assert.Null(GameObject.Find("Hologram"));
+            Assert.Equal(before, DecoyInstance.ActiveCount);
         }
 
         [Fact]
@@ -281,6 +316,63 @@ namespace AlienGame.Tests
             game.Game.LoadScene("Finale");
             game.WaitUntil(() => !game.Game.IsTransitioning);
             Assert.Equal(credits + FinaleDirector.CompletionBonus, SaveSystem.Load().credits);
+        }
+
+        [Fact]
+        public void APuckPickedUpInTheNetAndDroppedThereScoresNoSecondGoal()
+        {
+            using var game = new TestGame();
+            AlienGame.Missions.Hockey.PuckGoalObjective goal = null;
+            BeamableProp puck = null;
+            Level.Place(s =>
+            {
+                if (!MissionController.Instance || MissionCatalog.GetByScene(s) == null) return;
+                var net = new GameObject("Net").transform;
+                net.position = new Vector3(0f, 0.5f, 15f);
+                var spot = new GameObject("Spot").transform;
+                puck = Level.Obj<BeamableProp>("Puck", p => { p.gameObject.AddComponent<Rigidbody>(); p.transform.position = new Vector3(0f, 0.5f, 5f); });
+                goal = Level.Obj<AlienGame.Missions.Hockey.PuckGoalObjective>("Goals", o =>
+                {
+                    o.puck = puck.GetComponent<Rigidbody>(); o.puckSpot = spot; o.goalZone = net;
+                    o.halfExtents = new Vector3(3f, 3f, 3f); o.required = 3; o.description = "Score";
+                });
+            });
+            Level.Start(game, "m05b_hockey");
+            Level.PastIntro(game);
+            var rb = puck.GetComponent<Rigidbody>();
+            rb.position = puck.transform.position = new Vector3(0f, 0.5f, 15f);   // a shot lands in the net
+            game.WaitUntil(() => goal.Goals == 1);
+            puck.BeginBeam();                                                      // picked up before the respot
+            game.Wait(150);
+            puck.EndBeam(Vector3.zero);                                            // and dropped in the net again
+            game.Wait(150);
+            Assert.Equal(1, goal.Goals);
+        }
+
+        [Fact]
+        public void LeavingTheLaunchPadMidRideLeavesTheElevatorUsableNextTime()
+        {
+            using var game = new TestGame();
+            AlienGame.Missions.Launch.GantryElevator panel = null;
+            Level.Place(s =>
+            {
+                if (!MissionController.Instance || MissionCatalog.GetByScene(s) == null) return;
+                var bottom = new GameObject("Bottom").transform;
+                var top = new GameObject("Top").transform;
+                top.position = new Vector3(0f, 30f, 0f);
+                var cage = new GameObject("Cage").transform;
+                panel = Level.Obj<AlienGame.Missions.Launch.GantryElevator>("Panel", p => { p.cage = cage; p.bottomStop = bottom; p.topStop = top; });
+            });
+            Level.Start(game, "m07b_launch");
+            Level.PastIntro(game);
+            panel.Interact(null);
+            game.Wait(30);
+            Assert.False(panel.CanInteract(null));
+            game.Game.ReturnToHub();
+            game.WaitUntil(() => game.Scene() == "Hub_UFO" && !game.Game.IsTransitioning);
+            Level.Start(game, "m07b_launch", viaHub: false);
+            Level.PastIntro(game);
+            Assert.True(panel.CanInteract(null));
         }
 
         [Fact]

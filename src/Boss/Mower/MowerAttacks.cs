@@ -87,7 +87,7 @@ namespace AlienGame.Boss.Mower
         /// Layer 2 is Unity's Ignore Raycast layer. The other excluded layers are left out of every
         /// environment query in this class.
         /// </summary>
-        static int EnvMask => ~(1 << 2 | 1 << 8 | 1 << 9 | 1 << 10 | 1 << 12 | 1 << 13 | 1 << 14);
+        static int EnvMask => ~(1 << 2 | 1 << Layers.Player | 1 << Layers.NPC | 1 << Layers.FPHands | 1 << Layers.Trigger | 1 << Layers.Hologram | 1 << Layers.LocalBody);
         static float GroundY(Vector3 p)
         {
             // Casts from 3 units above down to 40 units. If the first thing hit belongs to the
@@ -490,8 +490,7 @@ namespace AlienGame.Boss.Mower
             {
                 t += Time.deltaTime; float d = t / flight;
                 // Straight-line travel plus a sine arc peaking 14 units up at mid-flight.
-                Vector3 p = Vector3.Lerp(from, target, d) + Vector3.up * (Mathf.Sin(d * Mathf.PI) * 14);
-                ball.transform.position = p;
+                ball.transform.position = Vector3.Lerp(from, target, d) + Vector3.up * (Mathf.Sin(d * Mathf.PI) * 14);
                 ball.transform.localScale = new Vector3(1.3f, 1.3f + Mathf.Sin(t * 20) * 0.15f, 1.3f);
                 // 6.4 is the 3.2 radius doubled. The disc grows from 35% to full size as the blob
                 // lands.
@@ -581,7 +580,7 @@ namespace AlienGame.Boss.Mower
             GameObject cone = null; Material coneM = null;
             // Engine hum for the whole attack, pitched down for the whirlwind.
             var hum = AlienGame.Audio.AudioManager.CreateLoop("mower_loop", boss.transform, 0.9f, true);
-            if (hum) { hum.pitch = pull ? 0.7f : 1.6f; hum.maxDistance = 60; hum.Play(); }
+            if (hum) { Track(hum.gameObject); hum.pitch = pull ? 0.7f : 1.6f; hum.maxDistance = 60; hum.Play(); }
             float hurtTick = 0;
             // Ends early if the boss dies or is destroyed. The cleanup after the loop still runs.
             while (t < tele + dur && boss && !boss.Dead)
@@ -685,7 +684,7 @@ namespace AlienGame.Boss.Mower
                         // A hit needs the player within 34 units and 24° of the gust, with no
                         // scenery in the way. This linecast also ignores layer 11, and cover on
                         // any layer is checked separately below.
-                        if (dist < 34 && ang < 24 && !Physics.Linecast(origin, pc.transform.position + Vector3.up, EnvMask & ~(1 << 11), QueryTriggerInteraction.Ignore)
+                        if (dist < 34 && ang < 24 && !Physics.Linecast(origin, pc.transform.position + Vector3.up, EnvMask & ~(1 << Layers.Props), QueryTriggerInteraction.Ignore)
                             && !BehindCover(origin, pc.transform.position))
                         {
                             if (cc && cc.enabled) cc.Move((fwd * 7.2f + Vector3.up * 0.4f) * dt);
@@ -972,7 +971,7 @@ namespace AlienGame.Boss.Mower
                 MaterialLibrary.SafeDestroy(g.GetComponent<Collider>());
                 g.name = "Puff";
                 g.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                t = g.transform;
+                t = Track(g).transform;
             }
             t.gameObject.SetActive(true);
             t.position = at;
