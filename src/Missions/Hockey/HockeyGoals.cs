@@ -167,7 +167,7 @@ namespace AlienGame.Missions.Hockey
             outsideTimer = 0f;
             // A carried puck is never moved, and the pending respawn is cleared anyway, so the
             // next goal check can run.
-            if (puck && !puck.useGravity) enteredCarried = true;
+            if (Carried) enteredCarried = true;
             if (!puck || !puckSpot || !puck.useGravity) return;
             puck.linearVelocity = Vector3.zero;
             puck.angularVelocity = Vector3.zero;
