@@ -31,7 +31,6 @@ namespace AlienGame.UI
         private readonly List<(ShopItem item, Button btn)> cards = new List<(ShopItem, Button)>();
         private float openedAt;
         private Text hintText;
-        private bool mouseHeld;
 
         /// <summary>
         /// Builds the screen immediately under the given canvas. onClose is invoked once the screen
@@ -301,12 +300,10 @@ namespace AlienGame.UI
         {
             if (GameInput.UICancel.WasPressedThisFrame()) Close();
             // Selecting a card with the gamepad or keys previews it in the detail panel. A mouse press
-            // focuses its card before the click, so while the button is held and on the frame after,
-            // the click selects through PressCard.
+            // focuses its card before the click, so while the button is held and on the frame it is
+            // let go, the click selects through PressCard.
             var mouse = UnityEngine.InputSystem.Mouse.current;
-            bool held = mouse != null && mouse.leftButton.isPressed;
-            bool pointer = held || mouseHeld;
-            mouseHeld = held;
+            bool pointer = mouse != null && (mouse.leftButton.isPressed || mouse.leftButton.wasReleasedThisFrame);
             var selectedGo = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
             if (selectedGo && !pointer)
                 foreach (var (item, btn) in cards)

@@ -59,20 +59,22 @@ namespace UnityEngine.InputSystem.Controls
         internal virtual void Set(float v) => value = v;
     }
 
-    /// <summary>A button: pressed at or above 0.5; a press is stamped with the input frame it happened in.</summary>
+    /// <summary>A button: pressed at or above 0.5; a press and a release are stamped with the input frame they happened in.</summary>
     public class ButtonControl : AxisControl
     {
         internal const float PressPoint = 0.5f;
-        int pressedFrame = -1;
+        int pressedFrame = -1, releasedFrame = -1;
 
         public bool isPressed => value >= PressPoint;
         public bool wasPressedThisFrame => pressedFrame == InputSystem.frame;
+        public bool wasReleasedThisFrame => releasedFrame == InputSystem.frame;
 
         internal override void Set(float v)
         {
             bool was = isPressed;
             value = v;
             if (!was && isPressed) pressedFrame = InputSystem.frame;
+            if (was && !isPressed) releasedFrame = InputSystem.frame;
         }
     }
 
