@@ -159,9 +159,9 @@ namespace AlienGame.Minigames
                 n++;
             }
             plushes.AddRange(others);
-            // tagPlush and secondPlush go last so they are drawn over Mega Zorpy and the loose plushies, and
-            // TopUnder, which scans from the end, hits them first. secondPlush follows tagPlush, so where the
-            // two overlap secondPlush is on top.
+            // tagPlush and secondPlush go last so they are drawn over Mega Zorpy and the loose
+            // plushies, and TopUnder, which scans from the end, hits them first. secondPlush follows
+            // tagPlush, so where the two overlap secondPlush is on top.
             plushes.Add(tagPlush); plushes.Add(secondPlush);
 
             foreach (var p in plushes) p.rt = DrawPlush(p);
