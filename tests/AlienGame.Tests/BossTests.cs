@@ -110,6 +110,21 @@ namespace AlienGame.Tests
         }
 
         [Fact]
+        public void ThinIceBreaksWithItsPuffsOnTheSlab()
+        {
+            using var game = new TestGame();
+            StartMission(game, MissionCatalog.Dungeon[0], () =>
+            {
+                var slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                slab.transform.position = new Vector3(40f, 0f, 40f);
+                Level.Obj<AlienGame.Missions.Dungeon.Levels.ThinIce>("Ice", i => { i.slab = slab.GetComponent<Collider>(); i.solidSeconds = 1f; i.crackSeconds = 1f; });
+            });
+            Func<Transform[]> puffs = () => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == "Puff").ToArray();
+            game.WaitUntil(() => puffs().Length > 0, 600);
+            Assert.All(puffs(), t => Assert.True(Mathf.Abs(t.position.x - 40f) < 3f && Mathf.Abs(t.position.z - 40f) < 3f, t.position.ToString()));
+        }
+
+        [Fact]
         public void MowerFightSkipsItsIntroAndStartsInPhaseOne()
         {
             using var game = new TestGame();

@@ -72,7 +72,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A collider: holds its shape; its bounds are the shape's box in world space.</summary>
+    /// <summary>A collider: holds its shape; its bounds are the shape's box in world space, empty while it is off.</summary>
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
@@ -82,7 +82,7 @@ namespace UnityEngine
 
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
 
-        public Bounds bounds => Renderer.WorldBox(transform, LocalBounds);
+        public Bounds bounds => enabled && gameObject.activeInHierarchy ? Renderer.WorldBox(transform, LocalBounds) : new Bounds(Vector3.zero, Vector3.zero);
 
         /// <summary>The shape in world space: by default the box of the local bounds, scaled and turned with the transform.</summary>
         internal virtual ColliderShape Shape

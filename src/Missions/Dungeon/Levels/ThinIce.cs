@@ -73,12 +73,13 @@ namespace AlienGame.Missions.Dungeon.Levels
             var was = last;
             last = s;
             bool broken = s == State.Broken;
+            // Read while the collider is still on: a switched-off collider has empty bounds.
+            var at = slab ? slab.bounds.center : transform.position;
             if (slab) { slab.enabled = !broken; }
             if (slabRenderer) { slabRenderer.enabled = !broken; }
             if (cracks) { cracks.SetActive(s == State.Cracking); }
             if (chunks) { chunks.SetActive(s == State.Broken); }
             if (silent) { return; }
-            var at = slab ? slab.bounds.center : transform.position;
             if (s == State.Cracking) { AlienGame.Audio.AudioManager.PlayLocal("impact_ceramic_1", at, 0.5f, 30f); }
             if (s == State.Broken)
             {
